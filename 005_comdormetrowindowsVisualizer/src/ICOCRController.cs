@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Effects;
+
+using Emgu.CV;
+using Emgu.CV.Structure;
+using Emgu.CV.CvEnum;
+using com.DormeTro.Log;
+
+namespace com.dormetro.windows.Visualizer
+{
+    public class ICOCRController
+    {
+
+
+        
+    }
+}
