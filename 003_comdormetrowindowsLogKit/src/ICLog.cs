@@ -51,6 +51,7 @@ namespace com.dormetro.windows.LogKit
                         catch 
                         {
                             _isSupportedLog = false;
+                            value = false;
                             LogFilePath = "";
                         } 
                     }

@@ -1,0 +1,77 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Threading;
+using com.dormetro.windows.LogKit;
+using Xunit;
+
+namespace Visualizer.Tests.LogKit
+{
+    // ICLog keeps its state in statics and initialises on the first set of IsSupportedLog,
+    // so each case runs in an AppDomain of its own, as a freshly started program would.
+    public class ICLogTests
+    {
+        [Fact]
+        public void PrintLogWritesTheMessageToTheLogFile()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+
+            AppDomain domain = newDomain(folder);
+            domain.DoCallBack(new CrossAppDomainDelegate(startAndLog));
+            string logFile = (string) domain.GetData("logFile");
+            AppDomain.Unload(domain);
+
+            string text = File.ReadAllText(logFile);
+            Assert.Contains("Thread ID: 7", text);
+            Assert.Contains("Line number: 42", text);
+            Assert.Contains("File Name: MainWindow.cs", text);
+            Assert.Contains("camera attached", text);
+        }
+
+        [Fact]
+        public void FailedInitialisationLeavesLoggingOff()
+        {
+            // A log folder that cannot be created: its parent is a file.
+            string file = Path.GetTempFileName();
+
+            AppDomain domain = newDomain(Path.Combine(file, "sub"));
+            domain.DoCallBack(new CrossAppDomainDelegate(startOnly));
+            bool supported = (bool) domain.GetData("supported");
+            AppDomain.Unload(domain);
+
+            Assert.False(supported);
+        }
+
+        private static AppDomain newDomain(string logFolder)
+        {
+            AppDomain domain = AppDomain.CreateDomain("ICLogTest", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("folder", logFolder);
+            return domain;
+        }
+
+        private static void startOnly()
+        {
+            ICLog.AppName = "Visualizer";
+            ICLog.LogFilePath = (string) AppDomain.CurrentDomain.GetData("folder");
+            ICLog.IsSupportedLog = true;
+            AppDomain.CurrentDomain.SetData("supported", ICLog.IsSupportedLog);
+        }
+
+        private static void startAndLog()
+        {
+            startOnly();
+
+            Hashtable userInfo = new Hashtable();
+            userInfo.Add("0", 7);
+            userInfo.Add("1", 42);
+            userInfo.Add("2", "MainWindow.cs");
+            userInfo.Add("3", "caller");
+            userInfo.Add("4", "current");
+            userInfo.Add("5", "camera attached");
+            ICLog.SharedLog.PrintLog(userInfo);
+
+            AppDomain.CurrentDomain.SetData("logFile", ICLog.LogFilePath);
+        }
+    }
+}
