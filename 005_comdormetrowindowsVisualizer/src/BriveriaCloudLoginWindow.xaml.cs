@@ -1,4 +1,3 @@
-using CustomControlKit;
 using System.Windows;
 using System.Windows.Controls;
 using com.dormetro.windows.CustomControlKit;
