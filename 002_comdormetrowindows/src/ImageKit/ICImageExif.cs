@@ -20,7 +20,7 @@ namespace com.dormetro.windows.ImageKit
             ImageFile file = ImageFile.FromFile(filePath);
             file.Properties.Set(ExifTag.Make, manufacturer);
             file.Properties.Set(ExifTag.Model, deviceName);
-            file.Properties.Set(ExifTag.DateTime, time.ToString("yyyy-MM-dd HH:mm:ss"));
+            file.Properties.Set(ExifTag.DateTime, time.ToString("yyyy:MM:dd HH:mm:ss"));
             file.Save(filePath);
         }
     }
