@@ -15,7 +15,7 @@ namespace com.dormetro.windows.ImageKit
         /// <returns>編碼器屬性.</returns>
         public static ImageCodecInfo GetEncoderInfo(ImageFormat format)
         {
-            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
             foreach (ImageCodecInfo codec in codecs)
             {
                 if (codec.FormatID == format.Guid)

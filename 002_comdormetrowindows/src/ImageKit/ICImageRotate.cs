@@ -36,7 +36,7 @@ namespace com.dormetro.windows.ImageKit
                 angle = 180 - angle;
             }
 
-            Point center = new Point((originalRect.Width - originalRect.X) / 2, (originalRect.Height - originalRect.Y) / 2);
+            Point center = new Point(originalRect.X + (originalRect.Width / 2), originalRect.Y + (originalRect.Height / 2));
             Point p1 = new Point(originalRect.X, originalRect.Y);
             Point p2 = new Point(originalRect.X + originalRect.Width, originalRect.Y);
             Point p3 = new Point(originalRect.X, originalRect.Y + originalRect.Height);
@@ -138,8 +138,8 @@ namespace com.dormetro.windows.ImageKit
                 }
                 else
                 {
-                    ixP.X = ((k * r1) - (n * r2)) / ((j * n) - (m * k));
-                    ixP.Y = ((m * r2) - (j * r1)) / ((j * n) - (m * k));
+                    ixP.X = ((k * r1) - (n * r2)) / ((m * k) - (j * n));
+                    ixP.Y = ((m * r2) - (j * r1)) / ((m * k) - (j * n));
                 }
 
                 return ixP;
