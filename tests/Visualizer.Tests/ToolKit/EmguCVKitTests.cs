@@ -88,6 +88,14 @@ namespace Visualizer.Tests.ToolKit
             Assert.Equal("DORMETRO-42", result);
         }
 
+        [Fact(Skip = "ICBarcodeDetection asks ICDecodeBarcode.BarcodeDecode(bitmap, false, ...), which reads one-dimensional codes only")]
+        public void ScanBarcodeReadsATiltedQRCode()
+        {
+            string result;
+            ICBarcodeDetection.ScanBarcode(CodeSheet(BarcodeFormat.QR_CODE, "https://dormetro.example/qr", 200, 200, 8), out result);
+            Assert.Equal("https://dormetro.example/qr", result);
+        }
+
         [Fact]
         public void ScanBarcodeGivesAnEmptyResultWhenThereIsNothingToRead()
         {
