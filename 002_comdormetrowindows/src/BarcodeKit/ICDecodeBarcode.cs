@@ -1,28 +1,23 @@
 namespace com.dormetro.windows.BarcodeKit
 {
-    using System.Collections.Generic;
     using System.Drawing;
     using ZXing;
 
     /// <summary>
-    /// ICDecodeBarcode: reads the code in a picture with ZXing.Net.
+    /// ICDecodeBarcode: reads the barcode or QR code in a picture with ZXing.Net.
     /// </summary>
     public class ICDecodeBarcode
     {
         /// <summary>
-        /// Decodes the barcode (isQRCode false: the one-dimensional formats) or the QR code (isQRCode true) in the picture.
+        /// Decodes the code in the picture, of any format ZXing reads.
         /// </summary>
         /// <param name="sourceBitmap">The picture.</param>
-        /// <param name="isQRCode">true for a QR code, false for a barcode.</param>
+        /// <param name="tryHarder">true to spend more time looking for the code.</param>
         /// <param name="result">The text read, or an empty string.</param>
-        public static void BarcodeDecode(Bitmap sourceBitmap, bool isQRCode, out string result)
+        public static void BarcodeDecode(Bitmap sourceBitmap, bool tryHarder, out string result)
         {
             BarcodeReader reader = new BarcodeReader();
-            reader.Options.TryHarder = true;
-            reader.Options.PossibleFormats = new List<BarcodeFormat>
-            {
-                isQRCode ? BarcodeFormat.QR_CODE : BarcodeFormat.All_1D
-            };
+            reader.Options.TryHarder = tryHarder;
 
             Result decoded = reader.Decode(sourceBitmap);
             result = decoded == null ? string.Empty : decoded.Text;

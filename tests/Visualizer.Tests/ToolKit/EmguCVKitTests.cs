@@ -88,7 +88,7 @@ namespace Visualizer.Tests.ToolKit
             Assert.Equal("DORMETRO-42", result);
         }
 
-        [Fact(Skip = "ICBarcodeDetection asks ICDecodeBarcode.BarcodeDecode(bitmap, false, ...), which reads one-dimensional codes only")]
+        [Fact]
         public void ScanBarcodeReadsATiltedQRCode()
         {
             string result;
