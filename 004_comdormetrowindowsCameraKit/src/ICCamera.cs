@@ -74,7 +74,13 @@ namespace com.dormetro.windows.CameraKit
             Minimum,
             Delta,
             Default,
-            Current
+            Current,
+            UserSet,
+            Min = Minimum,
+            Max = Maximum,
+            Step = Delta,
+            Resolution = Delta,
+            DefaultValue = Default
         }
 
         public enum CommandReturnValue

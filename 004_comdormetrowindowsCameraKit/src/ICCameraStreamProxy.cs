@@ -35,8 +35,8 @@ namespace com.dormetro.windows.CameraKit
         }
 
         private Dictionary<ICCamera, Dictionary<StreamStatus, int>> _checkCameraStream = new Dictionary<ICCamera, Dictionary<StreamStatus, int>>();
-        private readonly Dictionary<ICCamera, Dictionary<Dictionary<FormatKey, object>, int>> _faileStreamFormats = new Dictionary<ICCamera, Dictionary<Dictionary<FormatKey, object>, int>>();
-        private Dictionary<Dictionary<FormatKey, object>, int> _faileStreamData = new Dictionary<Dictionary<FormatKey, object>, int>();
+        private readonly Dictionary<ICCamera, Dictionary<Dictionary<ICCamera.FormatKey, object>, int>> _faileStreamFormats = new Dictionary<ICCamera, Dictionary<Dictionary<ICCamera.FormatKey, object>, int>>();
+        private Dictionary<Dictionary<ICCamera.FormatKey, object>, int> _faileStreamData = new Dictionary<Dictionary<ICCamera.FormatKey, object>, int>();
         private enum ObserverInfoKey
         {
             Observer,
