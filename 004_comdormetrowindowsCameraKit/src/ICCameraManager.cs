@@ -591,6 +591,9 @@ namespace com.dormetro.windows.CameraKit
 
         private void UsbManagementWatcher()
         {
+            // WMI device events are Windows' own: elsewhere (mono) a ManagementEventWatcher takes the process down at its finalizer.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             try
             {
                 _watcherAttach = new ManagementEventWatcher("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2");

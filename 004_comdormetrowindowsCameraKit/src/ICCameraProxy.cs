@@ -297,7 +297,7 @@ namespace com.dormetro.windows.CameraKit
                     }
                     else
                     {
-                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[baseFormats.Count - 1];
+                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[0];
                         format = new int[] { Convert.ToInt32(supportedMaximumFormat[FormatKey.Width]), Convert.ToInt32(supportedMaximumFormat[FormatKey.Height]) };
                     }
                 }
@@ -310,7 +310,7 @@ namespace com.dormetro.windows.CameraKit
                     }
                     else
                     {
-                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[baseFormats.Count - 1];
+                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[0];
                         format = new int[] { Convert.ToInt32(supportedMaximumFormat[FormatKey.Width]), Convert.ToInt32(supportedMaximumFormat[FormatKey.Height]) };
                     }
                 }
@@ -323,7 +323,7 @@ namespace com.dormetro.windows.CameraKit
                     }
                     else
                     {
-                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[baseFormats.Count - 1];
+                        Dictionary<FormatKey, object> supportedMaximumFormat = baseFormats[0];
                         format = new int[] { Convert.ToInt32(supportedMaximumFormat[FormatKey.Width]), Convert.ToInt32(supportedMaximumFormat[FormatKey.Height]) };
                     }
                 }

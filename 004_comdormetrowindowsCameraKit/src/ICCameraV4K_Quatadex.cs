@@ -500,7 +500,7 @@ namespace com.dormetro.windows.CameraKit
         public override void PrepareToDetach()
         {
             base.PrepareToDetach();
-            NSNotificationCenter.defaultCenter.addNotificationObserver("DeviceDetached", _UpdateDevice);
+            NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceDetached", _UpdateDevice);
         }
     }
 }

@@ -976,6 +976,7 @@ namespace com.dormetro.windows.CameraKit
         {
             if (_pRaw != null)
             {
+                if (Marshal.IsComObject(_pRaw))
                 Marshal.ReleaseComObject(_pRaw);
                 _pRaw = null;
             }
@@ -983,6 +984,7 @@ namespace com.dormetro.windows.CameraKit
                 _baseFilter = null;
             if (_filterGraph != null)
             {
+                if (Marshal.IsComObject(_filterGraph))
                 Marshal.ReleaseComObject(_filterGraph);
                 _filterGraph = null;
             }
