@@ -147,6 +147,12 @@ namespace Visualizer.Tests.CameraKit
             Assert.True(isAutoExposure);
             ziggi.getBrightness(out short maxBrightness, PropertyValueType.Maximum);
             Assert.Equal(255, maxBrightness);
+
+            // Exposure of an extension-unit model goes to UVC_XU, which finds no extension unit here: nothing changes.
+            ICCamera doCam = _standIn.Camera(StandInCameras.DoCamPath);
+            Assert.Equal(CommandReturnValue.Successed, doCam.setExposure(5));
+            doCam.getExposure(out exposure, PropertyValueType.UserSet);
+            Assert.Equal(8, exposure);
         }
 
         private static Tuple<int, CameraControlFlags> DeviceFocus(DsDevice device)
