@@ -13,7 +13,7 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace DirectShowLib
 {
-    public class DsDevice : IDisposable
+    public class DsDevice
     {
         public const string DeviceFileVariable = "DIRECTSHOWLIB_DEVICES";
 
@@ -25,7 +25,7 @@ namespace DirectShowLib
             Mon = new DeviceMoniker(device);
         }
 
-        public IMoniker Mon { get; private set; }
+        public IMoniker Mon { get; }
 
         public string Name => _device.Name;
 
@@ -42,11 +42,6 @@ namespace DirectShowLib
                 }
             }
             return result.ToArray();
-        }
-
-        public void Dispose()
-        {
-            Mon = null;
         }
     }
 

@@ -123,12 +123,6 @@ namespace DirectShowLib
             return DsResults.Ok;
         }
 
-        public int GetFormat(out AMMediaType pmt)
-        {
-            pmt = CreateMediaType(CurrentFormat);
-            return DsResults.Ok;
-        }
-
         public int SetFormat(AMMediaType pmt)
         {
             if (pmt == null || pmt.formatPtr == IntPtr.Zero)
@@ -223,12 +217,6 @@ namespace DirectShowLib
         public int AddFilter(IBaseFilter pFilter, string pName)
         {
             _filters.Add(pFilter);
-            return DsResults.Ok;
-        }
-
-        public int RemoveFilter(IBaseFilter pFilter)
-        {
-            _filters.Remove(pFilter);
             return DsResults.Ok;
         }
 

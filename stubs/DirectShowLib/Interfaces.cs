@@ -13,7 +13,6 @@ namespace DirectShowLib
     public interface IGraphBuilder
     {
         int AddFilter(IBaseFilter pFilter, string pName);
-        int RemoveFilter(IBaseFilter pFilter);
     }
 
     public interface IFilterGraph2 : IGraphBuilder
@@ -56,7 +55,6 @@ namespace DirectShowLib
     public interface IAMStreamConfig
     {
         int SetFormat(AMMediaType pmt);
-        int GetFormat(out AMMediaType pmt);
         int GetNumberOfCapabilities(out int piCount, out int piSize);
         int GetStreamCaps(int iIndex, out AMMediaType ppmt, IntPtr pSCC);
     }
@@ -175,17 +173,6 @@ namespace DirectShowLib
                 Marshal.FreeCoTaskMem(mediaType.formatPtr);
                 mediaType.formatPtr = IntPtr.Zero;
                 mediaType.formatSize = 0;
-            }
-        }
-    }
-
-    public static class DsError
-    {
-        public static void ThrowExceptionForHR(int hr)
-        {
-            if (hr < 0)
-            {
-                Marshal.ThrowExceptionForHR(hr);
             }
         }
     }

@@ -26,8 +26,6 @@ namespace com.dormetro.windows.WirelessKit
 
             public event WlanConnectionNotificationEventHandler WlanConnectionNotification;
 
-            public Guid InterfaceGuid => _interfaceGuid;
-
             public ICWirelessInterop.WlanInterfaceState InterfaceState
             {
                 get
