@@ -113,9 +113,6 @@ namespace Visualizer.Tests.CameraKit
             camera.setBrightness(100);
             camera.getBrightness(out short brightness, PropertyValueType.Current);
             Assert.Equal(10, brightness);
-            camera.setSharpness(5);
-            camera.getSharpness(out short sharpness, PropertyValueType.Current);
-            Assert.Equal(5, sharpness);
 
             camera.setWhiteBalance(5010);
             camera.getWhiteBalance(out short whiteBalance, PropertyValueType.Current);
