@@ -552,7 +552,7 @@ namespace com.dormetro.windows.CameraKit
 
         public override ICCamera.CommandReturnValue getFormat(out Dictionary<ICCamera.FormatKey, object> format)
         {
-            if (_videoFormat != null)
+            if (_videoFormat != null && _videoFormat.Count > 0)
             {
                 format = _videoFormat;
                 return ICCamera.CommandReturnValue.Successed;

@@ -10,7 +10,7 @@ namespace com.dormetro.tools
     /// The stream of one camera: a DirectShow capture graph (the camera's source filter at its format, a sample grabber
     /// asking for RGB32, a null renderer) whose frames go to the receivers as top-down BGRA32, 4 * width * height bytes.
     /// </summary>
-    public class ICCaptureSession : ISampleGrabberCB
+    public partial class ICCaptureSession : ISampleGrabberCB
     {
         public delegate void StreamReceiver(ICCaptureSession session, IntPtr pBitmap, int bufferLength, IMediaSample sample, int frameWidth = 0, int frameHeight = 0);
 
@@ -67,6 +67,11 @@ namespace com.dormetro.tools
                 {
                     return;
                 }
+                if (StartMjpegCapture())
+                {
+                    _isCapturing = true;
+                    return;
+                }
                 ICUVCCamera uvcCamera = ActionCamera as ICUVCCamera;
                 if (uvcCamera == null || uvcCamera.Device == null)
                 {
@@ -90,6 +95,7 @@ namespace com.dormetro.tools
 
         public void StopCapture()
         {
+            StopMjpegCapture();
             lock (_lockObject)
             {
                 if (_mediaControl != null)
