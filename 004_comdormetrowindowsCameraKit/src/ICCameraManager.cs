@@ -1057,7 +1057,7 @@ namespace com.dormetro.windows.CameraKit
             }
             if (_isiDoc)
             {
-                DetachWirelessDevice(string.Join(", ", service.Addresses));
+                DetachWirelessDevice(service.Addresses[0].ToString());
             }
 
             #endregion
@@ -1420,7 +1420,7 @@ namespace com.dormetro.windows.CameraKit
         {
             if (cameras != null)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, (Action)(() =>
                 {
                     if (cameras.Contains(camera))
                     {

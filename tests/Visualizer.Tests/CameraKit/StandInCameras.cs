@@ -56,9 +56,11 @@ namespace Visualizer.Tests.CameraKit
 
             NSNotificationHandler onAttached = (name, sender, userInfo) => { lock (Attached) Attached.Add((ICCamera)userInfo); };
             NSNotificationCenter.defaultCenter.addNotificationObserver("DeviceAttached", onAttached);
-            // As 005's VICameraProxy: StartMonitor(isSupportLog, isSupportPolling, isSupportedUPNP); no mDNS, no polling timer here.
+            // As 005's VICameraProxy: StartMonitor(isSupportLog, isSupportPolling, isSupportedUPNP); no polling timer here;
+            // mDNS browsing on the loopback interface only (the wireless tests announce their stand-in devices there).
+            Wireless.Loopback.KeepMulticastOnLoopback();
             typeof(ICCameraProxy).GetMethod("StartMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(ICCameraProxy.SharedProxy, new object[] { false, false, false });
+                .Invoke(ICCameraProxy.SharedProxy, new object[] { false, false, true });
             NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceAttached", onAttached);
         }
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -16,12 +15,24 @@ using Xunit;
 
 namespace Visualizer.Tests.CameraKit.Wireless
 {
+    // In the CameraKit collection (one ICCameraManager, one stream proxy): its fixture has started the monitor, browsing
+    // mDNS on loopback, without polling; these tests run with polling on, as the program does.
     [Collection("CameraKit")]
-    public class WirelessCameraTests
+    public class WirelessCameraTests : IDisposable
     {
+        private readonly bool _wasPolling;
+
         public WirelessCameraTests()
         {
             MonoWindowsBase.Patch();
+            MonoDispatcher.Patch();
+            _wasPolling = ICCameraManager.IsSupportPolling;
+            ICCameraManager.IsSupportPolling = true;
+        }
+
+        public void Dispose()
+        {
+            ICCameraManager.IsSupportPolling = _wasPolling;
         }
 
         // what the stand-in iDocCam reports: two lenses; the first with resolution, focus, light, light intensity and
@@ -54,41 +65,30 @@ namespace Visualizer.Tests.CameraKit.Wireless
             return format;
         }
 
-        private static void StartMonitor()
-        {
-            // as 005's VICameraProxy.StartMonitor: the private ICCameraProxy.StartMonitor(log, polling, UPnP)
-            MethodInfo m = ICCameraProxy.SharedProxy.GetType().GetMethod("StartMonitor", BindingFlags.Instance | BindingFlags.NonPublic);
-            m.Invoke(ICCameraProxy.SharedProxy, new object[] { false, true, true });
-        }
-
         [Theory]
         [InlineData("iDocCam_5A1B", 0, typeof(ICCameraWirelessIDocCam))]
         [InlineData("VZ-X_0001", 80, typeof(ICCameraWirelessVZX))]
-        public void CameraAnnouncedByMDnsIsAttachedAsItsModel(string instance, int devicePort, Type model)
+        public void CameraAnnouncedByMDnsIsAttachedAsItsModelAndDetachedWhenWithdrawn(string instance, int devicePort, Type model)
         {
             using (StandInDevice device = new StandInDevice(devicePort))
             using (Posts attached = new Posts("DeviceAttached"))
+            using (Posts detached = new Posts("DeviceDetached"))
             {
                 device.Answer = r => IDocCamAnswer(r, "admin:admin");
-                Tmds.MDns.ServiceBrowser.NetworkInterfaceFilter = Loopback.IsLoopback;
-                StartMonitor();
-                try
+                ICCameraWireless camera;
+                // the device answers on IPv4 and IPv6 loopback
+                using (new LoopbackAdvertiser(instance, (ushort)device.Port, new[] { IPAddress.Loopback, IPAddress.IPv6Loopback }, "model=" + instance))
                 {
-                    using (new LoopbackAdvertiser(instance, (ushort)device.Port, "model=" + instance))
-                    {
-                        Assert.True(Loopback.Until(() => attached.UserInfos.OfType<ICCameraWireless>().Any(c => c.Model == instance)));
-                    }
-                    ICCameraWireless camera = attached.UserInfos.OfType<ICCameraWireless>().Single(c => c.Model == instance);
+                    Assert.True(Loopback.Until(() => attached.UserInfos.OfType<ICCameraWireless>().Any(c => c.Model == instance)));
+                    camera = attached.UserInfos.OfType<ICCameraWireless>().Single(c => c.Model == instance);
                     Assert.IsType(model, camera);
                     Assert.Equal("127.0.0.1", camera.deviceIPAddress);
                     Assert.Contains(camera, ICCameraManager.sharedManager.cameras);
                     Assert.True(ICCameraManager.IsDormetroWirelessCamera(camera));
                     Assert.NotNull(device.WaitFor("/public.fcgi", "\"info\""));
                 }
-                finally
-                {
-                    ICCameraManager.sharedManager.stopMonitor();
-                }
+                Assert.True(Loopback.Until(() => detached.UserInfos.Contains(camera)));
+                Assert.DoesNotContain(camera, ICCameraManager.sharedManager.cameras);
             }
         }
 

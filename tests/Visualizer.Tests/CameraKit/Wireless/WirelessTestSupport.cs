@@ -8,17 +8,51 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Threading;
 using com.dormetro.windows.ToolKit;
+using HarmonyLib;
 using Makaretu.Dns;
 
 namespace Visualizer.Tests.CameraKit.Wireless
 {
     internal static class Loopback
     {
+        private static readonly object _lock = new object();
+        private static bool _isPatched;
+
         public static bool IsLoopback(NetworkInterface nic)
         {
             return nic.NetworkInterfaceType == NetworkInterfaceType.Loopback;
+        }
+
+        // Keeps the tests' mDNS on the loopback interface: the browser (Tmds.MDns stand-in) uses loopback only, and as
+        // Makaretu's sending sockets join the mDNS group without naming an interface (the kernel would then report the
+        // membership on the default route's interface), such a join is made on 127.0.0.1.
+        public static void KeepMulticastOnLoopback()
+        {
+            Tmds.MDns.ServiceBrowser.NetworkInterfaceFilter = IsLoopback;
+            lock (_lock)
+            {
+                if (!_isPatched)
+                {
+                    new Harmony("Visualizer.Tests.LoopbackMulticast").Patch(
+                        AccessTools.Method(typeof(Socket), "SetSocketOption", new[] { typeof(SocketOptionLevel), typeof(SocketOptionName), typeof(object) }),
+                        new HarmonyMethod(typeof(Loopback), nameof(JoinPrefix)));
+                    _isPatched = true;
+                }
+            }
+        }
+
+        private static void JoinPrefix(SocketOptionName optionName, ref object optionValue)
+        {
+            MulticastOption join = optionValue as MulticastOption;
+            if (join != null && (optionName == SocketOptionName.AddMembership || optionName == SocketOptionName.DropMembership)
+                && join.InterfaceIndex == 0 && (join.LocalAddress == null || join.LocalAddress.Equals(IPAddress.Any)))
+            {
+                optionValue = new MulticastOption(join.Group, IPAddress.Loopback);
+            }
         }
 
         // waits until the condition holds; false after the timeout
@@ -37,19 +71,61 @@ namespace Visualizer.Tests.CameraKit.Wireless
         }
     }
 
-    // advertises one _dormetroIpCam._tcp instance at 127.0.0.1 on the loopback interface only
+    // Mono's WindowsBase has no Dispatcher.Invoke(Action), its Invoke(DispatcherPriority, Delegate) pushes a frame and
+    // then throws NotImplementedException, and a DispatcherObject made on a thread without a dispatcher has none. The
+    // tests have no UI thread: under mono such an object gets the calling thread's dispatcher, and Invoke runs the
+    // delegate at once, on the calling thread.
+    internal static class MonoDispatcher
+    {
+        private static readonly object _lock = new object();
+        private static bool _isPatched;
+
+        public static void Patch()
+        {
+            lock (_lock)
+            {
+                if (_isPatched || Type.GetType("Mono.Runtime") == null)
+                {
+                    return;
+                }
+                Harmony harmony = new Harmony("Visualizer.Tests.MonoDispatcher");
+                harmony.Patch(
+                    AccessTools.Method(typeof(Dispatcher), "Invoke", new[] { typeof(DispatcherPriority), typeof(Delegate) }),
+                    new HarmonyMethod(typeof(MonoDispatcher), nameof(InvokePrefix)));
+                harmony.Patch(AccessTools.PropertyGetter(typeof(DispatcherObject), "Dispatcher"),
+                    postfix: new HarmonyMethod(typeof(MonoDispatcher), nameof(DispatcherPostfix)));
+                _isPatched = true;
+            }
+        }
+
+        private static bool InvokePrefix(Delegate method, ref object __result)
+        {
+            __result = method.DynamicInvoke();
+            return false;
+        }
+
+        private static void DispatcherPostfix(ref Dispatcher __result)
+        {
+            if (__result == null)
+            {
+                __result = Dispatcher.CurrentDispatcher;
+            }
+        }
+    }
+
+    // advertises one _dormetroIpCam._tcp instance on the loopback interface only
     internal sealed class LoopbackAdvertiser : IDisposable
     {
         private readonly MulticastService _mdns;
         private readonly ServiceDiscovery _discovery;
         private readonly ServiceProfile _profile;
 
-        public LoopbackAdvertiser(string instance, ushort port, params string[] txt)
+        public LoopbackAdvertiser(string instance, ushort port, IPAddress[] addresses, params string[] txt)
         {
             _mdns = new MulticastService(nics => NetworkInterface.GetAllNetworkInterfaces().Where(Loopback.IsLoopback));
             _mdns.UseIpv6 = false;
             _discovery = new ServiceDiscovery(_mdns);
-            _profile = new ServiceProfile(instance, "_dormetroIpCam._tcp", port, new[] { IPAddress.Loopback });
+            _profile = new ServiceProfile(instance, "_dormetroIpCam._tcp", port, addresses);
             foreach (string kv in txt)
             {
                 _profile.AddProperty(kv.Split('=')[0], kv.Split('=')[1]);
