@@ -14,7 +14,7 @@ namespace com.dormetro.windows.CameraKit
     public class ICCameraWireless : ICCamera
     {
         static bool _isFocusButtonPress = false;
-        static int _oldFocusStatus = -1;
+        static int _oldFocusStatus = 0;
 
         DateTime _lastDateTime;
         public double APIVersion { get; } = 1;

@@ -206,6 +206,29 @@ namespace Visualizer.Tests.CameraKit.Wireless
         }
 
         [Fact]
+        public void IpCameraFocusStatusBecomesFocusBeginAndEnd()
+        {
+            // the WLAN watch's model: an IP camera answering set_hid.cgi on port 80 of its address
+            using (StandInDevice device = new StandInDevice(80))
+            using (Posts begin = new Posts("DeviceFocusBegin"))
+            using (Posts end = new Posts("DeviceFocusEnd"))
+            {
+                int focusStatus = 1;
+                device.Answer = r => StandInDevice.Json(r.Path == "/set_hid.cgi" && r.Query == "command=10"
+                    ? "{\"Status\":1,\"Exposure\":8,\"Focus Mode\":0,\"Focus Status\":" + focusStatus + "}"
+                    : "{\"Status\":1}");
+                ICCameraWireless camera = new ICCameraWireless("IPCAM_01", IPAddress.Loopback, ICCamera.WirelessDeviceMode.IPCamera,
+                    ICCameraWireless.APIFormatType.apicgi, 1);
+
+                // as ICCameraManager's 300 ms timer polls a camera in a stream
+                Assert.True(Loopback.Until(() => { camera.UpdateSelfInfoFast(); return begin.UserInfos.Length > 0; }));
+                focusStatus = 0;
+                Assert.True(Loopback.Until(() => { camera.UpdateSelfInfoFast(); return end.UserInfos.Length > 0; }));
+                Assert.Single(begin.UserInfos);
+            }
+        }
+
+        [Fact]
         public void IDocCamControlsSendTheirRequestsAndApplyTheAnswers()
         {
             using (StandInDevice device = new StandInDevice())
