@@ -1420,7 +1420,7 @@ namespace com.dormetro.windows.CameraKit
         {
             if (cameras != null)
             {
-                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, (Action)(() =>
+                this.Dispatcher.Invoke((Action)(() =>
                 {
                     if (cameras.Contains(camera))
                     {

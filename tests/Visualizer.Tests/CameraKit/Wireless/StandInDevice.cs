@@ -31,9 +31,9 @@ namespace Visualizer.Tests.CameraKit.Wireless
         // JPEG picture sent as every frame of the MJPEG stream
         public byte[] MjpegFrame;
 
-        public StandInDevice(int port = 0)
+        public StandInDevice(int port = 0, string address = "127.0.0.1")
         {
-            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener = new TcpListener(IPAddress.Parse(address), port);
             _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;

@@ -10,7 +10,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
-using System.Windows.Threading;
 using com.dormetro.windows.ToolKit;
 using HarmonyLib;
 using Makaretu.Dns;
@@ -68,48 +67,6 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 Thread.Sleep(20);
             }
             return true;
-        }
-    }
-
-    // Mono's WindowsBase has no Dispatcher.Invoke(Action), its Invoke(DispatcherPriority, Delegate) pushes a frame and
-    // then throws NotImplementedException, and a DispatcherObject made on a thread without a dispatcher has none. The
-    // tests have no UI thread: under mono such an object gets the calling thread's dispatcher, and Invoke runs the
-    // delegate at once, on the calling thread.
-    internal static class MonoDispatcher
-    {
-        private static readonly object _lock = new object();
-        private static bool _isPatched;
-
-        public static void Patch()
-        {
-            lock (_lock)
-            {
-                if (_isPatched || Type.GetType("Mono.Runtime") == null)
-                {
-                    return;
-                }
-                Harmony harmony = new Harmony("Visualizer.Tests.MonoDispatcher");
-                harmony.Patch(
-                    AccessTools.Method(typeof(Dispatcher), "Invoke", new[] { typeof(DispatcherPriority), typeof(Delegate) }),
-                    new HarmonyMethod(typeof(MonoDispatcher), nameof(InvokePrefix)));
-                harmony.Patch(AccessTools.PropertyGetter(typeof(DispatcherObject), "Dispatcher"),
-                    postfix: new HarmonyMethod(typeof(MonoDispatcher), nameof(DispatcherPostfix)));
-                _isPatched = true;
-            }
-        }
-
-        private static bool InvokePrefix(Delegate method, ref object __result)
-        {
-            __result = method.DynamicInvoke();
-            return false;
-        }
-
-        private static void DispatcherPostfix(ref Dispatcher __result)
-        {
-            if (__result == null)
-            {
-                __result = Dispatcher.CurrentDispatcher;
-            }
         }
     }
 
