@@ -7,16 +7,12 @@ using System.Drawing;
 
 namespace Emgu.CV.Util
 {
-    public class VectorOfPoint : IDisposable
+    /// <summary>The shared part of the vector types: a managed list, possibly a view of a container's element.</summary>
+    public abstract class VectorOf<T> : IDisposable
     {
-        internal readonly List<Point> Items;
+        internal readonly List<T> Items;
 
-        public VectorOfPoint()
-        {
-            Items = new List<Point>();
-        }
-
-        internal VectorOfPoint(List<Point> items)
+        protected VectorOf(List<T> items)
         {
             Items = items;
         }
@@ -26,19 +22,34 @@ namespace Emgu.CV.Util
             get { return Items.Count; }
         }
 
-        public Point this[int index]
+        public T this[int index]
         {
             get { return Items[index]; }
         }
 
-        public void Push(Point[] value)
+        public void Push(T[] value)
         {
             Items.AddRange(value);
         }
 
-        public Point[] ToArray()
+        public T[] ToArray()
         {
             return Items.ToArray();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class VectorOfPoint : VectorOf<Point>
+    {
+        public VectorOfPoint() : base(new List<Point>())
+        {
+        }
+
+        internal VectorOfPoint(List<Point> items) : base(items)
+        {
         }
 
         internal OpenCvSharp.Point[] ToCv()
@@ -54,27 +65,11 @@ namespace Emgu.CV.Util
                 Items.Add(new Point(p.X, p.Y));
             }
         }
-
-        public void Dispose()
-        {
-        }
     }
 
-    public class VectorOfPointF : IDisposable
+    public class VectorOfPointF : VectorOf<PointF>
     {
-        internal readonly List<PointF> Items = new List<PointF>();
-
-        public int Size
-        {
-            get { return Items.Count; }
-        }
-
-        public PointF this[int index]
-        {
-            get { return Items[index]; }
-        }
-
-        public void Dispose()
+        public VectorOfPointF() : base(new List<PointF>())
         {
         }
     }
@@ -110,46 +105,17 @@ namespace Emgu.CV.Util
         }
     }
 
-    public class VectorOfRect : IDisposable
+    public class VectorOfRect : VectorOf<Rectangle>
     {
-        internal readonly List<Rectangle> Items;
-
-        public VectorOfRect()
+        public VectorOfRect() : base(new List<Rectangle>())
         {
-            Items = new List<Rectangle>();
         }
 
-        public VectorOfRect(Rectangle[] values)
+        public VectorOfRect(Rectangle[] values) : base(new List<Rectangle>(values))
         {
-            Items = new List<Rectangle>(values);
         }
 
-        internal VectorOfRect(List<Rectangle> items)
-        {
-            Items = items;
-        }
-
-        public int Size
-        {
-            get { return Items.Count; }
-        }
-
-        public Rectangle this[int index]
-        {
-            get { return Items[index]; }
-        }
-
-        public void Push(Rectangle[] value)
-        {
-            Items.AddRange(value);
-        }
-
-        public Rectangle[] ToArray()
-        {
-            return Items.ToArray();
-        }
-
-        public void Dispose()
+        internal VectorOfRect(List<Rectangle> items) : base(items)
         {
         }
     }
@@ -180,47 +146,18 @@ namespace Emgu.CV.Util
         }
     }
 
-    public class VectorOfInt : IDisposable
+    public class VectorOfInt : VectorOf<int>
     {
-        private readonly List<int> _items;
-
-        public VectorOfInt()
+        public VectorOfInt() : base(new List<int>())
         {
-            _items = new List<int>();
         }
 
         /// <summary>A vector of <paramref name="size"/> zeros.</summary>
-        public VectorOfInt(int size)
+        public VectorOfInt(int size) : base(new List<int>(new int[size]))
         {
-            _items = new List<int>(new int[size]);
         }
 
-        public VectorOfInt(int[] values)
-        {
-            _items = new List<int>(values);
-        }
-
-        public int Size
-        {
-            get { return _items.Count; }
-        }
-
-        public int this[int index]
-        {
-            get { return _items[index]; }
-        }
-
-        public void Push(int[] value)
-        {
-            _items.AddRange(value);
-        }
-
-        public int[] ToArray()
-        {
-            return _items.ToArray();
-        }
-
-        public void Dispose()
+        public VectorOfInt(int[] values) : base(new List<int>(values))
         {
         }
     }
