@@ -1,10 +1,13 @@
 // Stand-in for DirectShowLib (DirectShow.NET): device enumeration (DsDevice.GetDevicesOfCat) and the GUIDs the
 // callers compare. It also stands in for the capture devices themselves: they are read from the device file that the
 // environment variable DIRECTSHOWLIB_DEVICES names, one device a line:
-//   name | device path | formats | picture file [| control ranges]
+//   name | device path | formats | picture file [| control ranges [| firmware revision]]
 //   formats:  "MJPG 1920x1080 30, YUY2 640x480 30"  (sub type, size, frames per second; the first is the current one)
 //   picture:  a picture file (relative to the device file) whose pixels become the frames, scaled to the format
 //   controls: "Brightness=-64:64:1:0, Focus=0:1023:1:68"  (min:max:step:default; see StandInDevice for the rest)
+//   revision: "2009"  (optional, the control ranges before it may be empty; the device's bcdDevice as Windows shows it:
+//             StandInDevice writes it into the registry as the device's Plug and Play record, USB\VID_v&PID_p&REV_2009&MI_m,
+//             where DORMETRO's models read their firmware revision)
 // Empty lines and lines starting with '#' are skipped.
 using System;
 using System.Collections.Generic;

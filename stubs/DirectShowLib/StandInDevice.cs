@@ -1,13 +1,16 @@
 // Stand-in for the capture device behind DirectShow: its name, path, formats, control ranges and values, and the
 // picture its frames are made of. Read from the device file (DsDevice.cs says the format). Control values live per
-// device path, so every filter opened on the same device sees the same values, as on a real camera.
+// device path, so every filter opened on the same device sees the same values, as on a real camera. A device whose
+// line gives a firmware revision also gets Windows' Plug and Play record of it in the registry (WritePlugAndPlayRecord).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 
 namespace DirectShowLib
 {
@@ -43,6 +46,7 @@ namespace DirectShowLib
         public string Name;
         public string DevicePath;
         public string PictureFile;
+        public string Revision;
         public readonly List<StandInFormat> Formats = new List<StandInFormat>();
         public Dictionary<string, ControlRange> Controls;
 
@@ -64,7 +68,8 @@ namespace DirectShowLib
                 {
                     Name = fields[0].Trim(),
                     DevicePath = fields[1].Trim(),
-                    PictureFile = fields.Length > 3 ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(deviceFile)), fields[3].Trim()) : null
+                    PictureFile = fields.Length > 3 ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(deviceFile)), fields[3].Trim()) : null,
+                    Revision = fields.Length > 5 ? fields[5].Trim() : ""
                 };
                 foreach (string item in fields[2].Split(','))
                 {
@@ -85,9 +90,34 @@ namespace DirectShowLib
                         _controlsByPath[device.DevicePath] = device.Controls;
                     }
                 }
+                device.WritePlugAndPlayRecord();
                 devices.Add(device);
             }
             return devices;
+        }
+
+        // Windows' Plug and Play record of a USB device, where DORMETRO's models read their firmware revision:
+        // HKLM\SYSTEM\CurrentControlSet\Enum\USB\<vid&pid&mi>\<instance> (the device path's 2nd and 3rd '#' fields), value
+        // HardwareID = { USB\VID_v&PID_p&REV_r&MI_m, USB\VID_v&PID_p&MI_m }. Only for a line that gives a revision. Mono keeps
+        // HKLM in files (/etc/mono/registry, or where MONO_REGISTRY_PATH says): writing there needs root.
+        private void WritePlugAndPlayRecord()
+        {
+            string[] pathFields = DevicePath.Split('#');
+            if (Revision.Length == 0 || pathFields.Length < 3)
+            {
+                return;
+            }
+            List<string> ids = pathFields[1].ToUpperInvariant().Split('&').ToList();
+            string withoutRevision = @"USB\" + string.Join("&", ids);
+            ids.Insert(Math.Min(2, ids.Count), "REV_" + Revision);
+            string[] hardwareId = { @"USB\" + string.Join("&", ids), withoutRevision };
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(string.Format(@"SYSTEM\CurrentControlSet\Enum\USB\{0}\{1}", pathFields[1], pathFields[2])))
+            {
+                if (!hardwareId.SequenceEqual(key.GetValue("HardwareID") as string[] ?? new string[0]))
+                {
+                    key.SetValue("HardwareID", hardwareId, RegistryValueKind.MultiString);
+                }
+            }
         }
 
         private static Dictionary<string, ControlRange> ParseControls(string text)
