@@ -512,7 +512,7 @@ namespace com.dormetro.windows.CameraKit
         {
             base.PrepareToDetach();
 
-            NSNotificationCenter.defaultCenter.addNotificationObserver("DeviceDetached", UpdateDevice);
+            NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceDetached", UpdateDevice);
         }
     }
 }

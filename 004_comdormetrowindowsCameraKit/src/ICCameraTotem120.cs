@@ -1151,7 +1151,7 @@ namespace com.dormetro.windows.CameraKit
         public override void PrepareToDetach()
         {
             base.PrepareToDetach();
-            NSNotificationCenter.defaultCenter.addNotificationObserver("DeviceDetached", UpdateDevice);
+            NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceDetached", UpdateDevice);
         }
     }
 }

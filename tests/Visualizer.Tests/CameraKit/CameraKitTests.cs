@@ -42,6 +42,20 @@ namespace Visualizer.Tests.CameraKit
 
             List<ICCamera> cameras = ICCameraManager.sharedManager.cameras;
             Assert.True(cameras.IndexOf(doCam) < cameras.IndexOf(webcam) && cameras.IndexOf(ziggi) < cameras.IndexOf(webcam));
+
+            // Models that read their firmware revision from the device's Plug and Play record (the revision of its line).
+            foreach (Tuple<string, Type, string> model in new[] { Tuple.Create(StandInCameras.VZRPath, typeof(ICCameraVZR), "2009"),
+                Tuple.Create(StandInCameras.VZXPath, typeof(ICCameraVZX), "2010"), Tuple.Create(StandInCameras.Totem120Path, typeof(ICCameraTotem120), "2008"),
+                Tuple.Create(StandInCameras.Totem180Path, typeof(ICCameraTotem180), "2003") })
+            {
+                ICCamera camera = _standIn.Attached.Single(x => x.DevicePath == model.Item1);
+                Assert.Equal(model.Item2, camera.GetType());
+                camera.getFirmwareVersion(out string revision);
+                Assert.Equal(model.Item3, revision);
+            }
+            // Audio: VZ-R from revision 2009 on, VZ-X from 2011 on.
+            Assert.True(_standIn.Camera(StandInCameras.VZRPath).hasCapability(Capability.Audio));
+            Assert.False(_standIn.Camera(StandInCameras.VZXPath).hasCapability(Capability.Audio));
         }
 
         [Fact]
@@ -205,7 +219,9 @@ namespace Visualizer.Tests.CameraKit
         public void PrepareToDetachLetsTheCameraGo()
         {
             // Models built by ScanUVCCamera whose constructors observe "DeviceDetached" (V4K Vivotek as Do-Cam's base).
-            foreach (Func<DsDevice, ICCamera> model in new Func<DsDevice, ICCamera>[] { d => new ICCameraDoCam(d), d => new ICCameraZiggiHDPlus(d), d => new ICCameraV4K_Quatadex(d) })
+            foreach (Func<ICCamera> model in new Func<ICCamera>[] { () => new ICCameraDoCam(Device(StandInCameras.DoCamPath)),
+                () => new ICCameraZiggiHDPlus(Device(StandInCameras.DoCamPath)), () => new ICCameraV4K_Quatadex(Device(StandInCameras.DoCamPath)),
+                () => new ICCameraVZR(Device(StandInCameras.VZRPath)) })
             {
                 // Made in a frame of its own on a thread of its own: no stale stack word of this one keeps it (mono scans stacks conservatively).
                 WeakReference camera = null;
@@ -223,11 +239,16 @@ namespace Visualizer.Tests.CameraKit
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static WeakReference DetachedCamera(Func<DsDevice, ICCamera> model)
+        private static WeakReference DetachedCamera(Func<ICCamera> model)
         {
-            ICCamera camera = model(DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice).First(x => x.DevicePath == StandInCameras.DoCamPath));
+            ICCamera camera = model();
             camera.PrepareToDetach();
             return new WeakReference(camera);
+        }
+
+        private static DsDevice Device(string devicePath)
+        {
+            return DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice).First(x => x.DevicePath == devicePath);
         }
     }
 }
