@@ -56,7 +56,7 @@ namespace com.dormetro.windows.LogKit
                         } 
                     }
                 }
-                _isSupportedLog = value; 
+                _isSupportedLog = value && SharedLog._waitCallback != null; 
             } 
         }
 

@@ -17,7 +17,7 @@ namespace Visualizer.Tests.LogKit
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
 
-            AppDomain domain = newDomain(folder);
+            AppDomain domain = newDomain(folder, "Visualizer");
             domain.DoCallBack(new CrossAppDomainDelegate(startAndLog));
             string logFile = (string) domain.GetData("logFile");
             AppDomain.Unload(domain);
@@ -34,25 +34,32 @@ namespace Visualizer.Tests.LogKit
         {
             // A log folder that cannot be created: its parent is a file.
             string file = Path.GetTempFileName();
+            Assert.False(startsLogging(Path.Combine(file, "sub"), "Visualizer"));
 
-            AppDomain domain = newDomain(Path.Combine(file, "sub"));
+            // No program name: the set-up is skipped, so logging stays off (PrintLog would have no worker).
+            Assert.False(startsLogging(Path.GetTempPath(), ""));
+        }
+
+        private static bool startsLogging(string logFolder, string appName)
+        {
+            AppDomain domain = newDomain(logFolder, appName);
             domain.DoCallBack(new CrossAppDomainDelegate(startOnly));
             bool supported = (bool) domain.GetData("supported");
             AppDomain.Unload(domain);
-
-            Assert.False(supported);
+            return supported;
         }
 
-        private static AppDomain newDomain(string logFolder)
+        private static AppDomain newDomain(string logFolder, string appName)
         {
             AppDomain domain = AppDomain.CreateDomain("ICLogTest", null, AppDomain.CurrentDomain.SetupInformation);
             domain.SetData("folder", logFolder);
+            domain.SetData("appName", appName);
             return domain;
         }
 
         private static void startOnly()
         {
-            ICLog.AppName = "Visualizer";
+            ICLog.AppName = (string) AppDomain.CurrentDomain.GetData("appName");
             ICLog.LogFilePath = (string) AppDomain.CurrentDomain.GetData("folder");
             ICLog.IsSupportedLog = true;
             AppDomain.CurrentDomain.SetData("supported", ICLog.IsSupportedLog);
