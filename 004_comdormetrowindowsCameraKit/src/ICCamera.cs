@@ -80,14 +80,20 @@ namespace com.dormetro.windows.CameraKit
             Max = Maximum,
             Step = Delta,
             Resolution = Delta,
-            DefaultValue = Default
+            DefaultValue = Default,
+            // 005's spellings
+            MIN = Minimum,
+            MAX = Maximum,
+            DEF = Delta,
+            CUR = Current
         }
 
         public enum CommandReturnValue
         {
             Unsupported,
             Successed,
-            Failed
+            Failed,
+            SUCCESS = Successed
         }
 
         public enum FilterController
@@ -108,14 +114,27 @@ namespace com.dormetro.windows.CameraKit
             WhiteOnBlue,
             Invert,
             Grayscale,
-            Sepia
+            Sepia,
+            // 005's spellings
+            NORMAL = None,
+            BLACK_WHITE = BlackWhite, BW = BlackWhite, FilterType_blackWhite = BlackWhite,
+            INVERTED_BLACK_WHITE = InvertedBlackWhite, INVERTED_BW = InvertedBlackWhite, FilterType_invertBlackWhite = InvertedBlackWhite,
+            RED_ON_BLACK = RedOnBlack, FilterType_redOnBlack = RedOnBlack,
+            YELLOW_ON_BLACK = YellowOnBlack, YELLOW_OVER_BLACK = YellowOnBlack, FilterType_yellowOnBlack = YellowOnBlack,
+            YELLOW_ON_BLUE = YellowOnBlue, YELLOW_OVER_BLUE = YellowOnBlue, FilterType_yellowOnBlue = YellowOnBlue,
+            WHITE_ON_BLUE = WhiteOnBlue, WHITE_OVER_BLUE = WhiteOnBlue, FilterType_whiteOnBlue = WhiteOnBlue,
+            INVERT = Invert, INVERTED_COLOR = Invert, FilterType_invert = Invert,
+            GRAYSCALE = Grayscale, GRAY_SCALE = Grayscale, FilterType_grayShades = Grayscale,
+            SEPIA = Sepia, FilterType_sepia = Sepia
         }
 
         public enum PowerlineFrequency
         {
             None,
             _50Hz,
-            _60Hz
+            _60Hz,
+            PowerlineFrequency_Hz50 = _50Hz,
+            PowerlineFrequency_Hz60 = _60Hz
         }
 
         public enum Capability
@@ -143,7 +162,27 @@ namespace com.dormetro.windows.CameraKit
             LightIntensity,
             HardwareZoom,
             HighResolution,
-            SwitchCamera
+            SwitchCamera,
+            ProAdvanceSettings,
+            kEnableSBSHDR,
+            kEnableDocCamHDR,
+            // 005's spellings
+            ZOOM = Zoom, kZoom = Zoom, HAS_ZOOM_CONTROL = Zoom,
+            MIRROR = Mirror, HAS_FLIP_CONTROL = Mirror,
+            ROTATE = Rotate, HAS_ROTATE_CONTROL = Rotate,
+            RESOLUTION = Resolution, Size = Resolution, HAS_FORMAT_CONTROL = Resolution,
+            EXPOSURE = Exposure, Bright = Exposure, Brightness = Exposure, HAS_EXPO_CONTROL = Exposure,
+            WHITE_BALANCE = WhiteBalance, Whitebalance = WhiteBalance, HAS_WHITE_BALANCE = WhiteBalance,
+            AutoWhitebalance = WhiteBalanceMode,
+            FOCUS = Focus, HAS_AF_FORCE_ON = Focus,
+            HAS_FOCUS_CONTROL = ManualFocus,
+            AutoFocus = ManualAutoFocusMode, HAS_FOCUS_MODE_CONTROL = ManualAutoFocusMode,
+            HAS_FILTER_CONTROL = Filter, BRIGHTNESS = Filter,
+            CUSTOM_FILTER = DeviceCustomFilter,
+            HAS_LIGHT_CONTROL = Light, LampToggle = Light, HardwareStream = Light,
+            HAS_LED_LEVEL_CONTROL = LightIntensity, SupportLedOnOff = LightIntensity,
+            aladdinHDCamera = HighResolution,
+            kCustomLockDeviceCmd = LockDeviceButton
         }
 
         public enum Property
@@ -180,14 +219,21 @@ namespace com.dormetro.windows.CameraKit
             MediaTypeGuid,
             FPS,
             Resolution,
-            FormatInfo
+            FormatInfo,
+            // 005's spellings
+            WIDTH = Width,
+            HEIGHT = Height,
+            PixelFormat = MediaType,
+            MODEL = Resolution, ResolutionStr = Resolution, Size = Resolution
         }
 
         public enum AutoFocusMode
         {
             Unknown = -1,
             Single,
-            Continuous
+            Continuous,
+            SINGLE = Single,
+            CONTINUOUS = Continuous
         }
 
         public enum WirelessDeviceMode
@@ -195,7 +241,17 @@ namespace com.dormetro.windows.CameraKit
             None,
             WS01,
             IPCamera,
-            VZX
+            VZX,
+            IDOC_DEVICE_WEBRTC
+        }
+
+        public enum ViewMode
+        {
+            Object,
+            Document,
+            // 005's spellings
+            ViewModeObject = Object, ViewMode_ProjectObject = Object,
+            ViewModeDocument = Document, ViewMode_ParLightPage = Document
         }
 
         private Guid guid;
@@ -304,11 +360,14 @@ namespace com.dormetro.windows.CameraKit
 
         public virtual CommandReturnValue getFirmwareVersion(out string version) { version = string.Empty; return CommandReturnValue.Unsupported; }
 
+        public virtual CommandReturnValue setViewMode(ViewMode value) { return CommandReturnValue.Unsupported; }
+        public virtual CommandReturnValue getViewMode(out ViewMode value) { value = ViewMode.Object; return CommandReturnValue.Unsupported; }
+
         public virtual List<FilterType> supportedDeviceFilters { get { return new List<FilterType>(); } }
         public virtual List<FilterType> supportedCustomFilters { 
             get {
                 List<FilterType> listFilterType = new List<FilterType>();
-                for (int i = 0; i < Enum.GetNames(typeof(FilterType)).Length; i++)
+                for (int i = 0; i <= (int)FilterType.Sepia; i++)
                 {
                     if (i == 0) continue;
                     listFilterType.Add((FilterType)i);

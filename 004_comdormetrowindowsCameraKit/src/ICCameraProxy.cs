@@ -367,7 +367,7 @@ namespace com.dormetro.windows.CameraKit
             {
                 if (_baseFilters.Count <= 0)
                 {
-                    for (int i = 0; i < Enum.GetNames(typeof(FilterType)).Length; i++)
+                    for (int i = 0; i <= (int)FilterType.Sepia; i++)
                     {
                         _baseFilters.Add((FilterType)i);
                     }

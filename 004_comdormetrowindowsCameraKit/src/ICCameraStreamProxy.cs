@@ -1,5 +1,6 @@
 using com.dormetro.tools;
 using com.dormetro.windows.CameraKit;
+using com.dormetro.windows.CameraKit.DI;
 using com.dormetro.windows.ToolKit;
 using DirectShowLib;
 using System;
@@ -50,6 +51,12 @@ namespace com.dormetro.windows.CameraKit
         private ICCaptureSession.StreamReceiver streamReceiver;
         
         private volatile bool isRestarting = false;
+
+        /// <summary>
+        /// Makes the keystone engine for a camera whose tilt is set (the program supplies it).
+        /// </summary>
+        public Func<IKeystoneEngine> m_NewKeystoneEngineCallback;
+        private readonly Dictionary<ICCamera, IKeystoneEngine> _keystoneEngines = new Dictionary<ICCamera, IKeystoneEngine>();
 
         private ICCameraStreamProxy()
         {
@@ -147,6 +154,7 @@ namespace com.dormetro.windows.CameraKit
                         if (streamObservers.Count == 0)
                         {
                             _observerDictionary.Remove(camera);
+                            stopKeystoneEngine(camera);
                             ICCaptureSession captureSession = (ICCaptureSession)baseDictionary[ObserverInfoKey.CaptureSession];
                             if (streamReceiver != null)
                             {
@@ -170,6 +178,7 @@ namespace com.dormetro.windows.CameraKit
                 List<StreamObserver> streamObservers = observerDictionary[ObserverInfoKey.Observer] as List<StreamObserver>;
                 ((ICCaptureSession)observerDictionary[ObserverInfoKey.CaptureSession]).StopCapture();
                 _observerDictionary.Remove(userInfo as ICCamera);
+                stopKeystoneEngine(userInfo as ICCamera);
             }
         }
 
@@ -213,6 +222,10 @@ namespace com.dormetro.windows.CameraKit
                 if (_observerDictionary.TryGetValue(camera, out observerDictionary))
                 {
                     ((ICCamera)camera).CameraFrames++;
+                    if (processKeystone(camera, pBitmap, frameWidth, frameHeight))
+                    {
+                        return;
+                    }
                     List<StreamObserver> streamObservers = observerDictionary[ObserverInfoKey.Observer] as List<StreamObserver>;
 
                     for (int i = 0; i < streamObservers.Count; i++)
@@ -232,6 +245,72 @@ namespace com.dormetro.windows.CameraKit
             {
             }
 
+        }
+
+        /// <summary>
+        /// A camera with a vertical or horizontal tilt sends its frames through its keystone engine, which hands the
+        /// corrected frames to the observers; with no tilt the engine is stopped and the frames go straight on.
+        /// </summary>
+        private bool processKeystone(ICCamera camera, IntPtr pBitmap, int frameWidth, int frameHeight)
+        {
+            int verticalTilt = camera.getVerticalTilt();
+            int horizontalTilt = camera.getHorizontalTilt();
+            if ((verticalTilt == 0 && horizontalTilt == 0) || m_NewKeystoneEngineCallback == null || frameWidth <= 0 || frameHeight <= 0)
+            {
+                stopKeystoneEngine(camera);
+                return false;
+            }
+            IKeystoneEngine engine;
+            lock (_keystoneEngines)
+            {
+                if (!_keystoneEngines.TryGetValue(camera, out engine))
+                {
+                    engine = m_NewKeystoneEngineCallback();
+                    if (engine == null)
+                    {
+                        return false;
+                    }
+                    engine.SetProcessCallback((pKeystoneBitmap, size, width, height) => ReceiveKeystoneFrame(camera, pKeystoneBitmap, size, width, height));
+                    engine.Start();
+                    _keystoneEngines[camera] = engine;
+                }
+            }
+            engine.Process(pBitmap, frameWidth, frameHeight, verticalTilt, horizontalTilt);
+            return true;
+        }
+
+        private void stopKeystoneEngine(ICCamera camera)
+        {
+            IKeystoneEngine engine;
+            lock (_keystoneEngines)
+            {
+                if (camera == null || !_keystoneEngines.TryGetValue(camera, out engine))
+                {
+                    return;
+                }
+                _keystoneEngines.Remove(camera);
+            }
+            engine.Stop();
+        }
+
+        private void ReceiveKeystoneFrame(ICCamera camera, IntPtr pBitmap, int bufferLength, int frameWidth, int frameHeight)
+        {
+            Dictionary<ObserverInfoKey, object> observerDictionary;
+            if (_observerDictionary.TryGetValue(camera, out observerDictionary))
+            {
+                List<StreamObserver> streamObservers = observerDictionary[ObserverInfoKey.Observer] as List<StreamObserver>;
+                for (int i = 0; i < streamObservers.Count; i++)
+                {
+                    try
+                    {
+                        if (streamObservers[i] != null)
+                            streamObservers[i].Invoke(camera, pBitmap, bufferLength, frameWidth, frameHeight);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
         }
 
         public void ReleaseStreamProxy()

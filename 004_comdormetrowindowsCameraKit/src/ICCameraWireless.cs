@@ -193,7 +193,8 @@ namespace com.dormetro.windows.CameraKit
             None,
             apicgi,
             ipevoapicgi,
-            ipevoipcam
+            ipevoipcam,
+            IDOCCAM_WEBRTC
         }
 
         private enum DeviceSetItem

@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using com.dormetro.windows.CustomControlKit;
 using System.Diagnostics;
 using System.Windows.Threading;
-using com.dormetro.Visualizer.Utility;
 
 namespace com.dormetro.windows.Visualizer {
     /// <summary>

@@ -12,7 +12,6 @@ using Emgu.CV.Cvb;
 using System.Windows.Media.Animation;
 using System.IO.Compression;
 using System.Xml.XPath;
-using com.dormetro.ToolKit;
 using Makaretu.Dns;
 using System.Runtime.CompilerServices;
 

@@ -9,6 +9,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ICCamerasManager = com.dormetro.windows.CameraKit.ICCameraManager;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
+using ICNetCameraIDocCamWebRTC = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCamWebRTC;
+using ICCameraV4KPro = com.dormetro.windows.CameraKit.ICCameraV4K_PRO;
 
 namespace com.dormetro.windows.Visualizer
 {

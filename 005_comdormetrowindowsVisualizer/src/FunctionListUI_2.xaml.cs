@@ -1,7 +1,4 @@
-using com.dormetro.ImageUtility;
-using com.dormetro.ImageUtility.MJPEG;
 using com.dormetro.windows.CustomControlKit;
-using com.dormetro.Visualizer;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,12 +7,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using com.dormetro.Visualizer.Utility;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
-using com.dormetro.Visualizer.Devices;
-using LogKit;
-using static com.dormetro.Visualizer.Devices.Device;
 
 namespace com.dormetro.windows.Visualizer {
     /// <summary>

@@ -5,7 +5,6 @@ using System.Windows.Media.Effects;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using Emgu.CV.CvEnum;
-using com.DormeTro.Log;
 
 namespace com.dormetro.windows.Visualizer
 {

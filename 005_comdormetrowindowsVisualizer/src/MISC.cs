@@ -182,15 +182,15 @@ namespace com.dormetro.windows.Visualizer
         public static List<string> convertFilterType_to_string(List<ICCamera.FilterType> enabledFilters)
         {
             List<string> cvtFilter_List = new List<string>();
-            if (enabledFilters.Contains(ICCamera.FilterType.NONE))
+            if (enabledFilters.Contains(ICCamera.FilterType.BW))
             {
                 cvtFilter_List.Add("bw");
             }
-            if (enabledFilters.Contains(ICCamera.FilterType.NEGATIVE))
+            if (enabledFilters.Contains(ICCamera.FilterType.INVERTED_BW))
             {
                 cvtFilter_List.Add("invert_bw");
             }
-            if (enabledFilters.Contains(ICCamera.FilterType.NEGATIVE0))
+            if (enabledFilters.Contains(ICCamera.FilterType.RED_ON_BLACK))
             {
                 cvtFilter_List.Add("redOnBlack");
             }
@@ -206,7 +206,7 @@ namespace com.dormetro.windows.Visualizer
             {
                 cvtFilter_List.Add("whiteOnBlue");
             }
-            if (enabledFilters.Contains(ICCamera.FilterType.NORMAL))
+            if (enabledFilters.Contains(ICCamera.FilterType.INVERT))
             {
                 cvtFilter_List.Add("invert");
             }

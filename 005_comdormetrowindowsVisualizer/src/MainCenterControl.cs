@@ -28,6 +28,7 @@ using System.Reflection;
 using System.Configuration;
 using com.dormetro.windows.Visualizer.MainWindowController;
 using DalriRia;
+using ICCamerasManager = com.dormetro.windows.CameraKit.ICCameraManager;
 
 namespace com.dormetro.windows.Visualizer
 {
@@ -398,7 +399,7 @@ namespace com.dormetro.windows.Visualizer
             }
         }
 
-        public Window CreateNewWindow(WindowType type, ICCamera camera, bool isAppStart = false)
+        public Window CreateNewWindow(WindowType type, ICCamera camera = null, bool isAppStart = false)
         {
             if (MainCenterControl.activeWindow.Count< 4)
             {
@@ -593,7 +594,8 @@ namespace com.dormetro.windows.Visualizer
         public enum WindowType
         {
             Visualizer,
-            XLVisualizer
+            XLVisualizer,
+            windowType_PIP
         }
 
         public enum SettingsMode
@@ -883,7 +885,7 @@ namespace com.dormetro.windows.Visualizer
             }
         }
 
-        private void PreventSystemSleep(bool isAction = false)
+        internal void PreventSystemSleep(bool isAction = false)
         {
             if (isAction)
                 SetThreadExecutionState(ExecutionFlag.System | ExecutionFlag.Display | ExecutionFlag.Continus);

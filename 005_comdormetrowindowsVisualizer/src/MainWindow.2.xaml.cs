@@ -11,6 +11,7 @@ using com.dormetro.windows.CustomControlKit;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using Emgu.CV.Util;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
 
 namespace com.dormetro.windows.Visualizer
 {

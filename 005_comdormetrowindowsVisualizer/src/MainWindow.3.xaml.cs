@@ -18,11 +18,11 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using com.dormetro.windows.CameraKit;
 using System.Security.Cryptography;
-using SuperResolution_for_desktop;
+using com.dormetro.windows.SuperResolution;
 using MJPEGStreamer;
+using DalriRia.Sharing;
 using System.Runtime.InteropServices.ComTypes;
 using System.Management;
-using CameraKit;
 using com.dormetro.windows.ImageKit;
 using Microsoft.Win32;
 using Makaretu.Dns;
@@ -30,6 +30,8 @@ using Path = System.IO.Path;
 using Application = System.Windows.Application;
 using Visibility = System.Windows.Visibility;
 using Point = System.Windows.Point;
+using ICNetCamera = com.dormetro.windows.CameraKit.ICCameraWireless;
+using ICNetCameraVZX = com.dormetro.windows.CameraKit.ICCameraWirelessVZX;
 
 namespace com.dormetro.windows.Visualizer
 {
@@ -647,7 +649,7 @@ namespace com.dormetro.windows.Visualizer
                         split_snapshotModeBtn.IsEnabled = true;
                     }
                     
-                    stopBonjourService();
+                    BonjourService.stopBonjourService();
                     ShareStreamServer.stopServer();
                     mjpegStreamer.stopServer();
                 }

@@ -8,6 +8,11 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
+using ICNetCamera = com.dormetro.windows.CameraKit.ICCameraWireless;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
+using ICNetCameraIDocCamWebRTC = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCamWebRTC;
+using ICNetCameraVZX = com.dormetro.windows.CameraKit.ICCameraWirelessVZX;
+using ICCameraV4Ks = com.dormetro.windows.CameraKit.ICCameraV4KSunplus;
 
 namespace com.dormetro.windows.Visualizer
 {

@@ -1,13 +1,11 @@
 using com.dormetro.windows.CameraKit;
 using com.dormetro.windows.CustomControlKit;
-using com.dormetro.windows.ICCloudStorage;
 using com.dormetro.windows.LogKit;
 using com.dormetro.windows.ToolKit;
 using com.dormetro.windows.Visualizer.AnnotationKit;
 using CheckUpdateAPI;
 using Emgu.CV;
 using Emgu.CV.Structure;
-using DalriRia.Languages;
 using MediaFoundation;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -31,11 +29,15 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Media.Effects;
-using Windows.Graphics.Display;
 using ZXing;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Input = System.Windows.Input;
+using ICCamerasManager = com.dormetro.windows.CameraKit.ICCameraManager;
+using ICNetCamera = com.dormetro.windows.CameraKit.ICCameraWireless;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
+using ICNetCameraIDocCamWebRTC = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCamWebRTC;
+using ICCameraV4Ks = com.dormetro.windows.CameraKit.ICCameraV4KSunplus;
 
 namespace com.dormetro.windows.Visualizer
 {
@@ -70,7 +72,7 @@ namespace com.dormetro.windows.Visualizer
                         string loginSignalServerID = settingPage.getConfigs()["loginSignalServerID"].ToString();//default loginSignalServerID;
                         (newAttachCam as ICNetCameraIDocCamWebRTC).callerID = loginSignalServerID;
                         newAttachCam.UUID = uuid2;
-                        ICCamerasManager.sharedManager.iDocCam_WebRTC_Device += newAttachCam;
+                        ICCamerasManager.sharedManager.add_iDocCam_WebRTC_Device(newAttachCam);
                         if (ICCamerasManager.IsSupportLog)
                         {
                             Hashtable update_msg = new Hashtable() { { "0", Thread.CurrentThread.ManagedThreadId }, { "1", string.Format("savePairSuccess ----  {0}", uuid2) } };

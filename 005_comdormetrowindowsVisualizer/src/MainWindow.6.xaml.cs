@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using com.dormetro.windows.CustomControlKit;
-using Makaretu.Dns.Multicast;
 using MediaFoundation;
 using MediaFoundation.Misc;
 using Microsoft.Win32;
@@ -316,7 +315,7 @@ namespace com.dormetro.windows.Visualizer {
 
 
 
-        private void refreshReadingAidMask(double x, double y) {
+        private void refreshReadingAidMask(double x = -1, double y = -1) {
             if (readingAidMask.Visibility == Visibility.Visible) {
                 Rect rect = new Rect();
                 rect.X = 0;
@@ -441,7 +440,7 @@ namespace com.dormetro.windows.Visualizer {
                     this.focusStatusRect.Visibility = Visibility.Visible;
 
 
-                    if (this.settingPage.getConfigs()["SoundEffectFocus"] == "True") {
+                    if (settingPage.getConfigs()["SoundEffectFocus"] == "True") {
                         PlaySound.playSound("focusBegin");
                     }
 
@@ -456,7 +455,7 @@ namespace com.dormetro.windows.Visualizer {
                     if (this.focusStatusRect.Visibility == Visibility.Visible) {
                         this.focusStatusRect.setStatus(m_focus_status);
                         this.focusStatusRect.Visibility = Visibility.Visible;
-                        if (this.settingPage.getConfigs()["SoundEffectFocus"] == "True") {
+                        if (settingPage.getConfigs()["SoundEffectFocus"] == "True") {
                             PlaySound.playSound("focusEnd");
                         }
                         if (timerDisappearFocusStatus != null) {
@@ -691,7 +690,7 @@ namespace com.dormetro.windows.Visualizer {
                 readingLineRefresh(currPos.X, currPos.Y);
             }
         }
-        private void readingLineRefresh(double posX, double posY) {
+        private void readingLineRefresh(double posX = -1, double posY = -1) {
 
 
 

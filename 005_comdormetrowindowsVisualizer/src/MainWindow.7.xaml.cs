@@ -19,17 +19,15 @@ using System.Diagnostics;
 using Makaretu.Dns;
 using System.Web;
 using Newtonsoft.Json;
-using com.dormetro.Setting;
-using SuperResolution_for_desktop;
+using com.dormetro.windows.SuperResolution;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
 using System.Drawing.Imaging;
 using Drawing = System.Drawing;
 using ZXing;
 using Microsoft.Win32;
-using com.dormetro.windows.Visualizer.Setting;
 using com.dormetro.windows.Visualizer.BRIVERIA;
-using com.dormetro.windows.Visualizer.Device;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
 namespace com.dormetro.windows.Visualizer
 {
     /// <summary>
@@ -52,7 +50,7 @@ namespace com.dormetro.windows.Visualizer
                         (nowUsingCamera as ICNetCameraIDocCam).getLedRange(out maxValue, ICNetCameraIDocCam.PropertyValueType.MAX);
                         (nowUsingCamera as ICNetCameraIDocCam).getLedRange(out minValue, ICNetCameraIDocCam.PropertyValueType.MIN);
                         (nowUsingCamera as ICNetCameraIDocCam).getLedRange(out defaultValue, ICNetCameraIDocCam.PropertyValueType.DEF);
-                        ledIntensitySelection.setMaxMinCur(minValue, maxValue, defaultValue);
+                        ledIntensitySelection.setMaxMinCur(maxValue, minValue, defaultValue);
                         ledIntensitySelection.Visibility = Visibility.Visible;
                         double left = menuTool.ActualWidth + 3;
                         Canvas.SetLeft(ledIntensitySelection, left);

@@ -1,4 +1,3 @@
-using ConvertKit;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -21,11 +20,9 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 
 using MF_VideoRecording;
-using ConvertKit.API;
-using Visualizer;
 using com.dormetro.windows.CameraKit;
 using com.dormetro.windows.Visualizer.BRIVERIA;
-using SuperResolution_for_desktop;
+using com.dormetro.windows.SuperResolution;
 using System.Resources;
 using Newtonsoft.Json.Linq;
 
@@ -521,7 +518,7 @@ namespace com.dormetro.windows.Visualizer
 
                 merge_images_record_stop();
                 showInfoStr(recordStorageFile, 1500);
-                recordStorageFile.HandleSaveFile();
+                FileSavingManager.HandleSaveFile(recordStorageFile);
 
                 this.menuTool.resolutionMenu.IsEnabled = true;
                 this.cameraSelection.cameraPart.IsEnabled = true;

@@ -3,14 +3,13 @@ using DalriRia.Sharing;
 using MediaFoundation;
 using Emgu.CV;
 using Emgu.CV.Structure;
-using MjpegProcessor;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Ookii.Dialogs.Wpf;
 using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using SuperResolution.DNN;
+using com.dormetro.windows.SuperResolution;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -90,7 +89,6 @@ namespace com.dormetro.windows.Visualizer
         double m_zoomValue = 1d;
         List<IntPtr> hideWindows = new List<IntPtr>();
         StringBuilder classNameStringBuilder = new StringBuilder(255);
-        public Dictionary<string, string> pairDevice = new Dictionary<string, string>();
 
         #region menu
         BitmapImage img_led_off = new BitmapImage(new Uri("pack://application:,,,/Assets/200911UI/menu/light.png"));

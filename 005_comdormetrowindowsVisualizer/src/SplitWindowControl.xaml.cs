@@ -20,6 +20,13 @@ using com.dormetro.windows.LogKit;
 using com.dormetro.windows.ToolKit;
 using DalriRia;
 using Ookii.Dialogs.Wpf;
+using ICNetCamera = com.dormetro.windows.CameraKit.ICCameraWireless;
+using ICNetCameraIDocCam = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCam;
+using ICNetCameraIDocCamWebRTC = com.dormetro.windows.CameraKit.ICCameraWirelessIDocCamWebRTC;
+using ICNetCameraVZX = com.dormetro.windows.CameraKit.ICCameraWirelessVZX;
+using ICNetCameraVideoStreamer = com.dormetro.windows.CameraKit.SharingCam;
+using ICCameraV4Ks = com.dormetro.windows.CameraKit.ICCameraV4KSunplus;
+using ICCameraV4KPro = com.dormetro.windows.CameraKit.ICCameraV4K_PRO;
 
 namespace com.dormetro.windows.Visualizer
 {
@@ -724,13 +731,13 @@ namespace com.dormetro.windows.Visualizer
                     }
                 }
 
-                if (m_mirrorType != (int)MirrorType.none)
+                if (m_mirrorType != (int)MainCenterControl.MirrorType.None)
                 {
-                    if (m_mirrorType == (int)MirrorType.horizontal)
+                    if (m_mirrorType == (int)MainCenterControl.MirrorType.Horizontal)
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Horizontal);
-                    else if (m_mirrorType == (int)MirrorType.vetical)
+                    else if (m_mirrorType == (int)MainCenterControl.MirrorType.Vertical)
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Vertical);
-                    else if (m_mirrorType == (int)MirrorType.both)
+                    else if (m_mirrorType == (int)MainCenterControl.MirrorType.Both)
                     {
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Horizontal);
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Vertical);
@@ -1213,7 +1220,7 @@ namespace com.dormetro.windows.Visualizer
 
             cropRect = new System.Windows.Rect(0, 0, (float)previewImage.ActualWidth, (float)previewImage.ActualHeight);
 
-            if (m_mirrorType == (int)MirrorType.none && m_angle % 360 == 0)
+            if (m_mirrorType == (int)MainCenterControl.MirrorType.None && m_angle % 360 == 0)
             {
                 container.Clip = null;
                 previewImage.RenderTransform = null;
@@ -1255,22 +1262,22 @@ namespace com.dormetro.windows.Visualizer
             tempTransForm.ScaleX = 1;
             tempTransForm.ScaleY = 1;
 
-            if (m_mirrorType == (int)MirrorType.none)
+            if (m_mirrorType == (int)MainCenterControl.MirrorType.None)
             {
                 tempTransForm.ScaleX *= 1;
                 tempTransForm.ScaleY *= 1;
             }
-            else if (m_mirrorType == (int)MirrorType.horizontal)
+            else if (m_mirrorType == (int)MainCenterControl.MirrorType.Horizontal)
             {
                 tempTransForm.ScaleX *= 1;
                 tempTransForm.ScaleY *= -1;
             }
-            else if (m_mirrorType == (int)MirrorType.vetical)
+            else if (m_mirrorType == (int)MainCenterControl.MirrorType.Vertical)
             {
                 tempTransForm.ScaleX *= -1;
                 tempTransForm.ScaleY *= 1;
             }
-            else if (m_mirrorType == (int)MirrorType.both)
+            else if (m_mirrorType == (int)MainCenterControl.MirrorType.Both)
             {
                 tempTransForm.ScaleX *= -1;
                 tempTransForm.ScaleY *= -1;
@@ -1376,7 +1383,7 @@ namespace com.dormetro.windows.Visualizer
             {
                 try
                 {
-                    Misc.preventSleep();
+                    MainCenterControl.sharedSingleInstance.PreventSystemSleep();
                 }
                 catch (Exception) { }
 
@@ -2060,7 +2067,7 @@ namespace com.dormetro.windows.Visualizer
                                     {
                                         if (nowUsingCamera != null)
                                         {
-                                            List<string> supportedCustomFilters = nowUsingCamera.supportedCustomFilters;
+                                            List<ICCamera.FilterType> supportedCustomFilters = nowUsingCamera.supportedCustomFilters;
                                             List<ICCamera.FilterType> supportedDeviceFilters = nowUsingCamera.supportedDeviceFilters;
                                             filterSelection.refreshFilterVisible(MISC.convertFilterType_to_string(supportedDeviceFilters));
                                         }

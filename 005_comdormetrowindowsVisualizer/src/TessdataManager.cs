@@ -65,13 +65,13 @@ namespace com.dormetro.windows.Visualizer
         {
             try
             {
-                if (!File.Exists(System.IO.Path.Combine(TessdataPath, "eng.traineddata")) && File.Exists(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tessdata\\eng.traineddata")))
+                if (!File.Exists(System.IO.Path.Combine(TessdataPath, "eng.traineddata")) && File.Exists(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tessdata", "eng.traineddata")))
                 {
                     if (!Directory.Exists(TessdataPath))
                     {
                         Directory.CreateDirectory(TessdataPath);
                     }
-                    File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tessdata\\eng.traineddata"), System.IO.Path.Combine(TessdataPath, "eng.traineddata"), true);
+                    File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tessdata", "eng.traineddata"), System.IO.Path.Combine(TessdataPath, "eng.traineddata"), true);
                 }
             }
             catch (Exception ex)
@@ -102,11 +102,13 @@ namespace com.dormetro.windows.Visualizer
         }
 
         private string downloadOCRLanguage = string.Empty;
+        // where <lang>.zip is downloaded from: the OCRDataURL setting of the program's .config, else this machine
+        public static string OCRDataURL => System.Configuration.ConfigurationManager.AppSettings["OCRDataURL"] ?? "http://127.0.0.1/software/downloads/ocr/";
         private string DownloadURL
         {
             get
             {
-                return "https://ocr-data.example/software/downloads/ocr/" + downloadOCRLanguage + ".zip";
+                return OCRDataURL + downloadOCRLanguage + ".zip";
             }
         }
 
@@ -119,7 +121,7 @@ namespace com.dormetro.windows.Visualizer
                 {
                     CoypEnglishTessdata();
                 }
-                isValid = File.Exists(string.Format("{0}\\{1}.traineddata", TessdataPath, language));
+                isValid = File.Exists(System.IO.Path.Combine(TessdataPath, language + ".traineddata"));
             }
             catch (Exception ex)
             {
@@ -261,7 +263,7 @@ namespace com.dormetro.windows.Visualizer
                     {
                         Directory.CreateDirectory(TessdataPath);
                     }
-                    if (!File.Exists(string.Format("{0}\\{1}", TessdataPath, filePath)))
+                    if (!File.Exists(System.IO.Path.Combine(TessdataPath, downloadOCRLanguage + ".traineddata")))
                     {
                         ZipFile.ExtractToDirectory(savePath, TessdataPath);
                     }

@@ -105,7 +105,7 @@ namespace com.dormetro.windows.Visualizer
             {
                 sourceImagePath = imagePath;
                 RefreshLanguageSelection(language);
-                DecodeImage.Source = ICImageConversion.BitmapToBitmapSource(new Bitmap(imagePath));
+                using (Bitmap decodeBitmap = new Bitmap(imagePath)) DecodeImage.Source = ICImageConversion.BitmapToBitmapSource(decodeBitmap);
 
                 LoadingAnimationGrid.Visibility = Visibility.Visible;
                 ContentGrid.IsEnabled = (LoadingAnimationGrid.Visibility == Visibility.Visible) ? false : true;
@@ -189,7 +189,7 @@ namespace com.dormetro.windows.Visualizer
                     if(femaleVoiceInfos.Count > 0)
                     {
                         bool isSetDavid = false;
-                        if(language == "English")
+                        if(language == "eng")
                         {
                             foreach(VoiceInfo info in femaleVoiceInfos)
                             {
@@ -209,7 +209,7 @@ namespace com.dormetro.windows.Visualizer
                     else if(maleVoiceInfos.Count > 0)
                     {
                         bool isSetDavid = false;
-                        if(language == "English")
+                        if(language == "eng")
                         {
                             foreach(VoiceInfo info in maleVoiceInfos)
                             {
@@ -250,7 +250,7 @@ namespace com.dormetro.windows.Visualizer
         }
         private void OcrAction()
         {
-
+            this.Dispatcher.InvokeAsync(() => PrepareOCR((LanguageComboBox.SelectedItem as ComboBoxItem).Tag.ToString(), sourceImagePath));
         }
         void ImportButton_Click(object sender, RoutedEventArgs e)
         {
@@ -287,7 +287,8 @@ namespace com.dormetro.windows.Visualizer
                 TextRange curText = new TextRange(OCRResultRichTextBox.Document.ContentStart, OCRResultRichTextBox.Document.ContentEnd);
                 promptBulder.AppendText(curText.Text);
                 promptBulder.EndVoice();
-                saveAudio.SpeakAsync(new Prompt(promptBulder));
+                saveAudio.Speak(new Prompt(promptBulder));
+                saveAudio.Dispose();
             }
             catch (Exception ex)
             {
@@ -550,7 +551,7 @@ namespace com.dormetro.windows.Visualizer
         
         private async Task downloadOCR_trainingData(string lang)
         {
-            Uri _Uri = new Uri("https://downloads.example/software/downloads/ocr/" + lang + ".zip");
+            Uri _Uri = new Uri(TessdataManager.OCRDataURL + lang + ".zip");
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(_Uri);

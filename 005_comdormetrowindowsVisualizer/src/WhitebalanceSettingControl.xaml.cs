@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows;
-using com.dormetro.windows.CameraManager;
-using com.dormetro.videodevice.Model;
 using System;
 
 namespace com.dormetro.windows.Visualizer

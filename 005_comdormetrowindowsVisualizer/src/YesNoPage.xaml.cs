@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using com.dormetro.windows.CameraManager;
 
 namespace com.dormetro.windows.Visualizer
 {

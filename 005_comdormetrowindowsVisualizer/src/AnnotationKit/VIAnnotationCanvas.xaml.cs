@@ -15,7 +15,7 @@ using com.dormetro.windows.ImageKit;
 using System.Windows.Media.Effects;
 using Form = System.Windows.Forms;
 using SWF = System.Windows.Forms;
-using com.dormetro.windows.Visualizer.MainCenterControl;
+using static com.dormetro.windows.Visualizer.MainCenterControl;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace com.dormetro.windows.Visualizer.AnnotationKit

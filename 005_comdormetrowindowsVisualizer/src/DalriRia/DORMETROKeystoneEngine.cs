@@ -128,7 +128,7 @@ namespace DalriRia
                 img2.Bytes = imgByteArray;
 
                 UMat srcMat = img2.ToUMat();
-                Emgu.CV.Mat dstMat2 = KeystoneRectangleDetection.warpEX(srcMat, rectbeforeAfter, 0, 0);
+                Emgu.CV.Mat dstMat2 = RectangleDetection.warpEX(srcMat, rectbeforeAfter, 0, 0);
 
                 srcMat.Dispose();
 

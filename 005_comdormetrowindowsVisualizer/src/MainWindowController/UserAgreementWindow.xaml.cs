@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using com.dormetro.windows.Visualizer.MainCenterControl;
 using System.Windows.Navigation;
 using System.Web;
 using System.Diagnostics;

@@ -1,8 +1,8 @@
 using com.dormetro.windows.CameraKit;
-using com.dormetro.windows.Visualizer._261to263Mapping;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using ICNetCameraVZX = com.dormetro.windows.CameraKit.ICCameraWirelessVZX;
 
 namespace com.dormetro.windows.Visualizer.VICameraKit
 {

@@ -1,0 +1,89 @@
+using System;
+using System.Windows;
+
+namespace com.dormetro.windows.Visualizer
+{
+    /// <summary>
+    /// MainWindow's services: the share stream's MJPEG server, the SnapCapture promotion, the BRIVERIA cloud upload button.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        MJPEGStreamer.MJPEGStreamer mjpegStreamer;
+        SnapCapturePromoEngine m_SnapCapturePromoEngine;
+        static bool isAskingCloudSignIn = false;
+        bool isQuitWhileUploadingConfirmed = false;
+
+        private void OnNotifyCloudUploadStatusChanged(string name, object sender, object userInfo)
+        {
+            this.Dispatcher.InvokeAsync(() =>
+            {
+                UpdateUploadListButton();
+            });
+        }
+
+        // an upload was refused for want of a valid sign-in: ask for it again, in the setting page's sign-in window
+        private void OnNotifyCloudAuthorizationFailed(string name, object sender, object userInfo)
+        {
+            this.Dispatcher.InvokeAsync(() =>
+            {
+                if (isAskingCloudSignIn || !this.IsVisible)
+                {
+                    return;
+                }
+                isAskingCloudSignIn = true;
+                try
+                {
+                    if (!settingPage.IsVisible)
+                    {
+                        subMenuVisibility("SettingPage");
+                    }
+                    settingPage.BriveriaCloudConnectButton_Click(null, null);
+                }
+                finally
+                {
+                    isAskingCloudSignIn = false;
+                }
+            });
+        }
+
+        private void UpdateUploadListButton()
+        {
+            UploadManager.Status status = UploadManager.Shared.CurrentStatus;
+            uploadListBtn.Visibility = (status == UploadManager.Status.Disabled) ? Visibility.Collapsed : Visibility.Visible;
+            uploadListBtn.IsAction = (status == UploadManager.Status.Uploading);
+            switch (status)
+            {
+                case UploadManager.Status.Uploading:
+                    uploadListBtn.ToolTip = TryFindResource("lang_BRIVERIA_Uploading");
+                    break;
+                case UploadManager.Status.HasFailure:
+                    uploadListBtn.ToolTip = TryFindResource("lang_BRIVERIA_Failed");
+                    break;
+                case UploadManager.Status.AllSuccessfullyCompleted:
+                    uploadListBtn.ToolTip = TryFindResource("lang_BRIVERIA_Completed");
+                    break;
+                default:
+                    uploadListBtn.ToolTip = null;
+                    break;
+            }
+            if (status == UploadManager.Status.Disabled)
+            {
+                UploadingPopover.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        // closing while files are uploading or have failed: quit only when the user says so
+        private void do_AskUserUploadInProgress()
+        {
+            if (!isQuitWhileUploadingConfirmed)
+            {
+                string message = (TryFindResource("lang_BRIVERIA_UploadInProgress") ?? "Some files are still uploading to BRIVERIA cloud or failed to upload. Quit anyway?").ToString();
+                isQuitWhileUploadingConfirmed = MessageBox.Show(this, message, this.Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+            }
+            if (isQuitWhileUploadingConfirmed)
+            {
+                do_titleBarBtnClick("quit");
+            }
+        }
+    }
+}
