@@ -274,8 +274,8 @@ namespace com.dormetro.windows.CameraKit
                     engine.Start();
                     _keystoneEngines[camera] = engine;
                 }
+                engine.Process(pBitmap, frameWidth, frameHeight, verticalTilt, horizontalTilt);
             }
-            engine.Process(pBitmap, frameWidth, frameHeight, verticalTilt, horizontalTilt);
             return true;
         }
 
@@ -289,8 +289,8 @@ namespace com.dormetro.windows.CameraKit
                     return;
                 }
                 _keystoneEngines.Remove(camera);
+                engine.Stop();
             }
-            engine.Stop();
         }
 
         private void ReceiveKeystoneFrame(ICCamera camera, IntPtr pBitmap, int bufferLength, int frameWidth, int frameHeight)

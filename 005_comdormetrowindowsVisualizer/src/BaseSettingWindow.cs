@@ -15,7 +15,6 @@ namespace com.dormetro.windows.Visualizer
             ShowInTaskbar = false;
             WindowStyle = WindowStyle.ToolWindow;
             SizeToContent = SizeToContent.WidthAndHeight;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
             // The pages are created in MainWindow's constructor, so the newest MainWindow is theirs.
             // WPF takes an Owner only once it has a window handle: set it when that MainWindow gets one.

@@ -5,14 +5,14 @@ namespace com.dormetro.windows.Visualizer
     /// </summary>
     public class CameraStatus
     {
-        public uint WB_Val { get; set; }
-        public int isWB_Lock { get; set; }
-        public uint focusDistance { get; set; }
-        public int isAutoFocus { get; set; }
-        public uint EV_Val { get; set; }
-        public int isEV_Lock { get; set; }
-        public int focusingStatus { get; set; }
-        public int isAFC { get; set; }
-        public string resolution { get; set; }
+        public uint WB_Val;
+        public int isWB_Lock;
+        public uint focusDistance;
+        public int isAutoFocus;
+        public uint EV_Val;
+        public int isEV_Lock;
+        public int focusingStatus;
+        public int isAFC;
+        public string resolution;
     }
 }

@@ -89,6 +89,7 @@ namespace com.dormetro.windows.Visualizer
         bool isPipShow = false;
         bool isGeneratingShareStreamFrame = false;
         bool isDoingRefreshSuperResolutionTimer_Tick = false;
+        bool dontShowAdvertisement = false;
         #endregion
 
         #region recording
@@ -720,11 +721,12 @@ namespace com.dormetro.windows.Visualizer
                     }
                 }
 
-                while (nowUsingCamera != null && previewImage.ActualWidth == 0 && previewImage.ActualHeight == 0)
+                ICCamera camera = nowUsingCamera;
+                while (nowUsingCamera == camera && previewImage.ActualWidth == 0 && previewImage.ActualHeight == 0)
                 {
                     await Task.Delay(50);
                 }
-                if (nowUsingCamera == null)
+                if (nowUsingCamera != camera)
                     return;
 
                 menuTool.enableMenuList(getCameraCapability(nowUsingCamera));
@@ -1472,12 +1474,22 @@ namespace com.dormetro.windows.Visualizer
 
         private void decide_dontShowAdvertisement(string notificationName, object sender, object userInfo)
         {
-            // a DORMETRO camera is attached: the advertisement for DORMETRO cameras stays away
+            // the advertisement for DORMETRO cameras shows once to a user of another camera, never beside a DORMETRO one
             ICCamera camera = userInfo as ICCamera;
-            if (ICCameraManager.IsDormetroUVCCamera(camera) || ICCameraManager.IsDormetroWirelessCamera(camera))
+            Dispatcher.InvokeAsync(() =>
             {
-                Dispatcher.InvokeAsync(() => advertiseBlock.Visibility = Visibility.Collapsed);
-            }
+                if (ICCameraManager.IsDormetroUVCCamera(camera) || ICCameraManager.IsDormetroWirelessCamera(camera))
+                {
+                    dontShowAdvertisement = true;
+                    advertiseBlock.Visibility = Visibility.Collapsed;
+                }
+                else if (camera != null && !dontShowAdvertisement)
+                {
+                    dontShowAdvertisement = true;
+                    advertiseBlock.setCountDown(5);
+                    advertiseBlock.Visibility = Visibility.Visible;
+                }
+            });
         }
 
         /// <summary>

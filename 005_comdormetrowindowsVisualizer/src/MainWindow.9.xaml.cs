@@ -20,7 +20,6 @@ using com.dormetro.windows.ImageKit;
 using com.dormetro.windows.Visualizer.BRIVERIA;
 using MF_VideoRecording;
 using Application = System.Windows.Application;
-using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;
 
 namespace com.dormetro.windows.Visualizer
@@ -123,13 +122,6 @@ namespace com.dormetro.windows.Visualizer
         private void saveJPG(Bitmap bmp, string filePath)
         {
             bmp.Save(filePath, ICImageEncoder.GetEncoderInfo(ImageFormat.Jpeg), ICImageEncoder.EncoderParameterFormat());
-            try
-            {
-                ICImageExif.WriteExif(filePath, "DORMETRO", nowUsingCamera?.ShortModel ?? "", DateTime.Now);
-            }
-            catch (Exception)
-            {
-            }
         }
 
         /// <summary>
@@ -625,8 +617,27 @@ namespace com.dormetro.windows.Visualizer
                 isPipShow = true;
                 pipFuncBtn.IsAction = true;
                 refreshPIP_position();
+                ComboBox pipCameraList = pipSelection.getCameraList();
+                if (pipCameraList.Items.Count == 0)
+                {
+                    foreach (object camera in cameraSelection.cameraList.Items)
+                    {
+                        pipCameraList.Items.Add(camera);
+                    }
+                }
+                if (pipCameraList.SelectedIndex < 0 && pipCameraList.Items.Count > 0)
+                {
+                    pipCameraList.SelectedIndex = 0;
+                }
+                pipSelection.getCameraList().SelectionChanged -= pipCameraList_SelectionChanged;
+                pipSelection.getCameraList().SelectionChanged += pipCameraList_SelectionChanged;
                 pipCameraChange();
             }
+        }
+
+        private void pipCameraList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            pipCameraChange();
         }
 
         /// <summary>
@@ -678,12 +689,15 @@ namespace com.dormetro.windows.Visualizer
         /// </summary>
         private void refreshPIP_position()
         {
-            Rect visible = container.Clip != null ? container.Clip.Bounds : new Rect(0, 0, outerContainer.ActualWidth, outerContainer.ActualHeight);
-            double pipWidth = double.IsNaN(pipSelection.Width) ? pipSelection.ActualWidth : pipSelection.Width;
-            double pipHeight = double.IsNaN(pipSelection.Height) ? pipSelection.ActualHeight : pipSelection.Height;
-            pipSelection.HorizontalAlignment = HorizontalAlignment.Left;
-            pipSelection.VerticalAlignment = VerticalAlignment.Top;
-            pipSelection.Margin = new Thickness(Math.Max(0, visible.Right - pipWidth - 10), Math.Max(0, visible.Bottom - pipHeight - 10), 0, 0);
+            double right = 10;
+            double bottom = 10;
+            if (container.Clip != null)
+            {
+                Rect visible = container.Clip.Bounds;
+                right += Math.Max(0, outerContainer.ActualWidth - visible.Right);
+                bottom += Math.Max(0, outerContainer.ActualHeight - visible.Bottom);
+            }
+            pipSelection.Margin = new Thickness(0, 0, right, bottom);
         }
         #endregion
 

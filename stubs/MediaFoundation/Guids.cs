@@ -7,13 +7,11 @@ namespace MediaFoundation
     public enum MFStartup
     {
         Full = 0,
-        NoSocket = 1,
         Lite = 1
     }
 
     public enum MFVideoInterlaceMode
     {
-        Unknown = 0,
         Progressive = 2
     }
 
@@ -23,9 +21,7 @@ namespace MediaFoundation
     public static class MFMediaType
     {
         public static readonly Guid Video = new Guid("73646976-0000-0010-8000-00AA00389B71");
-        public static readonly Guid Audio = new Guid("73647561-0000-0010-8000-00AA00389B71");
         public static readonly Guid RGB32 = new Guid("00000016-0000-0010-8000-00AA00389B71");
-        public static readonly Guid ARGB32 = new Guid("00000015-0000-0010-8000-00AA00389B71");
         public static readonly Guid H264 = new Guid("34363248-0000-0010-8000-00AA00389B71");
         public static readonly Guid WMV3 = new Guid("33564D57-0000-0010-8000-00AA00389B71");
     }

@@ -71,11 +71,6 @@ namespace MediaFoundation
             return HResult.S_OK;
         }
 
-        internal HResult GetUINT32(Guid guidKey, out int punValue)
-        {
-            return get(guidKey, out punValue);
-        }
-
         public HResult SetUINT32(Guid guidKey, int unValue)
         {
             values[guidKey] = unValue;

@@ -1,4 +1,4 @@
-// Stand-in for MediaFoundation.Net's MediaFoundation.Misc: HResult, COMBase, MFError (the members Visualizer uses).
+// Stand-in for MediaFoundation.Net's MediaFoundation.Misc: HResult, COMBase (the members Visualizer uses).
 namespace MediaFoundation.Misc
 {
     using System;
@@ -10,8 +10,6 @@ namespace MediaFoundation.Misc
     public enum HResult
     {
         S_OK = 0,
-        S_FALSE = 1,
-        E_FAIL = unchecked((int)0x80004005),
         E_INVALIDARG = unchecked((int)0x80070057),
         E_POINTER = unchecked((int)0x80004003),
         E_NOTIMPL = unchecked((int)0x80004001),
@@ -20,7 +18,6 @@ namespace MediaFoundation.Misc
         MF_E_INVALIDREQUEST = unchecked((int)0xC00D36B2),
         MF_E_ATTRIBUTENOTFOUND = unchecked((int)0xC00D36E6),
         MF_E_PLATFORM_NOT_INITIALIZED = unchecked((int)0xC00D36B0),
-        MF_E_NOT_INITIALIZED = unchecked((int)0xC00D36B6),
         MF_E_TOPO_CODEC_NOT_FOUND = unchecked((int)0xC00D5212)
     }
 
@@ -29,9 +26,6 @@ namespace MediaFoundation.Misc
     /// </summary>
     public static class COMBase
     {
-        public const int S_Ok = 0;
-        public const int S_False = 1;
-
         public static bool Succeeded(HResult hr)
         {
             return hr >= 0;
@@ -58,20 +52,6 @@ namespace MediaFoundation.Misc
             else if (o is IDisposable)
             {
                 ((IDisposable)o).Dispose();
-            }
-        }
-    }
-
-    /// <summary>
-    /// The exception mfnet throws for a failed HRESULT.
-    /// </summary>
-    public class MFError
-    {
-        public static void ThrowExceptionForHR(HResult hr)
-        {
-            if (hr < 0)
-            {
-                throw new COMException(string.Format("Media Foundation error {0} (0x{1:X8})", hr, (int)hr), (int)hr);
             }
         }
     }

@@ -3,7 +3,7 @@
 // frame as JPEG (System.Drawing) and writes one Motion-JPEG video stream in an AVI file (RIFF AVI 1.0 with idx1),
 // whatever the file's extension, at the output type's constant frame rate: a sample fills the frames its
 // time and duration cover (repeated when it covers several, left out when it covers none).
-// Input: RGB32/ARGB32 rows bottom-up, as Media Foundation takes an RGB32 buffer of positive stride.
+// Input: RGB32 rows bottom-up, as Media Foundation takes an RGB32 buffer of positive stride.
 namespace MediaFoundation.ReadWrite
 {
     using System;
@@ -101,7 +101,7 @@ namespace MediaFoundation.ReadWrite
             {
                 return HResult.MF_E_INVALIDMEDIATYPE;
             }
-            if (subtype != MFMediaType.RGB32 && subtype != MFMediaType.ARGB32)
+            if (subtype != MFMediaType.RGB32)
             {
                 return HResult.MF_E_TOPO_CODEC_NOT_FOUND;
             }
