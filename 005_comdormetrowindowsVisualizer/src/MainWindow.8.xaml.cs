@@ -149,6 +149,7 @@ namespace com.dormetro.windows.Visualizer
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             do_changeLang(settingPage.getConfigs()["Language"]);
+            m_SnapCapturePromoEngine = new SnapCapturePromoEngine(snapCapturePromoView);
             if (showGuideInfo)
             {
                 userGuide.Visibility = Visibility.Visible;
@@ -331,7 +332,7 @@ namespace com.dormetro.windows.Visualizer
 
         #region stream
         /// <summary>
-        /// A camera frame (BGRA, 4 * w * h bytes, top row first) into previewImage's WriteableBitmap, through the chosen filter.
+        /// A camera frame (BGRA, 4 * w * h bytes, bottom row first as DirectShow gives it) into previewImage's WriteableBitmap, through the chosen filter.
         /// </summary>
         private unsafe void update_ucCameraModeImageEX(ICCamera camera, IntPtr pBitmap, int camImgSrcSize, int frameVideoWidth = 0, int frameVideoHeight = 0)
         {
@@ -444,13 +445,13 @@ namespace com.dormetro.windows.Visualizer
                                 pBitmapResult = cameraFramePtr;
                             }
 
-                            // CameraKit hands frames top row first (ICCaptureSession turns DirectShow's bottom-up samples)
+                            // CameraKit hands frames bottom row first, as DirectShow gives them: turned here like SplitWindowControl does
                             previewClone.Lock();
                             byte* ptrKnetBmp = (byte*)pBitmapResult;
                             byte* ptrDestBmp = (byte*)previewClone.BackBuffer;
                             for (int j = 0; j < m_frameHeight; j++)
                             {
-                                CopyMemory((IntPtr)(ptrDestBmp + j * previewClone.BackBufferStride), (IntPtr)(ptrKnetBmp + j * 4 * m_frameWidth), 4 * m_frameWidth);
+                                CopyMemory((IntPtr)(ptrDestBmp + (m_frameHeight - 1 - j) * previewClone.BackBufferStride), (IntPtr)(ptrKnetBmp + j * 4 * m_frameWidth), 4 * m_frameWidth);
                             }
                             previewClone.AddDirtyRect(dirtyRect);
                             previewClone.Unlock();

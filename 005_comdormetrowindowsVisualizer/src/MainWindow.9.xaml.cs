@@ -35,7 +35,7 @@ namespace com.dormetro.windows.Visualizer
         bool isScanningCode = false;
         WriteableBitmap pipImage;
         com.dormetro.windows.SuperResolution.SuperResolution superResolution;
-        string superResolutionModelPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SuperResolution.onnx");
+        string superResolutionModelPath = System.Configuration.ConfigurationManager.AppSettings["SuperResolutionModelPath"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SuperResolution.onnx");
 
         #region snapshot
         private void snapshotBtn_Click(object sender, RoutedEventArgs e)
@@ -678,7 +678,8 @@ namespace com.dormetro.windows.Visualizer
                     {
                         pipImage = new WriteableBitmap(frameVideoWidth, frameVideoHeight, 96, 96, PixelFormats.Pbgra32, null);
                     }
-                    pipImage.WritePixels(new Int32Rect(0, 0, frameVideoWidth, frameVideoHeight), pBitmap, 4 * frameVideoWidth * frameVideoHeight, 4 * frameVideoWidth);
+                    for (int y = 0; y < frameVideoHeight; y++) // frames come bottom-up
+                        pipImage.WritePixels(new Int32Rect(0, frameVideoHeight - 1 - y, frameVideoWidth, 1), pBitmap + y * 4 * frameVideoWidth, 4 * frameVideoWidth, 4 * frameVideoWidth);
                     pipSelection.setCurrImage(pipImage);
                 }
             }));

@@ -13,7 +13,7 @@ namespace com.dormetro.tools
     /// <summary>
     /// The stream of a wireless camera that sends MJPEG over HTTP (multipart/x-mixed-replace at /?action=stream):
     /// a SharingCam at its m_mjpeg_port, an ICCameraWireless with StreamFormat MJPEG at its DeviceIPEndPoint. Each JPEG
-    /// part goes to the receivers as top-down BGRA32, 4 * width * height bytes.
+    /// part goes to the receivers as bottom-up BGRA32, 4 * width * height bytes, like the DirectShow frames.
     /// </summary>
     public partial class ICCaptureSession
     {
@@ -229,7 +229,7 @@ namespace com.dormetro.tools
                         for (int y = 0; y < height; y++)
                         {
                             Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
-                            Marshal.Copy(row, 0, _mjpegFrameBuffer + y * row.Length, row.Length);
+                            Marshal.Copy(row, 0, _mjpegFrameBuffer + (height - 1 - y) * row.Length, row.Length);
                         }
                     }
                 }

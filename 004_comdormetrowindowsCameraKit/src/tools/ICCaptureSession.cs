@@ -8,7 +8,7 @@ namespace com.dormetro.tools
 {
     /// <summary>
     /// The stream of one camera: a DirectShow capture graph (the camera's source filter at its format, a sample grabber
-    /// asking for RGB32, a null renderer) whose frames go to the receivers as top-down BGRA32, 4 * width * height bytes.
+    /// asking for RGB32, a null renderer) whose frames go to the receivers as DirectShow gives them: bottom-up BGRA32, 4 * width * height bytes.
     /// </summary>
     public partial class ICCaptureSession : ISampleGrabberCB
     {
@@ -259,7 +259,7 @@ namespace com.dormetro.tools
         }
 
         /// <summary>
-        /// A frame from the sample grabber: RGB32 bottom-up, turned top-down into the session's frame buffer.
+        /// A frame from the sample grabber: RGB32 bottom-up, copied as it is into the session's frame buffer.
         /// </summary>
         public int SampleCB(double SampleTime, IMediaSample pSample)
         {
@@ -278,7 +278,7 @@ namespace com.dormetro.tools
             int stride = 4 * width;
             for (int y = 0; y < height; y++)
             {
-                Marshal.Copy(pBuffer + (height - 1 - y) * stride, _rowBuffer, 0, stride);
+                Marshal.Copy(pBuffer + y * stride, _rowBuffer, 0, stride);
                 Marshal.Copy(_rowBuffer, 0, frameBuffer + y * stride, stride);
             }
 

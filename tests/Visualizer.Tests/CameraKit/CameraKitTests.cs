@@ -110,7 +110,7 @@ namespace Visualizer.Tests.CameraKit
             Assert.Equal(4 * width * height, frame.Item3.Length);
             for (int i = 0; i < 4; i++)
             {
-                int x = width / 4 + (i % 2) * width / 2, y = height / 4 + (i / 2) * height / 2, p = 4 * (y * width + x);
+                int x = width / 4 + (i % 2) * width / 2, y = height / 4 + (i / 2) * height / 2, p = 4 * ((height - 1 - y) * width + x); // bottom-up rows
                 System.Drawing.Color c = StandInCameras.Quarters[i];
                 Assert.Equal(new byte[] { c.B, c.G, c.R, 255 }, frame.Item3.Skip(p).Take(4).ToArray());
             }

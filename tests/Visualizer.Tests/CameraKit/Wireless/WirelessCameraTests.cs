@@ -190,8 +190,8 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 Assert.Equal(4 * 64 * 48, frame.Length);
                 for (int i = 0; i < 4; i++)
                 {
-                    // centre of each quadrant, top row first; BGRA byte order
-                    int at = (((i / 2) * 24 + 12) * 64 + (i % 2) * 32 + 16) * 4;
+                    // centre of each quadrant, bottom row first as DirectShow gives frames; BGRA byte order
+                    int at = ((47 - ((i / 2) * 24 + 12)) * 64 + (i % 2) * 32 + 16) * 4;
                     Color expected = TestPicture.Quadrants[i];
                     Assert.InRange(frame[at], expected.B - 40, expected.B + 40);
                     Assert.InRange(frame[at + 1], expected.G - 40, expected.G + 40);
