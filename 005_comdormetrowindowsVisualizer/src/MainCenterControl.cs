@@ -318,6 +318,7 @@ namespace com.dormetro.windows.Visualizer
 
             WindowType winType = WindowType.Visualizer;
             CreateNewWindow(winType, null, true);
+            Application.Current.MainWindow = activeWindow[0] as Window;
 
             if (userAgreementWindow != null)
                 userAgreementWindow.Close();

@@ -290,25 +290,15 @@ namespace com.dormetro.windows.Visualizer
         }
 
         /// <summary>
-        /// SettingPage's "Check for updates": the update service's address is the setting "updateServer"
-        /// (HKCU\Software\DORMETRO\Visualizer\Settings); it answers with the newest version (AppKit.ICUpdateInfo).
+        /// SettingPage's "Check for updates": the update service's address is the setting "UpdateServer"
+        /// (Visualizer.exe.config); it answers with the newest version (AppKit.ICUpdateInfo).
         /// </summary>
         private async void SettingCheckUpdate()
         {
-            string serviceAddress = null;
-            try
-            {
-                using (RegistryKey settingKey = Registry.CurrentUser.OpenSubKey(SettingPage.settingRegPath))
-                {
-                    serviceAddress = settingKey?.GetValue("updateServer") as string;
-                }
-            }
-            catch (Exception)
-            {
-            }
+            string serviceAddress = System.Configuration.ConfigurationManager.AppSettings["UpdateServer"];
             if (string.IsNullOrEmpty(serviceAddress))
             {
-                MessageBox.Show(settingPage, "No update service is set (setting \"updateServer\").", "Visualizer");
+                MessageBox.Show(settingPage, "No update service is set (setting \"UpdateServer\").", "Visualizer");
                 return;
             }
             try
