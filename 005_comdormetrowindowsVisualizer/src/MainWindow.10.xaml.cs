@@ -77,7 +77,7 @@ namespace com.dormetro.windows.Visualizer
         {
             if (!isQuitWhileUploadingConfirmed)
             {
-                string message = (TryFindResource("lang_BRIVERIA_UploadInProgress") ?? "Some files are still uploading to BRIVERIA cloud or failed to upload. Quit anyway?").ToString();
+                string message = TryFindResource("lang_BRIVERIA_UploadInProgress").ToString();
                 isQuitWhileUploadingConfirmed = MessageBox.Show(this, message, this.Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
             }
             if (isQuitWhileUploadingConfirmed)

@@ -148,6 +148,7 @@ namespace com.dormetro.windows.Visualizer
             Window_SizeChanged(null, null);
         }
 
+        // DeviceSettingPage takes (max, min, default, step, current); here step holds Current, def Step and val Default
         private void initUVC_adjust_range()
         {
             if (nowUsingCamera is ICNetCamera)
@@ -182,7 +183,7 @@ namespace com.dormetro.windows.Visualizer
                         nowUsingCamera.getBrightness(out step, ICCamera.PropertyValueType.Current);
                         nowUsingCamera.getBrightness(out def, ICCamera.PropertyValueType.Step);
                         nowUsingCamera.getBrightness(out val, ICCamera.PropertyValueType.Default);
-                        cameraSelection.initUVC_AdjustRange("Brightness", min, max, def, val, step);
+                        cameraSelection.initUVC_AdjustRange("Brightness", max, min, val, def, step);
                     }
                     catch (Exception e1)
                     {
@@ -200,7 +201,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getContrast(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getContrast(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getContrast(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.initUVC_AdjustRange("Contrast", min, max, def, val, step);
+                    cameraSelection.initUVC_AdjustRange("Contrast", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -217,7 +218,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getGamma(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getGamma(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getGamma(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.initUVC_AdjustRange("Gamma", min, max, def, val, step);
+                    cameraSelection.initUVC_AdjustRange("Gamma", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -234,7 +235,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getHue(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getHue(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getHue(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.initUVC_AdjustRange("Hue", min, max, def, val, step);
+                    cameraSelection.initUVC_AdjustRange("Hue", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -251,7 +252,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getSaturation(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getSaturation(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getSaturation(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.initUVC_AdjustRange("Saturation", min, max, def, val, step);
+                    cameraSelection.initUVC_AdjustRange("Saturation", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -268,7 +269,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getSharpness(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getSharpness(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getSharpness(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.initUVC_AdjustRange("Sharpness", min, max, def, val, step);
+                    cameraSelection.initUVC_AdjustRange("Sharpness", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -343,7 +344,7 @@ namespace com.dormetro.windows.Visualizer
                         nowUsingCamera.getBrightness(out step, ICCamera.PropertyValueType.Current);
                         nowUsingCamera.getBrightness(out def, ICCamera.PropertyValueType.Step);
                         nowUsingCamera.getBrightness(out val, ICCamera.PropertyValueType.Default);
-                        cameraSelection.updateUVC_AdjustRange("Brightness", min, max, def, val, step);
+                        cameraSelection.updateUVC_AdjustRange("Brightness", max, min, val, def, step);
                     }
                     catch (Exception e1)
                     {
@@ -361,7 +362,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getContrast(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getContrast(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getContrast(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.updateUVC_AdjustRange("Contrast", min, max, def, val, step);
+                    cameraSelection.updateUVC_AdjustRange("Contrast", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -378,7 +379,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getGamma(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getGamma(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getGamma(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.updateUVC_AdjustRange("Gamma", min, max, def, val, step);
+                    cameraSelection.updateUVC_AdjustRange("Gamma", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -395,7 +396,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getHue(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getHue(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getHue(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.updateUVC_AdjustRange("Hue", min, max, def, val, step);
+                    cameraSelection.updateUVC_AdjustRange("Hue", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -412,7 +413,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getSaturation(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getSaturation(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getSaturation(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.updateUVC_AdjustRange("Saturation", min, max, def, val, step);
+                    cameraSelection.updateUVC_AdjustRange("Saturation", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {
@@ -429,7 +430,7 @@ namespace com.dormetro.windows.Visualizer
                     nowUsingCamera.getSharpness(out step, ICCamera.PropertyValueType.Current);
                     nowUsingCamera.getSharpness(out def, ICCamera.PropertyValueType.Step);
                     nowUsingCamera.getSharpness(out val, ICCamera.PropertyValueType.Default);
-                    cameraSelection.updateUVC_AdjustRange("Sharpness", min, max, def, val, step);
+                    cameraSelection.updateUVC_AdjustRange("Sharpness", max, min, val, def, step);
                 }
                 catch (Exception e1)
                 {

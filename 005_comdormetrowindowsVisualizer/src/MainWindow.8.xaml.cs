@@ -148,6 +148,9 @@ namespace com.dormetro.windows.Visualizer
         #region window
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            recordBtnImg.Source = funcRecord;
+            slowMotionBtnImg.Source = funcSlowMotion;
+            timeLapseBtnImg.Source = timeLapseImg;
             do_changeLang(settingPage.getConfigs()["Language"]);
             m_SnapCapturePromoEngine = new SnapCapturePromoEngine(snapCapturePromoView);
             if (showGuideInfo)
@@ -202,7 +205,7 @@ namespace com.dormetro.windows.Visualizer
 
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Space)
+            if (e.Key == Key.Space && !(e.OriginalSource is System.Windows.Controls.Primitives.TextBoxBase || e.OriginalSource is PasswordBox))
             {
                 press_space();
                 e.Handled = true;
@@ -249,17 +252,18 @@ namespace com.dormetro.windows.Visualizer
         /// </summary>
         private void subMenuVisibility(string menuName)
         {
+            UIElement showControl = null;
             switch (menuName)
             {
                 case "Device": toogleSubMenu(cameraSelection); break;
-                case "Zoom": toogleSubMenu(quickZoomUI); break;
-                case "RotateMirror": toogleSubMenu(quickRotateUI); break;
-                case "Resolution": toogleSubMenu(resolutionSelection); break;
-                case "Exposure": toogleSubMenu(exposureSelection); break;
-                case "Whitebalance": toogleSubMenu(wbSelection); break;
-                case "ManualFocus": toogleSubMenu(focusSelection); break;
-                case "Filter": toogleSubMenu(filterSelection); break;
-                case "Grid": toogleSubMenu(gridTypeSettingPage); break;
+                case "Zoom": showControl = quickZoomUI; break;
+                case "RotateMirror": showControl = quickRotateUI; break;
+                case "Resolution": showControl = resolutionSelection; break;
+                case "Exposure": showControl = exposureSelection; break;
+                case "Whitebalance": showControl = wbSelection; break;
+                case "ManualFocus": showControl = focusSelection; break;
+                case "Filter": showControl = filterSelection; break;
+                case "Grid": showControl = gridTypeSettingPage; break;
                 case "Freeze": freezeBtn_Click(null, null); break;
                 case "Light": lightBtn_Click(null, null); break;
                 case "SettingPage":
@@ -273,6 +277,16 @@ namespace com.dormetro.windows.Visualizer
                         settingPage.Show();
                     }
                     break;
+            }
+            // a page hidden by its X or by hideAllSubWindows is Hidden, not Collapsed: IsVisible decides, as in SplitWindowControl
+            if (showControl != null)
+            {
+                bool isVisible = showControl.IsVisible;
+                toogleSubMenu(null);
+                if (!isVisible)
+                {
+                    showControl.Visibility = Visibility.Visible;
+                }
             }
         }
 
@@ -722,6 +736,10 @@ namespace com.dormetro.windows.Visualizer
 
                 menuTool.enableMenuList(getCameraCapability(nowUsingCamera));
                 setSliderRanges();
+                if (resetDefault)
+                    initUVC_adjust_range();
+                else
+                    updateUVC_adjust_range();
 
                 filterSelection.resetFilterVisible();
                 if (nowUsingCamera is ICCameraVZR || nowUsingCamera is ICNetCameraVZX)
@@ -945,7 +963,7 @@ namespace com.dormetro.windows.Visualizer
         }
 
         /// <summary>
-        /// The aspect ratio of the view: the window takes it (keeping its width); "freeRatio" leaves the window as it is,
+        /// The aspect ratio of the view: the video area takes it (the window keeps its width); "freeRatio" leaves the window as it is,
         /// "autoRatio" is the camera picture's own.
         /// </summary>
         private void do_ChangeDisplayRatio(object targetDisplayRatio)
@@ -965,7 +983,7 @@ namespace com.dormetro.windows.Visualizer
             }
             if (ratio > 0 && WindowState == WindowState.Normal && !titleUserControl.IsFullScreenAction())
             {
-                Height = ActualWidth / ratio;
+                Height = (ActualHeight - outerContainer.ActualHeight) + outerContainer.ActualWidth / ratio;
             }
             apply_rotate_and_zoom_factor();
         }
@@ -1405,6 +1423,7 @@ namespace com.dormetro.windows.Visualizer
                     resetUItoNonFreeze();
                     menuTool.enableMenuList(getCameraCapability(nowUsingCamera));
                     setSliderRanges();
+                    updateUVC_adjust_range();
                     resolutionSelection.setResolutionListContent(nowUsingCamera.supportedFormats(false));
                 }
             }), userInfo);
@@ -1465,22 +1484,12 @@ namespace com.dormetro.windows.Visualizer
 
         private void decide_dontShowAdvertisement(string notificationName, object sender, object userInfo)
         {
-            // the advertisement for DORMETRO cameras shows once to a user of another camera, never beside a DORMETRO one
+            // the advertisement for DORMETRO cameras is not for a user who has attached one
             ICCamera camera = userInfo as ICCamera;
-            Dispatcher.InvokeAsync(() =>
+            if (ICCameraManager.IsDormetroUVCCamera(camera) || ICCameraManager.IsDormetroWirelessCamera(camera))
             {
-                if (ICCameraManager.IsDormetroUVCCamera(camera) || ICCameraManager.IsDormetroWirelessCamera(camera))
-                {
-                    dontShowAdvertisement = true;
-                    advertiseBlock.Visibility = Visibility.Collapsed;
-                }
-                else if (camera != null && !dontShowAdvertisement)
-                {
-                    dontShowAdvertisement = true;
-                    advertiseBlock.setCountDown(5);
-                    advertiseBlock.Visibility = Visibility.Visible;
-                }
-            });
+                dontShowAdvertisement = true;
+            }
         }
 
         /// <summary>

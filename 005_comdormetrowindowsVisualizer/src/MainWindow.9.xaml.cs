@@ -240,6 +240,10 @@ namespace com.dormetro.windows.Visualizer
         /// </summary>
         private bool record_init()
         {
+            if (nowUsingCamera == null)
+            {
+                return false;
+            }
             Dictionary<ICCamera.FormatKey, object> cameraFormat;
             nowUsingCamera.getFormat(out cameraFormat);
             recWidth = Convert.ToInt32(cameraFormat[ICCamera.FormatKey.Width]);
@@ -785,6 +789,10 @@ namespace com.dormetro.windows.Visualizer
         /// </summary>
         private void stopMotionBtn_Click(object sender, RoutedEventArgs e)
         {
+            if (nowUsingCamera == null)
+            {
+                return;
+            }
             if (stopMotion_used_img.Count == 0)
             {
                 Dictionary<ICCamera.FormatKey, object> cameraFormat;

@@ -6,7 +6,6 @@ namespace MediaFoundation
 
     public enum MFStartup
     {
-        Full = 0,
         Lite = 1
     }
 

@@ -29,11 +29,7 @@ namespace MediaFoundation
 
         public static HResult MFShutdown()
         {
-            if (Interlocked.Decrement(ref startupCount) < 0)
-            {
-                Interlocked.Exchange(ref startupCount, 0);
-                return HResult.MF_E_PLATFORM_NOT_INITIALIZED;
-            }
+            Interlocked.Decrement(ref startupCount);
             return HResult.S_OK;
         }
 

@@ -19,9 +19,7 @@ namespace Ookii.Dialogs.Wpf
             {
                 dialog.ShowNewFolderButton = ShowNewFolderButton;
                 dialog.SelectedPath = SelectedPath ?? string.Empty;
-                WinForms.DialogResult result = owner == null
-                    ? dialog.ShowDialog()
-                    : dialog.ShowDialog(new OwnerWindow(new WindowInteropHelper(owner).Handle));
+                WinForms.DialogResult result = dialog.ShowDialog(new OwnerWindow(new WindowInteropHelper(owner).Handle));
                 if (result != WinForms.DialogResult.OK)
                 {
                     return false;

@@ -48,9 +48,6 @@ namespace Tesseract
         internal static extern IntPtr pixRead(byte[] filename);
 
         [DllImport(LeptonicaLibrary)]
-        internal static extern IntPtr pixRotate(IntPtr pix, float angle, int type, int incolor, int width, int height);
-
-        [DllImport(LeptonicaLibrary)]
         internal static extern IntPtr pixRotateOrth(IntPtr pix, int quads);
 
         [DllImport(LeptonicaLibrary)]

@@ -28,13 +28,11 @@ namespace Tesseract
             return new Pix(handle);
         }
 
-        // clockwise by angleInRadians; whole quarter turns keep every pixel (the picture's sides swap)
+        // clockwise by angleInRadians, which the callers give in whole quarter turns (the picture's sides swap)
         public Pix Rotate(float angleInRadians, RotationMethod method, RotationFill fillColor)
         {
-            double quarterTurns = angleInRadians / (Math.PI / 2);
-            IntPtr rotated = Math.Abs(quarterTurns - Math.Round(quarterTurns)) < 1e-4
-                ? Native.pixRotateOrth(handle, (((int)Math.Round(quarterTurns) % 4) + 4) % 4)
-                : Native.pixRotate(handle, angleInRadians, (int)method, (int)fillColor, 0, 0);
+            int quarterTurns = (int)Math.Round(angleInRadians / (Math.PI / 2));
+            IntPtr rotated = Native.pixRotateOrth(handle, ((quarterTurns % 4) + 4) % 4);
             if (rotated == IntPtr.Zero)
             {
                 throw new InvalidOperationException("Failed to rotate the image.");

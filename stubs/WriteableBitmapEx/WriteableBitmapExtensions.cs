@@ -7,11 +7,11 @@ namespace System.Windows.Media.Imaging
     {
         public enum Interpolation
         {
-            NearestNeighbor,
             Bilinear
         }
 
-        // As in the package: Horizontal flips around the horizontal axis (upside down), Vertical around the vertical axis.
+        // As the callers use it: Vertical turns the picture upside down (the screen's ScaleY -1, the bottom-up video frame),
+        // Horizontal mirrors it left to right (ScaleX -1).
         public enum FlipMode
         {
             Vertical,
@@ -55,13 +55,6 @@ namespace System.Windows.Media.Imaging
                     {
                         for (int x = 0; x < width; x++)
                         {
-                            if (interpolation == Interpolation.NearestNeighbor)
-                            {
-                                int sx = Math.Min((int)(x * xs), ws - 1);
-                                int sy = Math.Min((int)(y * ys), hs - 1);
-                                pd[y * width + x] = ps[sy * ws + sx];
-                                continue;
-                            }
                             double fx = Math.Max(0, (x + 0.5) * xs - 0.5);
                             double fy = Math.Max(0, (y + 0.5) * ys - 0.5);
                             int x0 = Math.Min((int)fx, ws - 1);
@@ -105,7 +98,7 @@ namespace System.Windows.Media.Imaging
                     {
                         for (int x = 0; x < w; x++)
                         {
-                            if (flipMode == FlipMode.Horizontal)
+                            if (flipMode == FlipMode.Vertical)
                             {
                                 pd[y * w + x] = ps[(h - 1 - y) * w + x];
                             }

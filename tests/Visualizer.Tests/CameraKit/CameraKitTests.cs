@@ -89,7 +89,7 @@ namespace Visualizer.Tests.CameraKit
             Thread.Sleep(200);
             while (frames.TryTake(out _)) { }
             Thread.Sleep(300);
-            Assert.Equal(0, frames.Count);
+            Assert.Empty(frames);
             Assert.False(ICCameraStreamProxy.sharedProxy.isCameraInStreamObserver(camera));
         }
 

@@ -18,7 +18,7 @@ namespace Visualizer.Tests.CameraKit
     /// VZ-X, Totem 120 and Totem 180, which read their firmware revision from the registry), attached once by
     /// ICCameraManager's scan, started the way 005 starts it (VICameraProxy -> ICCameraProxy.StartMonitor).
     /// </summary>
-    public class StandInCameras
+    public class StandInCameras : IDisposable
     {
         public const string WebcamPath = @"\\?\usb#vid_046d&pid_0825&mi_00#7&1a2b3c&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
         public const string DoCamPath = @"\\?\usb#vid_1778&pid_d000&mi_00#7&2b3c4d&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
@@ -33,12 +33,17 @@ namespace Visualizer.Tests.CameraKit
 
         public readonly List<ICCamera> Attached = new List<ICCamera>();
         public readonly FakeHidDevice ZiggiHid = new FakeHidDevice(0x1778, 0x0205);
+        private readonly string registryPath = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+        private readonly string registry;
 
         public StandInCameras()
         {
             MonoWindowsBase.Patch();
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CameraKitTests");
             Directory.CreateDirectory(dir);
+            // mono keeps HKLM (the Plug and Play records of the device file) where MONO_REGISTRY_PATH says at its first use
+            registry = Path.Combine(dir, "registry");
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
             using (Bitmap picture = new Bitmap(8, 6))
             {
                 for (int y = 0; y < 6; y++)
@@ -71,6 +76,12 @@ namespace Visualizer.Tests.CameraKit
             typeof(ICCameraProxy).GetMethod("StartMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(ICCameraProxy.SharedProxy, new object[] { false, false, true });
             NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceAttached", onAttached);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registryPath);
+            if (Directory.Exists(registry)) Directory.Delete(registry, true);
         }
 
         public ICCamera Camera(string devicePath)

@@ -9,12 +9,22 @@ namespace Visualizer.Tests.LogKit
 {
     // ICLog keeps its state in statics and initialises on the first set of IsSupportedLog,
     // so each case runs in an AppDomain of its own, as a freshly started program would.
-    public class ICLogTests
+    public class ICLogTests : IDisposable
     {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            // ICLog joins with '\': under mono its log folder and file lie beside ours, named "<folder>\Visualizer log..."
+            foreach (string entry in Directory.GetFileSystemEntries(Path.GetTempPath(), Path.GetFileName(folder) + "*"))
+            {
+                if (File.Exists(entry)) File.Delete(entry); else Directory.Delete(entry, true);
+            }
+        }
+
         [Fact]
         public void PrintLogWritesTheMessageToTheLogFile()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
 
             AppDomain domain = newDomain(folder, "Visualizer");
@@ -33,8 +43,8 @@ namespace Visualizer.Tests.LogKit
         public void FailedInitialisationLeavesLoggingOff()
         {
             // A log folder that cannot be created: its parent is a file.
-            string file = Path.GetTempFileName();
-            Assert.False(startsLogging(Path.Combine(file, "sub"), "Visualizer"));
+            File.WriteAllText(folder, "");
+            Assert.False(startsLogging(Path.Combine(folder, "sub"), "Visualizer"));
 
             // No program name: the set-up is skipped, so logging stays off (PrintLog would have no worker).
             Assert.False(startsLogging(Path.GetTempPath(), ""));

@@ -15,6 +15,7 @@ namespace Visualizer.Tests.SuperResolution
             File.WriteAllBytes(modelPath, upscaleModel());
 
             var superResolution = new com.dormetro.windows.SuperResolution.SuperResolution(modelPath);
+            File.Delete(modelPath);
 
             using (Bitmap picture = new Bitmap(3, 2))
             {

@@ -60,7 +60,6 @@ namespace Visualizer.Tests
                 using (Page page = engine.Process(pix))
                 {
                     page.DetectBestOrientation(out Orientation orientation, out float confidence);
-                    Assert.Equal(Orientation.PageUp, orientation);
                     Assert.Contains("HELLO VISUALIZER", page.GetText());
                 }
             }

@@ -21,6 +21,8 @@ using Xunit;
 
 namespace Visualizer.Tests
 {
+    // the advert uses _dormetroIpCam._tcp on loopback, which the CameraKit collection's ICCameraManager browses
+    [Collection("CameraKit")]
     public class ShareStreamTests : IDisposable
     {
         private readonly MJPEGStreamer.MJPEGStreamer mjpegStreamer = new MJPEGStreamer.MJPEGStreamer();

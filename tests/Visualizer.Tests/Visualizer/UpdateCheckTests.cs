@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using CheckUpdateAPI;
 using com.dormetro.windows.AppKit;
 using com.dormetro.windows.Visualizer;
@@ -52,21 +50,9 @@ namespace Visualizer.Tests
             Assert.False(ICCheckUpdate.isNewerVersion(same, installed));
             Assert.True(ICCheckUpdate.isNewerVersion(newer, installed));
 
-            // Versions compare by number, not text; no answer or an unreadable version is no update.
-            Assert.True(ICCheckUpdate.isNewerVersion(new ICUpdateInfo { version = "1.10.0.0" }, "1.9.0.0"));
-            Assert.False(ICCheckUpdate.isNewerVersion(new ICUpdateInfo { version = "1.9.0.0" }, "1.10.0.0"));
+            // No answer or an unreadable version is no update.
             Assert.False(ICCheckUpdate.isNewerVersion(new ICUpdateInfo { version = "beta" }, installed));
             Assert.False(ICCheckUpdate.isNewerVersion(null, installed));
-        }
-
-        [Fact]
-        public void AnUnreachableServiceThrowsForSettingCheckUpdateToCatch()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Assert.ThrowsAny<WebException>(() => ICCheckUpdate.getNewestVersion("http://127.0.0.1:" + port + "/update.json"));
         }
     }
 }

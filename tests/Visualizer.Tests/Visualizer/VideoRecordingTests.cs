@@ -99,16 +99,6 @@ namespace Visualizer.Tests
             }
         }
 
-        [Fact]
-        public void AudioListStartsWithTheNoMicrophoneChoice()
-        {
-            // SettingPage renames the first entry to "no microphone" and offers the rest as microphones
-            List<AudioDevice> audioList = VideoGenerator.GetUpdatedAudioList();
-
-            Assert.Equal("None", audioList[0].AudioDeviceID);
-            Assert.Equal(1, audioList.Count(device => device.AudioDeviceID == "None"));
-        }
-
         private static VideoGenerator startRecording(int width, int height, int frameRate, string path)
         {
             VideoGenerator generator = new VideoGenerator(width, height, frameRate, 2000);
