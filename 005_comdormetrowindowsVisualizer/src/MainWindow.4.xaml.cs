@@ -761,13 +761,13 @@ namespace com.dormetro.windows.Visualizer
                 }
                 else if (adjustItem == "PowerFrequency")
                 {
-                    if (value == 1)//60hz
-                    {
-                        nowUsingCamera.setFrequency(ICCamera.PowerlineFrequency.PowerlineFrequency_Hz60);
-                    }
-                    else if (value == 2)//50hz
+                    if (value == 1)//50hz
                     {
                         nowUsingCamera.setFrequency(ICCamera.PowerlineFrequency.PowerlineFrequency_Hz50);
+                    }
+                    else if (value == 2)//60hz
+                    {
+                        nowUsingCamera.setFrequency(ICCamera.PowerlineFrequency.PowerlineFrequency_Hz60);
 
                     }
                 }
