@@ -4,10 +4,10 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using com.dormetro.windows.CameraKit;
 using com.dormetro.windows.ToolKit;
 using com.dormetro.windows.USBLibrary;
+using com.dormetro.windows.Visualizer.VICameraKit;
 using HidSharp;
 using Xunit;
 
@@ -73,8 +73,7 @@ namespace Visualizer.Tests.CameraKit
             // As 005's VICameraProxy: StartMonitor(isSupportLog, isSupportPolling, isSupportedUPNP); no polling timer here;
             // mDNS browsing on the loopback interface only (the wireless tests announce their stand-in devices there).
             Wireless.Loopback.KeepMulticastOnLoopback();
-            typeof(ICCameraProxy).GetMethod("StartMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(ICCameraProxy.SharedProxy, new object[] { false, false, true });
+            VICameraProxy.SharedProxy.StartMonitor(false, false, true);
             NSNotificationCenter.defaultCenter.removeNotificationObserver("DeviceAttached", onAttached);
         }
 
