@@ -64,43 +64,10 @@ namespace com.dormetro.windows.Visualizer
                     }
                 }
 
-                string snapshotPath = settingPage.getSnapshotName();
-                if (snapshotPath == "") /// select path and save manually
+                string snapshotPath = chooseSavePath(".jpg", "JPEG Image|*.jpg");
+                if (snapshotPath == "")
                 {
-                    System.Windows.Forms.SaveFileDialog dialog = new System.Windows.Forms.SaveFileDialog();
-                    dialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                    string customPath = settingPage.getCustomPath();
-                    if (customPath == "")
-                    {
-                        if (recentFileSavePath != "")
-                        {
-                            dialog.InitialDirectory = recentFileSavePath;
-                        }
-                    }
-                    else
-                    {
-                        dialog.InitialDirectory = customPath;
-                    }
-                    dialog.DefaultExt = ".jpg";
-                    dialog.Filter = "JPEG Image|*.jpg";
-                    if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-                    {
-                        return;
-                    }
-                    recentFileSavePath = System.IO.Path.GetDirectoryName(dialog.FileName);
-                    snapshotPath = dialog.FileName;
-                }
-                else /// select folder path and save in default name
-                {
-                    snapshotPath += ".jpg";
-                    string uploadPath = settingPage.getCustomPath();
-                    if (uploadPath == "")
-                    {
-                        uploadPath = openSelectedFolder();
-                        if (uploadPath == "")
-                            return;
-                    }
-                    snapshotPath = Path.Combine(uploadPath, snapshotPath);
+                    return;
                 }
 
                 saveJPG(bmp, snapshotPath);
@@ -122,6 +89,53 @@ namespace com.dormetro.windows.Visualizer
         private void saveJPG(Bitmap bmp, string filePath)
         {
             bmp.Save(filePath, ICImageEncoder.GetEncoderInfo(ImageFormat.Jpeg), ICImageEncoder.EncoderParameterFormat());
+        }
+
+        /// <summary>
+        /// Where a file of this kind is saved, by the settings' rule (as split_snapshotBtn_Click and slowMotion_record_init):
+        /// no snapshot name -> the save dialog; else the name in the custom folder or a chosen one; "" when the user cancels.
+        /// </summary>
+        private string chooseSavePath(string ext, string filter = null)
+        {
+            string savePath = settingPage.getSnapshotName();
+            if (savePath == "") /// select path and save manually
+            {
+                System.Windows.Forms.SaveFileDialog dialog = new System.Windows.Forms.SaveFileDialog();
+                dialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                string customPath = settingPage.getCustomPath();
+                if (customPath == "")
+                {
+                    if (recentFileSavePath != "")
+                    {
+                        dialog.InitialDirectory = recentFileSavePath;
+                    }
+                }
+                else
+                {
+                    dialog.InitialDirectory = customPath;
+                }
+                dialog.DefaultExt = ext;
+                if (filter != null)
+                {
+                    dialog.Filter = filter;
+                }
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                {
+                    return "";
+                }
+                recentFileSavePath = System.IO.Path.GetDirectoryName(dialog.FileName);
+                return dialog.FileName;
+            }
+            string saveFolder = settingPage.getCustomPath(); /// select folder path and save in default name
+            if (saveFolder == "")
+            {
+                saveFolder = openSelectedFolder();
+                if (saveFolder == "")
+                {
+                    return "";
+                }
+            }
+            return Path.Combine(saveFolder, savePath + ext);
         }
 
         /// <summary>
@@ -201,7 +215,7 @@ namespace com.dormetro.windows.Visualizer
             hideMainFunctionSelection();
             if ((this.recordBtn.Tag as string) == "off")
             {
-                if (!record_init())
+                if (nowUsingCamera == null || !slowMotion_record_init(false))
                 {
                     return;
                 }
@@ -233,88 +247,6 @@ namespace com.dormetro.windows.Visualizer
                 this.recordPauseBtn.Visibility = Visibility.Hidden;
                 setFunctionListVisible(Visibility.Visible);
             }
-        }
-
-        /// <summary>
-        /// A normal recording, started as slowMotion_record_init starts a slow-motion one (factor 1, the recording bitrate).
-        /// </summary>
-        private bool record_init()
-        {
-            if (nowUsingCamera == null)
-            {
-                return false;
-            }
-            Dictionary<ICCamera.FormatKey, object> cameraFormat;
-            nowUsingCamera.getFormat(out cameraFormat);
-            recWidth = Convert.ToInt32(cameraFormat[ICCamera.FormatKey.Width]);
-            recHeight = Convert.ToInt32(cameraFormat[ICCamera.FormatKey.Height]);
-            recordStorageFile = "";
-            slowMotionRecordFactor = 1;
-            string videoFileName = settingPage.getSnapshotName();
-            string videoExt = recWidth * recHeight > 4194304 ? ".wmv" : ".mp4";
-            if (videoFileName == "")
-            {
-                System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-                saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                string customPath = settingPage.getCustomPath();
-                if (customPath == "")
-                {
-                    if (recentFileSavePath != "")
-                    {
-                        saveFileDialog.InitialDirectory = recentFileSavePath;
-                    }
-                }
-                else
-                {
-                    saveFileDialog.InitialDirectory = customPath;
-                }
-                saveFileDialog.DefaultExt = videoExt;
-                if (saveFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-                {
-                    return false;
-                }
-                recentFileSavePath = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
-                videoFileName = saveFileDialog.FileName;
-            }
-            else
-            {
-                videoFileName += videoExt;
-                string saveFolder = settingPage.getCustomPath();
-                if (saveFolder == "")
-                {
-                    saveFolder = openSelectedFolder();
-                    if (saveFolder == "")
-                    {
-                        return false;
-                    }
-                }
-                videoFileName = Path.Combine(saveFolder, videoFileName);
-            }
-            recordStorageFile = videoFileName;
-            int frameRate = 30;
-            int bitrate = getVideoRecordingRate(recWidth, recHeight, settingPage.getBitrateOption());
-            mf_vg = new VideoGenerator(recWidth, recHeight, frameRate, bitrate);
-            mf_vg.isLive = false;
-            mf_vg.recordMsgDictionary = new Dictionary<VideoGenerator.image2videoSourceType, int>();
-            mf_vg.recordMsgDictionary.Add(VideoGenerator.image2videoSourceType.Camera, frameRate);
-            target_video_name = videoFileName;
-            if (this.recordMicBtn.Tag.ToString() == "off")
-            {
-                mf_vg.setAudioWork(false);
-            }
-            mf_vg.InitializSinkWriter_thread(target_video_name);
-            preFrameTime = DateTime.Now.Ticks;
-            totalPauseTime = 0;
-            recordingTotalSec = 0;
-            recordingTimer = new DispatcherTimer(DispatcherPriority.Send);
-            recordingTimer.Interval = new TimeSpan(0, 0, 1);
-            recordingTimer.Tick += new EventHandler(RecordingTimer_Tick);
-            recordingTimer.Start();
-            writeVideoFrameTimer = new System.Timers.Timer();
-            writeVideoFrameTimer.Interval = now_fps < 13 ? 60 : 20;
-            writeVideoFrameTimer.Elapsed += new ElapsedEventHandler(WriteVideoFrameTimer_Tick);
-            writeVideoFrameTimer.Start();
-            return true;
         }
 
         /// <summary>
@@ -837,32 +769,10 @@ namespace com.dormetro.windows.Visualizer
             int width = (stopMotion_used_img[0] as WriteableBitmap).PixelWidth;
             int height = (stopMotion_used_img[0] as WriteableBitmap).PixelHeight;
             string videoExt = width * height > 4194304 ? ".wmv" : ".mp4";
-            string videoFileName = settingPage.getSnapshotName();
+            string videoFileName = chooseSavePath(videoExt);
             if (videoFileName == "")
             {
-                System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-                string customPath = settingPage.getCustomPath();
-                saveFileDialog.InitialDirectory = customPath != "" ? customPath : (recentFileSavePath != "" ? recentFileSavePath : Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
-                saveFileDialog.DefaultExt = videoExt;
-                if (saveFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-                {
-                    return;
-                }
-                recentFileSavePath = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
-                videoFileName = saveFileDialog.FileName;
-            }
-            else
-            {
-                string saveFolder = settingPage.getCustomPath();
-                if (saveFolder == "")
-                {
-                    saveFolder = openSelectedFolder();
-                    if (saveFolder == "")
-                    {
-                        return;
-                    }
-                }
-                videoFileName = Path.Combine(saveFolder, videoFileName + videoExt);
+                return;
             }
 
             VideoGenerator stopMotionGenerator = new VideoGenerator(width, height, fps, getVideoRecordingRate(width, height, exportStopMotionDialog.getStopmotionBitrateOption()));

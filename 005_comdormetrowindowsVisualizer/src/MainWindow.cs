@@ -529,14 +529,15 @@ namespace com.dormetro.windows.Visualizer
             }
         }
 
-        private bool slowMotion_record_init()
+        // isSlowMotion false: a normal recording (factor 1, the recording bitrate), started by recordBtn_Click
+        private bool slowMotion_record_init(bool isSlowMotion = true)
         {
             Dictionary<ICCamera.FormatKey, object> cameraFormat;
             nowUsingCamera.getFormat(out cameraFormat);
             recWidth = Convert.ToInt32(cameraFormat[ICCamera.FormatKey.Width]);
             recHeight = Convert.ToInt32(cameraFormat[ICCamera.FormatKey.Height]);
             recordStorageFile = "";
-            slowMotionRecordFactor = int.Parse(settingPage.getConfigs()["SlowMotionRate"]);
+            slowMotionRecordFactor = isSlowMotion ? int.Parse(settingPage.getConfigs()["SlowMotionRate"]) : 1;
             string videoFileName = settingPage.getSnapshotName();
             int frameRate, bitrate;
             if (videoFileName == "")
@@ -593,7 +594,7 @@ namespace com.dormetro.windows.Visualizer
             }
             recordStorageFile = videoFileName;
             frameRate = 30;
-            bitrate = getVideoRecordingRate(recWidth, recHeight, settingPage.getSlowMotionBitrateOption());
+            bitrate = getVideoRecordingRate(recWidth, recHeight, isSlowMotion ? settingPage.getSlowMotionBitrateOption() : settingPage.getBitrateOption());
             mf_vg = new VideoGenerator(recWidth, recHeight, frameRate / slowMotionRecordFactor, bitrate);
             mf_vg.isLive = false;
             mf_vg.recordMsgDictionary = new Dictionary<VideoGenerator.image2videoSourceType, int>();
