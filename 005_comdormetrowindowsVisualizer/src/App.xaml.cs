@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows;
 using com.dormetro.windows.AppKit;
 using com.dormetro.windows.LogKit;
@@ -16,8 +17,10 @@ namespace com.dormetro.windows.Visualizer
 
             ICWpfSingleInstance.Make(ProjectInfo.prjName, this);
 
+            // the log: <local application data>\DORMETRO\Visualizer log\<date>.log, beside the program's other files
             ICLog.AppName = ProjectInfo.prjName;
-            ICLog.IsSupportedLog = false;
+            ICLog.LogFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DORMETRO");
+            ICLog.IsSupportedLog = true;
 
             Version osVersion = Environment.OSVersion.Version;
             MainCenterControl.sharedSingleInstance.readyToStartApp(osVersion.Major + "." + osVersion.Minor, Environment.Is64BitOperatingSystem ? "64" : "32");

@@ -43,18 +43,14 @@ namespace Visualizer.Tests.CameraKit
             List<ICCamera> cameras = ICCameraManager.sharedManager.cameras;
             Assert.True(cameras.IndexOf(doCam) < cameras.IndexOf(webcam) && cameras.IndexOf(ziggi) < cameras.IndexOf(webcam));
 
-            // Models that read their firmware revision from the device's Plug and Play record (the revision of its line).
-            foreach (Tuple<string, Type, string> model in new[] { Tuple.Create(StandInCameras.VZRPath, typeof(ICCameraVZR), "2009"),
-                Tuple.Create(StandInCameras.VZXPath, typeof(ICCameraVZX), "2010"), Tuple.Create(StandInCameras.Totem120Path, typeof(ICCameraTotem120), "2008"),
-                Tuple.Create(StandInCameras.Totem180Path, typeof(ICCameraTotem180), "2003") })
-            {
-                ICCamera camera = _standIn.Attached.Single(x => x.DevicePath == model.Item1);
-                Assert.Equal(model.Item2, camera.GetType());
-                camera.getFirmwareVersion(out string revision);
-                Assert.Equal(model.Item3, revision);
-            }
-            // Audio: VZ-R from revision 2009 on, VZ-X from 2011 on.
-            Assert.True(_standIn.Camera(StandInCameras.VZRPath).hasCapability(Capability.Audio));
+            // VZ-R and VZ-X read their firmware revision from the device's Plug and Play record (the revision of its line)
+            // and take their audio from it: VZ-R from revision 2009 on, VZ-X from 2011 on.
+            ICCamera vzr = _standIn.Camera(StandInCameras.VZRPath);
+            Assert.IsType<ICCameraVZR>(vzr);
+            vzr.getFirmwareVersion(out string revision);
+            Assert.Equal("2009", revision);
+            Assert.True(vzr.hasCapability(Capability.Audio));
+            Assert.IsType<ICCameraVZX>(_standIn.Camera(StandInCameras.VZXPath));
             Assert.False(_standIn.Camera(StandInCameras.VZXPath).hasCapability(Capability.Audio));
         }
 

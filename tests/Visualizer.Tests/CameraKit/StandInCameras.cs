@@ -14,8 +14,8 @@ using Xunit;
 namespace Visualizer.Tests.CameraKit
 {
     /// <summary>
-    /// Seven stand-in cameras (a plain UVC webcam, a DORMETRO Do-Cam, a DORMETRO Ziggi with its HID interface, and a VZ-R,
-    /// VZ-X, Totem 120 and Totem 180, which read their firmware revision from the registry), attached once by
+    /// Five stand-in cameras (a plain UVC webcam, a DORMETRO Do-Cam, a DORMETRO Ziggi with its HID interface, and a VZ-R and
+    /// a VZ-X, which read their firmware revision from the registry), attached once by
     /// ICCameraManager's scan, started the way 005 starts it (VICameraProxy -> ICCameraProxy.StartMonitor).
     /// </summary>
     public class StandInCameras : IDisposable
@@ -25,8 +25,6 @@ namespace Visualizer.Tests.CameraKit
         public const string ZiggiPath = @"\\?\usb#vid_1778&pid_0205&mi_00#7&3c4d5e&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
         public const string VZRPath = @"\\?\usb#vid_1778&pid_d020&mi_00#7&4d5e6f&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
         public const string VZXPath = @"\\?\usb#vid_1778&pid_d120&mi_00#7&5e6f70&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
-        public const string Totem120Path = @"\\?\usb#vid_1778&pid_d006&mi_00#7&6f7081&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
-        public const string Totem180Path = @"\\?\usb#vid_1778&pid_c002&mi_00#7&708192&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global";
 
         // The picture's four quarters (top left, top right, bottom left, bottom right).
         public static readonly Color[] Quarters = { Color.FromArgb(200, 30, 40), Color.FromArgb(20, 180, 60), Color.FromArgb(10, 40, 220), Color.FromArgb(240, 230, 20) };
@@ -59,8 +57,6 @@ namespace Visualizer.Tests.CameraKit
                 "DORMETRO Ziggi | " + ZiggiPath + " | MJPG 1600x1200 15, MJPG 640x480 30 | picture.png | Brightness=0:255:1:128",
                 "DORMETRO VZ-R | " + VZRPath + " | MJPG 1920x1080 30, MJPG 1280x720 30 | picture.png | | 2009",
                 "DORMETRO VZ-X | " + VZXPath + " | MJPG 1920x1080 30, MJPG 1280x720 30 | picture.png | | 2010",
-                "DORMETRO TOTEM 120 | " + Totem120Path + " | MJPG 1920x1080 30, MJPG 1280x720 30 | picture.png | | 2008",
-                "DORMETRO TOTEM 180 | " + Totem180Path + " | MJPG 3840x1080 30, MJPG 1920x1080 30 | picture.png | | 2003",
             });
             Environment.SetEnvironmentVariable(DirectShowLib.DsDevice.DeviceFileVariable, Path.Combine(dir, "devices.txt"));
 

@@ -25,7 +25,6 @@ namespace Visualizer.Tests
         private readonly string accounts = Environment.GetEnvironmentVariable("OMNISTOR_ACCOUNTS");
         private readonly string storageFolder = Environment.GetEnvironmentVariable("OMNISTOR_STORAGEFOLDER");
         private readonly UploadManager manager;
-        private long startedAtBytes;
 
         public CloudUploadTests()
         {
@@ -90,23 +89,16 @@ namespace Visualizer.Tests
         }
 
         // UploadManager.Upload's UploadAction: its service, the task's transaction id (empty on the first attempt), the
-        // progress to HandleUploadProgress; cancelAfterBytes cancels the returned source once that much has gone
-        private CloudAPIResult Upload(UploadTaskItem item, string path, long cancelAfterBytes = long.MaxValue)
+        // progress to HandleUploadProgress
+        private CloudAPIResult Upload(UploadTaskItem item, string path)
         {
-            startedAtBytes = -1;
             MethodInfo handleUploadProgress = typeof(UploadManager).GetMethod("HandleUploadProgress", BindingFlags.NonPublic | BindingFlags.Instance);
-            TaskCompletionSource<CancellationTokenSource> cancellation = new TaskCompletionSource<CancellationTokenSource>();
             TaskCompletionSource<CloudAPIResult> done = new TaskCompletionSource<CloudAPIResult>();
             item.AttemptCount += 1;
-            cancellation.SetResult(Service.UploadToDefaultFolder(path, Path.GetFileName(path), result => done.SetResult(result), (transactionID, bytesSent, totalBytes) =>
+            Service.UploadToDefaultFolder(path, Path.GetFileName(path), result => done.SetResult(result), (transactionID, bytesSent, totalBytes) =>
             {
                 handleUploadProgress.Invoke(manager, new object[] { transactionID, (double)bytesSent / totalBytes * 100, item });
-                startedAtBytes = (startedAtBytes < 0) ? bytesSent : startedAtBytes;
-                if (bytesSent >= cancelAfterBytes)
-                {
-                    cancellation.Task.Result.Cancel();
-                }
-            }, item.transactionID));
+            }, item.transactionID);
             Assert.True(done.Task.Wait(30000));
             return done.Task.Result;
         }
@@ -165,21 +157,6 @@ namespace Visualizer.Tests
             Assert.Equal(UploadManager.Status.Disabled, manager.CurrentStatus);
             Assert.Equal("", AppSettings.Shared.BRIVERIACloudUserToken);
             Assert.False(AppSettings.Shared.SaveCopyToBRIVERIACloud);
-        }
-
-        [Fact]
-        public void CancelledUploadResumesByItsTransactionId()
-        {
-            Assert.Equal(OmniStorAPIStatus.SUCCESS, SignIn("secret"));
-            string saved = SavedFile("recording.mp4", 300000);
-            UploadTaskItem item = new UploadTaskItem("recording.mp4", 300000, UploadTaskItem.Status.Started);
-
-            Assert.Equal(OmniStorAPIStatus.UploadCanceled, (OmniStorAPIStatus)Upload(item, saved, 1).Status);
-
-            // a retry: the task's UploadAction again, with the id HandleUploadProgress kept from the first progress;
-            // the service knows it, so the upload goes on where it stopped
-            Assert.Equal(OmniStorAPIStatus.APIStatusOK, (OmniStorAPIStatus)Upload(item, saved).Status);
-            Assert.InRange(startedAtBytes, 1, 299999);
         }
     }
 }

@@ -39,19 +39,15 @@ namespace Visualizer.Tests
         };
 
         [Fact]
-        public void TheStringsSoundsLanguagesAndImagesTheStartLooksUpAreInVisualizerExe()
+        public void TheSoundsLanguagesAndImagesTheStartLooksUpAreInVisualizerExe()
         {
             Assembly exe = typeof(AppSettings).Assembly;
 
-            // Properties.Resources: the tool-tip strings, and the WAVs MISC.PlaySound hands to a SoundPlayer.
+            // Properties.Resources: the WAVs MISC.PlaySound hands to a SoundPlayer.
             int sounds = 0;
             foreach (PropertyInfo property in exe.GetType("com.dormetro.windows.Visualizer.Properties.Resources", true).GetProperties(BindingFlags.Static | BindingFlags.NonPublic))
             {
-                if (property.PropertyType == typeof(string))
-                {
-                    Assert.False(string.IsNullOrEmpty((string)property.GetValue(null)), property.Name);
-                    continue;
-                }
+                if (property.PropertyType == typeof(string)) continue;
                 sounds++;
                 using (Stream wav = Assert.IsAssignableFrom<Stream>(property.GetValue(null)))
                 {

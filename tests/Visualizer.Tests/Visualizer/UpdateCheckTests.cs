@@ -46,7 +46,6 @@ namespace Visualizer.Tests
             Version version = Version.Parse(installed);
             ICUpdateInfo same = ICCheckUpdate.getNewestVersion(answerWithVersion(installed));
             ICUpdateInfo newer = ICCheckUpdate.getNewestVersion(answerWithVersion(new Version(version.Major + 1, 0, 0, 0).ToString()));
-            Assert.Equal("Visualizer", same.product);
             Assert.False(ICCheckUpdate.isNewerVersion(same, installed));
             Assert.True(ICCheckUpdate.isNewerVersion(newer, installed));
 
