@@ -1,10 +1,11 @@
 using System;
+using System.Collections.Specialized;
 using System.Windows;
 
 namespace com.dormetro.windows.Visualizer
 {
     /// <summary>
-    /// MainWindow's services: the share stream's MJPEG server, the SnapCapture promotion, the BRIVERIA cloud upload button.
+    /// MainWindow's services: the share stream's MJPEG server, the SnapCapture promotion, the BRIVERIA cloud upload button and list.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -70,6 +71,32 @@ namespace com.dormetro.windows.Visualizer
             {
                 UploadingPopover.Visibility = Visibility.Collapsed;
             }
+        }
+
+        // the upload list's actions: an item's retry / cancel, the list's retry all / cancel all / clear, UploadManager's each
+        private void uploadListActionBtn_Click(object sender, RoutedEventArgs e)
+        {
+            FrameworkElement button = (FrameworkElement)sender;
+            switch (button.Tag.ToString())
+            {
+                case "retry": UploadManager.Shared.Retry((UploadTaskItem)button.DataContext); break;
+                case "cancel": UploadManager.Shared.Cancel((UploadTaskItem)button.DataContext); break;
+                case "retryAll": UploadManager.Shared.RetryAll(); break;
+                case "cancelAll": UploadManager.Shared.CancelAll(); break;
+                case "clear": UploadManager.Shared.ClearInactiveItems(); break;
+            }
+        }
+
+        // retry all, cancel all and clear follow the list: UploadManager's Has... after each item or status change
+        private void UploadTaskItems_Changed(object sender, EventArgs e)
+        {
+            foreach (UploadTaskItem item in (e as NotifyCollectionChangedEventArgs)?.NewItems ?? new UploadTaskItem[0])
+            {
+                item.PropertyChanged += UploadTaskItems_Changed;
+            }
+            retryAllUploadsBtn.IsEnabled = UploadManager.Shared.HasRetryableItems;
+            cancelAllUploadsBtn.IsEnabled = UploadManager.Shared.HasActiveItems;
+            clearUploadsBtn.IsEnabled = UploadManager.Shared.HasClearableItems;
         }
 
         // closing while files are uploading or have failed: quit only when the user says so

@@ -342,6 +342,7 @@ namespace com.dormetro.windows.Visualizer
             refreshPIP_position();
 
             UploadManager.Shared.taskItems.Clear();
+            UploadManager.Shared.taskItems.CollectionChanged += UploadTaskItems_Changed;
             NSNotificationCenter.defaultCenter.addNotificationObserver("CloudUploadStatusChanged", OnNotifyCloudUploadStatusChanged);
             NSNotificationCenter.defaultCenter.addNotificationObserver("CloudAuthorizationFailed", OnNotifyCloudAuthorizationFailed);
             this.Dispatcher.InvokeAsync(() =>
