@@ -113,21 +113,13 @@ namespace com.dormetro.windows.Visualizer
         }
 
         /// <summary>
-        /// set a target angle to Rotate
+        /// set a target angle to Rotate: turns the label's angle by it from where it stands (the point on RotateGrid's circle)
         /// </summary>
         public void setMoreAngle(double targetAngle)
         {
-            double r = 87.5;
+            double r = 100;
             double angle = targetAngle;
 
-            if (this.currAngle == 0)
-            {
-                tap_x = r + r * Math.Cos((double)(Math.PI * angle) / 180);
-                tap_y = r - r * Math.Sin((double)(Math.PI * angle) / 180);
-
-                refreshRotate();
-                return;
-            }
             int degree_angle = (int)(360 - this.currAngle + targetAngle) + 360;
             degree_angle = degree_angle % 360;
 
