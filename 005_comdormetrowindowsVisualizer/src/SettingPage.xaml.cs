@@ -406,6 +406,14 @@ namespace com.dormetro.windows.Visualizer
             this.Hide();
         }
 
+        // closed by its window's close box it only hides, as the other setting pages do: the settings button shows it again
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            e.Cancel = true;
+            this.Hide();
+        }
+
         private void closeSettingBtn_Click(object sender, RoutedEventArgs e)
         {
             configs["LiveBroadcastRTMPService"] = LiveBroadcastRtmpTextBox.Text;
