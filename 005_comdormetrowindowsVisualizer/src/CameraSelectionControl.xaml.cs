@@ -55,6 +55,9 @@ namespace com.dormetro.windows.Visualizer
             NSNotificationCenter.defaultCenter.addNotificationObserver("pairFail", refreshPairStatus);
 
             MISC.unifyGroupChildName(iDocCam_CamList);
+
+            // made after the cameras attached (a later window's split screen): list them as their attach does
+            if (ICCamerasManager.sharedManager.cameras.Count > 0) UpdateDevice("DeviceAttached", this, ICCamerasManager.sharedManager.cameras[0]);
         }
 
         public ComboBox getCameraList()
