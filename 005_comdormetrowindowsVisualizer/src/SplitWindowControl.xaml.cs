@@ -734,9 +734,9 @@ namespace com.dormetro.windows.Visualizer
                 if (m_mirrorType != (int)MainCenterControl.MirrorType.None)
                 {
                     if (m_mirrorType == (int)MainCenterControl.MirrorType.Horizontal)
-                        writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Horizontal);
-                    else if (m_mirrorType == (int)MainCenterControl.MirrorType.Vertical)
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Vertical);
+                    else if (m_mirrorType == (int)MainCenterControl.MirrorType.Vertical)
+                        writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Horizontal);
                     else if (m_mirrorType == (int)MainCenterControl.MirrorType.Both)
                     {
                         writeBitmp = writeBitmp.Flip(WriteableBitmapExtensions.FlipMode.Horizontal);
