@@ -488,7 +488,14 @@ namespace com.dormetro.windows.Visualizer
 
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            do_titleBarBtnClick("close");
+            // closed from the taskbar or with Alt+F4: the title bar's close path instead, whose quit closes the window (TimerToCloseWindow_Tick)
+            if (timerToCloseWindow == null)
+            {
+                e.Cancel = true;
+                do_titleBarBtnClick("close");
+                return;
+            }
+            Window_Closing(sender, e);
         }
 
         private bool do_titleBarBtnClick(string funcName)
