@@ -345,6 +345,7 @@ namespace com.dormetro.windows.Visualizer
             magnifierContainer.Visibility = Visibility.Collapsed;
             magnifierContainer.Background = new SolidColorBrush(Colors.Transparent);
             magnifierImage.Visibility = Visibility.Collapsed;
+            magnifierContainer.Clip = null;
 
             readingLine.Visibility = Visibility.Collapsed;
             readingLineRedDot.Visibility = Visibility.Visible;
@@ -535,6 +536,10 @@ namespace com.dormetro.windows.Visualizer
                 magnifierImage.Visibility = Visibility.Visible;
                 readingLine.Visibility = Visibility.Collapsed;
                 readingLineRedDot.Visibility = Visibility.Collapsed;
+                // the lens: a third of the view at its centre
+                this.UpdateLayout();
+                magnifierContainer.Clip = new RectangleGeometry(new Rect(magnifierContainer.ActualWidth / 3, magnifierContainer.ActualHeight / 3, magnifierContainer.ActualWidth / 3, magnifierContainer.ActualHeight / 3));
+                magnifierImage_ManipulationDelta(null, 0, 0);
                 
                 magnifierBtn.Focus();
             }

@@ -547,6 +547,8 @@ namespace com.dormetro.windows.Visualizer {
             tt.Y = diffY * zoomMag;
 
             this.magnifierTranslation = tt;
+            // magnified about the view's centre, moved by magnifierTranslation (the lens's centre to the view's), then back to the lens
+            magnifierZoom.RenderTransform = new TransformGroup { Children = { new ScaleTransform(zoomMag, zoomMag), tt, new TranslateTransform(-diffX, -diffY) } };
         }
 
 

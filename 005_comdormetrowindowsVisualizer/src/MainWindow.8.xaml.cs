@@ -174,6 +174,10 @@ namespace com.dormetro.windows.Visualizer
             readingLineRefresh();
             refreshReadingAidMask();
             refreshPIP_position();
+            if (magnifierImage.IsVisible)
+            {
+                magnifierImage_ManipulationDelta(null, 0, 0);
+            }
         }
 
         /// <summary>
