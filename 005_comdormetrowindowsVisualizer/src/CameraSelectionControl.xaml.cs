@@ -57,7 +57,8 @@ namespace com.dormetro.windows.Visualizer
             MISC.unifyGroupChildName(iDocCam_CamList);
 
             // made after the cameras attached (a later window's split screen): list them as their attach does
-            if (ICCamerasManager.sharedManager.cameras.Count > 0) UpdateDevice("DeviceAttached", this, ICCamerasManager.sharedManager.cameras[0]);
+            List<ICCamera> attached = ICCamerasManager.sharedManager.cameras;
+            if (attached.Count > 0) UpdateDevice("DeviceAttached", this, attached[0]);
         }
 
         public ComboBox getCameraList()
