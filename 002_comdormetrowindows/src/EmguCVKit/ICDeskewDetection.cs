@@ -27,7 +27,7 @@ namespace com.dormetro.windows.EmguCVKit
                 Mat cannyMat = new Mat();
                 CvInvoke.CvtColor(sourceMat, cannyMat, ColorConversion.Bgr2Gray);
                 CalculateDegree(cannyMat, out double degree1);
-                CheckReverse(cannyMat, degree, out bool isReverse);
+                CheckReverse(cannyMat, degree1, out bool isReverse);
                 degree = (int)(degree1 + (isReverse ? 180 : 0));
 
                 tmpImage?.Dispose();
@@ -179,7 +179,7 @@ namespace com.dormetro.windows.EmguCVKit
 
                         bboxs = new VectorOfRect(tmpRects);
                         //----
-                        VectorOfInt wHList = new VectorOfInt(bboxs.Size);
+                        VectorOfInt wHList = new VectorOfInt();
                         double areaAvg = 0;
 
                         for (int i = 0; i < bboxs.Size; i++)
@@ -189,6 +189,7 @@ namespace com.dormetro.windows.EmguCVKit
                             {
 
                                 areaAvg += bboxs[i].Width * bboxs[i].Height;
+                                wHList.Push(new int[] { bboxs[i].Height });
                                 continue;
                             }
 
