@@ -258,8 +258,8 @@ namespace com.dormetro.windows.EmguCVKit
                 sumOfCrossPy += (approxCurve[i].Y + approxCurve[j].Y) * cross;
                 sumOfCross += cross;
             }
-            double vx = sumOfCrossPx / (approxCurve.Length - 1) / sumOfCross;
-            double vy = sumOfCrossPy / (approxCurve.Length - 1) / sumOfCross;
+            double vx = sumOfCrossPx / 3 / sumOfCross;
+            double vy = sumOfCrossPy / 3 / sumOfCross;
 
             PointF TopLeftP = new PointF(-1, -1);
             PointF TopRightP = new PointF(-1, -1);
