@@ -255,11 +255,11 @@ namespace com.dormetro.windows.EmguCVKit
                     List<Point> RightDGroup = new List<Point>();
                     for (i = 0; i < RightGroup.Count; i++)
                     {
-                        if (top2.Y < RightGroup[i].Y)//比top2低的为RightTGroup组
+                        if (RightGroup[i].Y < top2.Y)//比top2高的为RightTGroup组
                         {
                             RightTGroup.Add(RightGroup[i]);
                         }
-                        else if (top2.Y > RightGroup[i].Y)
+                        else if (RightGroup[i].Y > top2.Y)
                         {
                             RightDGroup.Add(RightGroup[i]);
                         }
