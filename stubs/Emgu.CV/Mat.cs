@@ -87,6 +87,17 @@ namespace Emgu.CV
             get { return new Size(CvMat.Cols, CvMat.Rows); }
         }
 
+        public int NumberOfChannels
+        {
+            get { return CvMat.Channels(); }
+        }
+
+        /// <summary>The bytes from one row to the next.</summary>
+        public int Step
+        {
+            get { return (int)CvMat.Step(); }
+        }
+
         /// <summary>The address of the first pixel (of the region, for a ROI view).</summary>
         public IntPtr DataPointer
         {

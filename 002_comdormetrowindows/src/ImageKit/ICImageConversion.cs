@@ -51,17 +51,29 @@ namespace com.dormetro.windows.ImageKit
 
             if (bitmapSource != null)
             {
+                BitmapData bmpData = null;
                 try
                 {
                     bmp = new Bitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight);
-                    BitmapData bmpData = bmp.LockBits(new Rectangle(System.Drawing.Point.Empty, bmp.Size), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+                    bmpData = bmp.LockBits(new Rectangle(System.Drawing.Point.Empty, bmp.Size), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
                     bitmapSource.CopyPixels(System.Windows.Int32Rect.Empty, bmpData.Scan0, bmpData.Height * bmpData.Stride, bmpData.Stride);
                     bmp.UnlockBits(bmpData);
+                    bmpData = null;
 
                     bitmapSource = null;
                 }
                 catch (Exception ex)
                 {
+                    if (bmp != null)
+                    {
+                        if (bmpData != null)
+                        {
+                            bmp.UnlockBits(bmpData);
+                        }
+
+                        bmp.Dispose();
+                        bmp = null;
+                    }
                 }
             }
 
@@ -76,7 +88,7 @@ namespace com.dormetro.windows.ImageKit
         public static Bitmap BitmapSourceToBitmapMemory(BitmapSource bitmapSource)
         {
             Bitmap bmp;
-            using (MemoryStream outStream = new MemoryStream())
+            MemoryStream outStream = new MemoryStream();
             {
                 BitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapSource));
@@ -209,11 +221,16 @@ namespace com.dormetro.windows.ImageKit
                     mat.Rows,
                     96,
                     96,
-                    System.Windows.Media.PixelFormats.Pbgra32,
+                    mat.NumberOfChannels == 3 ? System.Windows.Media.PixelFormats.Bgr24 : System.Windows.Media.PixelFormats.Pbgra32,
                     null);
 
             bitmap.Lock();
-            CopyMemory(bitmap.BackBuffer, mat.DataPointer, 4 * mat.Rows * mat.Cols);
+            int rowBytes = mat.Cols * (bitmap.Format.BitsPerPixel / 8);
+            for (int y = 0; y < mat.Rows; y++)
+            {
+                CopyMemory(bitmap.BackBuffer + (y * bitmap.BackBufferStride), mat.DataPointer + (y * mat.Step), rowBytes);
+            }
+
             bitmap.AddDirtyRect(new System.Windows.Int32Rect(0, 0, mat.Cols, mat.Rows));
             bitmap.Unlock();
             return bitmap;
