@@ -234,7 +234,9 @@ namespace com.dormetro.windows.ImageKit
                 g.DrawImage(
                     bitmap,
                     (dsize.Width - width) / 2,
-                    (dsize.Height - height) / 2);
+                    (dsize.Height - height) / 2,
+                    width,
+                    height);
 
                 g.Flush();
             }
