@@ -94,7 +94,7 @@ namespace com.dormetro.windows.ImageKit
         /// <summary>
         /// A3 Ratio
         /// </summary>
-        private const double A3Ratio = 0.6642857142857143;
+        private const double A3Ratio = 0.7071428571428572;
 
         /// <summary>
         /// US Letter Ratio
