@@ -89,6 +89,11 @@ namespace com.dormetro.windows.LogKit
                 {Data, logInfo},
             };
 
+            if (_waitCallback == null || _autoWait == null)
+            {
+                return;
+            }
+
             ThreadPool.QueueUserWorkItem(_waitCallback, dictInfo);
 
             _autoWait.WaitOne();
@@ -99,6 +104,8 @@ namespace com.dormetro.windows.LogKit
             Dictionary<string, object> dictInfo = (Dictionary<string, object>) status;
             ThreadMode mode = (ThreadMode) dictInfo[LogType];
 
+            try
+            {
             switch (mode) 
             {
                 case ThreadMode.log:
@@ -116,8 +123,14 @@ namespace com.dormetro.windows.LogKit
                 default:
                     break;
             }
-
-            _autoWait.Set();
+            }
+            catch
+            {
+            }
+            finally
+            {
+                _autoWait.Set();
+            }
         }
 
         void WriteLogger(Hashtable logInfo) 
@@ -203,6 +216,11 @@ namespace com.dormetro.windows.LogKit
                 {LogType, ThreadMode.currentProcess}, 
             };
 
+            if (SharedLog == null || SharedLog._waitCallback == null)
+            {
+                return;
+            }
+
             ThreadPool.QueueUserWorkItem(SharedLog._waitCallback, dictInfo);
 
             SharedLog._autoWait.WaitOne();
@@ -210,6 +228,8 @@ namespace com.dormetro.windows.LogKit
 
         private void PrintCurrentProcess() 
         {
+            lock (_lockObject)
+            {
             StreamWriter sw = new StreamWriter(LogFilePath, true);
             sw.WriteLine(string.Format("======================================== Current Running Processes  ========================================"));
 
@@ -230,6 +250,7 @@ namespace com.dormetro.windows.LogKit
 
             sw?.Dispose();
             sw = null;
+            }
         }
     }
 }
