@@ -176,7 +176,7 @@ namespace DalriRia
                 {
                     if (i != p0 && i != p1 && i != c)
                     {
-                        if (square4points[d].X < square4points[i].X)
+                        if (d == p0 || square4points[d].X < square4points[i].X)
                         {
                             d = i;
                             break;

@@ -226,7 +226,7 @@ namespace DalriRia
                 {
                     if (j != top_left && j != top_right && j != p_first)
                     {
-                        if (square4points[p_second].X < square4points[j].X)
+                        if (p_second == top_left || square4points[p_second].X < square4points[j].X)
                         {
                             p_second = j;//find bottom_left
                             break;
