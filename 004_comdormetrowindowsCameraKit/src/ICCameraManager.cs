@@ -640,6 +640,7 @@ namespace com.dormetro.windows.CameraKit
                         {
                             for (int i = 0; i < _wlanClient.Interfaces.Length; i++)
                             {
+                                _wlanClient.Interfaces[i].WlanConnectionNotification -= ICCameraManager_WlanConnectionNotification;
                                 _wlanClient.Interfaces[i].WlanConnectionNotification += ICCameraManager_WlanConnectionNotification;
                             }
                             ScanIPCamera();
