@@ -127,7 +127,7 @@ namespace com.dormetro.windows.CameraKit
                         }
                         else
                         {
-                            getExposure(out value, type);
+                            value = 0;
                         }
                     }
                     else
@@ -414,7 +414,7 @@ namespace com.dormetro.windows.CameraKit
                     bool lockZoom = bool.Parse(lockList["LockZoom"].ToString());
                     bool lockRotate = bool.Parse(lockList["LockRotate"].ToString());
                     bool lockFocus = bool.Parse(lockList["LockFocus"].ToString());
-                    bool lockXmAutoTracking = bool.Parse(lockList["LockAI_Framing"].ToString());
+                    bool lockXmAutoTracking = Convert.ToBoolean(lockList["LockAI_Framing"]);
                     
                     _isCustomDeviceLockButton = (lockFilter || lockZoom || lockRotate || lockFocus || lockXmAutoTracking);
                     _lockDeviceButtons[camera]["LockFilter"] = lockFilter;
