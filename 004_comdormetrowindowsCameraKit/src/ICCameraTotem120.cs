@@ -315,8 +315,8 @@ namespace com.dormetro.windows.CameraKit
 
                     try
                     {
-                        UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CS_ID_CAMERA_SWITCH, GetMode, _pollingCommand, _pollingCommand.Length, ref _deviceHandle);
-                        var resultCamNumber = int.Parse(_pollingCommand[2].ToString());
+                        var resultCamNumber = (USB != null && UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CS_ID_CAMERA_SWITCH, GetMode, _pollingCommand, _pollingCommand.Length, ref _deviceHandle) == 0)
+                            ? int.Parse(_pollingCommand[2].ToString()) : nowUsingCamNumber;
                         if (resultCamNumber != nowUsingCamNumber)
                         {
 
@@ -1090,7 +1090,7 @@ namespace com.dormetro.windows.CameraKit
             object[] parameters = new object[] { this, null };
             method.Invoke(ICCameraProxy.SharedProxy, parameters);
 
-            if (parameters.Length > 0)
+            if (parameters[1] is Hashtable lockSettings && lockSettings.Count > 0)
             {
                 Hashtable result = (Hashtable)parameters[1];
                 if (result.Count > 0)
