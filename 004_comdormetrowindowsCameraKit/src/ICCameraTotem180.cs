@@ -163,7 +163,7 @@ namespace com.dormetro.windows.CameraKit
             var p = new object[] { this, null };
             mi.Invoke(ICCameraProxy.SharedProxy, p);
 
-            if (p.Length != 0)
+            if (p[1] is Hashtable lockSettings && lockSettings.Count > 0)
             {
                 var h = (Hashtable)p[1];
                 _lockAIFramming = false;
