@@ -202,7 +202,7 @@ namespace com.dormetro.windows.CameraKit
                                 {
                                     for (var i = 0; i < supportedDeviceFilters.Count; i++)
                                     {
-                                        if ((_pollingCommand[2] & 0x0f) == Convert.ToByte(i))
+                                        if ((_pollingCommand[2] & 0x0f) == DeviceFilterCode(supportedDeviceFilters[i]))
                                         {
                                             type = supportedDeviceFilters[i];
                                         }
@@ -211,7 +211,9 @@ namespace com.dormetro.windows.CameraKit
 
                                 if (_filterType != type)
                                 {
+                                    isLockFilter = false;
                                     setFilter(_filterType);
+                                    isLockFilter = true;
                                 }
                                 else
                                 {
@@ -553,7 +555,7 @@ namespace com.dormetro.windows.CameraKit
                                 {
                                     for (var i = 0; i < supportedDeviceFilters.Count; i++)
                                     {
-                                        if ((_pollingCommand[2] & 0x0f) == Convert.ToByte(i))
+                                        if ((_pollingCommand[2] & 0x0f) == DeviceFilterCode(supportedDeviceFilters[i]))
                                         {
                                             type = supportedDeviceFilters[i];
                                         }
@@ -1176,6 +1178,18 @@ namespace com.dormetro.windows.CameraKit
                 commandByte[2] |= 0x00;
             }
 
+            if (_firmwareVersion < 2000)
+            {
+                switch (value)
+                {
+                    case ICCamera.FilterType.Invert: commandByte[2] |= 0x01; break;
+                    case ICCamera.FilterType.YellowOnBlack: commandByte[2] |= 0x02; break;
+                    case ICCamera.FilterType.BlackWhite: commandByte[2] |= 0x03; break;
+                    case ICCamera.FilterType.InvertedBlackWhite: commandByte[2] |= 0x04; break;
+                    case ICCamera.FilterType.Sepia: commandByte[2] |= 0x05; break;
+                }
+            }
+            else
             switch (value)
             {
                 case ICCamera.FilterType.None:
@@ -1230,6 +1244,24 @@ namespace com.dormetro.windows.CameraKit
             }
 
             return ICCamera.CommandReturnValue.Failed;
+        }
+
+        private static int DeviceFilterCode(ICCamera.FilterType type)
+        {
+            switch (type)
+            {
+                case ICCamera.FilterType.None: return 0x00;
+                case ICCamera.FilterType.BlackWhite: return 0x01;
+                case ICCamera.FilterType.InvertedBlackWhite: return 0x02;
+                case ICCamera.FilterType.RedOnBlack: return 0x03;
+                case ICCamera.FilterType.YellowOnBlack: return 0x04;
+                case ICCamera.FilterType.YellowOnBlue: return 0x05;
+                case ICCamera.FilterType.WhiteOnBlue: return 0x06;
+                case ICCamera.FilterType.Invert: return 0x07;
+                case ICCamera.FilterType.Grayscale: return 0x08;
+                case ICCamera.FilterType.Sepia: return 0x09;
+                default: return -1;
+            }
         }
 
         private enum VideoType
@@ -1666,7 +1698,7 @@ namespace com.dormetro.windows.CameraKit
                 object[] getParams = { this, null };
                 getLockButton.Invoke(ICCameraProxy.SharedProxy, getParams);
 
-                if (getParams.Length != 0)
+                if (getParams[1] is Hashtable lockSettings && lockSettings.Count > 0)
                 {
                     var lockableButtons = (Hashtable)getParams[1];
                     if (lockableButtons.Count > 0)
