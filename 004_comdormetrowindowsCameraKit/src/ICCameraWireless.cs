@@ -63,6 +63,8 @@ namespace com.dormetro.windows.CameraKit
         readonly List<Dictionary<FormatKey, object>> _allResolutionList = new List<Dictionary<FormatKey, object>>();
 
         bool _isSetDeviceValeuAction;
+        readonly object _setDeviceValueLock = new object();
+        readonly Queue<string> _pendingDeviceValueCommands = new Queue<string>();
 
         bool _isAutoCheckAuthentication;
 
@@ -404,7 +406,10 @@ namespace com.dormetro.windows.CameraKit
             if (_videoFormat == null || _videoFormat.Count == 0)
             {
                 bool isVerified;
-                WirelessAuthentication(true, out isVerified);
+                if (_allResolutionList.Count == 0)
+                {
+                    WirelessAuthentication(true, out isVerified);
+                }
                 CurrentResolutionRequest();
             }
             switch (WirelessDeviceMode)
@@ -935,7 +940,7 @@ namespace com.dormetro.windows.CameraKit
                 case WirelessDeviceMode.None:
                     return CommandReturnValue.Unsupported;
                 case WirelessDeviceMode.IPCamera:
-                    SetDeviceValue(DeviceSetItem.Exposure, value);
+                    SetDeviceValue(DeviceSetItem.Exposure, value + 8);
                     setAutoExposure(true);
                     break;
             }
@@ -1073,7 +1078,7 @@ namespace com.dormetro.windows.CameraKit
                                     ((int)item).ToString());
                                 break;
                         }
-                        if (value >= 0)
+                        if (value >= 0 && !string.IsNullOrEmpty(url))
                         {
                             url += string.Format("&value={0}", value.ToString());
                         }
@@ -1223,9 +1228,21 @@ namespace com.dormetro.windows.CameraKit
         {
             if (!string.IsNullOrEmpty(command))
             {
-                if (!_isSetDeviceValeuAction)
+                bool isBusy;
+                lock (_setDeviceValueLock)
                 {
-                    _isSetDeviceValeuAction = true;
+                    isBusy = _isSetDeviceValeuAction;
+                    if (isBusy)
+                    {
+                        _pendingDeviceValueCommands.Enqueue(command);
+                    }
+                    else
+                    {
+                        _isSetDeviceValeuAction = true;
+                    }
+                }
+                if (!isBusy)
+                {
                     new System.Threading.Thread(() =>
                     {
                         System.Threading.Thread.CurrentThread.IsBackground = true;
@@ -1272,7 +1289,19 @@ namespace com.dormetro.windows.CameraKit
                 }
             }
             catch (Exception eResponses) { }
-            _isSetDeviceValeuAction = false;
+            string pendingCommand = null;
+            lock (_setDeviceValueLock)
+            {
+                _isSetDeviceValeuAction = false;
+                if (_pendingDeviceValueCommands.Count > 0)
+                {
+                    pendingCommand = _pendingDeviceValueCommands.Dequeue();
+                }
+            }
+            if (pendingCommand != null)
+            {
+                SetDeviceValueAction(pendingCommand);
+            }
         }
 
         public void WirelessAuthentication(bool isAuto, out bool isVerified)
@@ -1391,13 +1420,19 @@ namespace com.dormetro.windows.CameraKit
                                         //resort by width
                                         Dictionary<FormatKey, object> and = _allResolutionList[0];
                                         _allResolutionList.RemoveAt(0);
+                                        bool isInserted = false;
                                         for (int i = 0; i < _allResolutionList.Count; i++)
                                         {
                                             if (Convert.ToInt32(_allResolutionList[i][FormatKey.Width]) > Convert.ToInt32(and[FormatKey.Width]))
                                             {
                                                 _allResolutionList.Insert(i, and);
+                                                isInserted = true;
                                                 break;
                                             }
+                                        }
+                                        if (!isInserted)
+                                        {
+                                            _allResolutionList.Add(and);
                                         }
                                         _allResolutionList.Reverse();
                                     }
