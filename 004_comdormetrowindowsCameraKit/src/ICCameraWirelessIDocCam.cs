@@ -219,7 +219,7 @@ namespace com.dormetro.windows.CameraKit
                         catch (Exception) { }
                     }
                 }
-                if (supportCapabilityArray.Length > 1)
+                if (supportCapabilityArray != null && supportCapabilityArray.Length > 0)
                 {
                     SupportCapability = supportCapabilityArray[0];
                     m_remoteControllable = m_remoteControllableArray[0];
@@ -1113,6 +1113,7 @@ namespace com.dormetro.windows.CameraKit
                 }
             }
             catch (WebException) { }
+            catch (Exception) { }
         }
 
         public void SwitchCodec(bool isAuto)
@@ -1342,7 +1343,7 @@ namespace com.dormetro.windows.CameraKit
             value = _isLightAction;
             if (!string.IsNullOrEmpty(_deviceKeyStatus))
             {
-                value = (Convert.ToInt32(_deviceKeyStatus.Split(';')[2]) == 1) ? true : false;
+                value = (Convert.ToInt32(_deviceKeyStatus.Split(';')[2], 16) != 0) ? true : false;
             }
             return ICCamera.CommandReturnValue.Successed;
         }
@@ -1350,7 +1351,7 @@ namespace com.dormetro.windows.CameraKit
         {
             value = 0;
             string tmpResult = string.Empty;
-            tmpResult = device_light_rangeArray[nowUsingCamNumber - 1].ToString();
+            tmpResult = device_light_rangeArray[nowUsingCamNumber - 1]?.ToString();
             switch (type)
             {
                 case ICCamera.PropertyValueType.Minimum:
@@ -1392,7 +1393,7 @@ namespace com.dormetro.windows.CameraKit
         }
         public ICCamera.CommandReturnValue GetHardwareZoomLevel(out short value, ICCamera.PropertyValueType type)
         {
-            string tmpResult = device_zoom_rangeArray[nowUsingCamNumber - 1].ToString();
+            string tmpResult = device_zoom_rangeArray[nowUsingCamNumber - 1]?.ToString();
             switch (type)
             {
                 case ICCamera.PropertyValueType.Minimum:
