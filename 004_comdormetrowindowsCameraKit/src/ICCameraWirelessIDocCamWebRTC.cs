@@ -780,7 +780,7 @@ namespace com.dormetro.windows.CameraKit
             value = 0;
 
             string resolutions = string.Empty;
-            resolutions = device_light_rangeArray[nowUsingCamNumber - 1].ToString();
+            resolutions = device_light_rangeArray[nowUsingCamNumber - 1]?.ToString();
 
             switch (type)
             {
@@ -1311,7 +1311,7 @@ namespace com.dormetro.windows.CameraKit
             value = _isLightAction;
 
             if (!string.IsNullOrEmpty(_deviceKeyStatus))
-                value = Convert.ToInt32(_deviceKeyStatus.Split(';')[2]) == 1 ? true : false;
+                value = Convert.ToInt32(_deviceKeyStatus.Split(';')[2], 16) != 0;
 
 
             return CommandReturnValue.Successed;
