@@ -211,7 +211,8 @@ namespace com.dormetro.windows.CameraKit
                         }
                         else
                         {
-                            this.getExposure(out value, type);
+                            value = 0;
+                            return CommandReturnValue.Failed;
                         }
                     }
                     else
