@@ -858,7 +858,7 @@ namespace com.dormetro.windows.CameraKit
                         var getResult = videoProcAmp.Get(property, out var setValue, out flags);
                         if (getResult != DsResults.Ok)
                         {
-                            value = (short)getResult;
+                            value = 0;
                         }
                         else
                         {
@@ -913,7 +913,7 @@ namespace com.dormetro.windows.CameraKit
                     var getResult = cameraControl.Get(property, out var setValue, out flags);
                     if (getResult != DsResults.Ok)
                     {
-                        length = (short)getResult;
+                        length = 0;
                     }
                     else
                     {
