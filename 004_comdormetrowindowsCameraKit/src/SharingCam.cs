@@ -768,6 +768,7 @@ namespace com.dormetro.windows.CameraKit
 						1
 					}
 				};
+				sendHttpRequest(data);
 				return ICCamera.CommandReturnValue.Successed;
 			}
 			return ICCamera.CommandReturnValue.Failed;
@@ -904,7 +905,7 @@ namespace com.dormetro.windows.CameraKit
 			value = _isLightAction;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				value = Convert.ToInt32(_deviceKeyStatus.ToString().Split(';')[2]) == 1;
+				value = Convert.ToInt32(_deviceKeyStatus.ToString().Split(';')[2], 16) != 0;
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
@@ -975,7 +976,7 @@ namespace com.dormetro.windows.CameraKit
 
 		public ICCamera.CommandReturnValue GetHardwareZoomLevel(out short value, ICCamera.PropertyValueType type)
 		{
-			string text = device_zoom_rangeArray[nowUsingCamNumber - 1].ToString();
+			string text = device_zoom_rangeArray[nowUsingCamNumber - 1]?.ToString();
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
@@ -1311,7 +1312,9 @@ namespace com.dormetro.windows.CameraKit
 							}
 							return text4;
 						}
+						httpWebResponse.Close();
 					}
+					num--;
 				}
 				catch (WebException ex)
 				{
@@ -1376,7 +1379,7 @@ namespace com.dormetro.windows.CameraKit
 		{
 			value = 0;
 			string text = string.Empty;
-			text = device_light_rangeArray[nowUsingCamNumber - 1].ToString();
+			text = device_light_rangeArray[nowUsingCamNumber - 1]?.ToString();
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
