@@ -67,15 +67,13 @@ namespace com.dormetro.tools
             catch (Exception)
             {
             }
-            if (thread != Thread.CurrentThread)
-            {
-                thread.Join(3000);
-            }
+            // a reader still in a receiver (waiting on this thread's dispatcher) keeps the frame it was handed
+            bool isReaderEnded = thread == Thread.CurrentThread || thread.Join(3000);
             _mjpegThread = null;
             lock (_lockObject)
             {
                 _isCapturing = false;
-                if (_mjpegFrameBuffer != IntPtr.Zero)
+                if (isReaderEnded && _mjpegFrameBuffer != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(_mjpegFrameBuffer);
                     _mjpegFrameBuffer = IntPtr.Zero;
@@ -245,6 +243,10 @@ namespace com.dormetro.tools
                 }
                 foreach (StreamReceiver receiver in receivers)
                 {
+                    if (_isMjpegStopping || _mjpegFrameBuffer == IntPtr.Zero)
+                    {
+                        break;
+                    }
                     receiver(this, _mjpegFrameBuffer, length, null, width, height);
                 }
             }
