@@ -91,7 +91,7 @@ namespace com.dormetro.windows.Visualizer
                             break;
                         case "DeviceDetached":
                             if (cameraList.Items.Contains(cam)) cameraList.Items.Remove(cam);
-                            if (cameraList.Items.Count < 1) break;
+                            if (cameraList.Items.Count < 1 || cameraList.SelectedIndex >= 0) break;
                             cameraList.SelectedIndex = 0;
                             break;
                         case "DeviceInfoUpdated":
@@ -214,7 +214,8 @@ namespace com.dormetro.windows.Visualizer
                 ICNetCameraIDocCam iDocCam = cam as ICNetCameraIDocCam;
                 string vvv = "";
                 cam.getFirmwareVersion(out vvv);
-                if (int.Parse(vvv) >= 30 && iDocCam.camCount >= 2)
+                int fwVersion;
+                if (int.TryParse(vvv, out fwVersion) && fwVersion >= 30 && iDocCam.camCount >= 2)
                 {
                     iDocCam_CamList.Visibility = Visibility.Visible;
                     if (new Version(iDocCam.getSW_Version()) >= new Version("3.3.0"))
@@ -251,7 +252,7 @@ namespace com.dormetro.windows.Visualizer
 
                 tempRadioButton.Margin = new Thickness(5, 0, 5, 0);
                 tempRadioButton.TypeTag = typeName;
-                ToolTipService.SetToolTip(tempRadioButton, tempRadioButton.Content.ToString());
+                ToolTipService.SetToolTip(tempRadioButton, tempRadioButton.Content);
                 tempRadioButton.VerticalContentAlignment = VerticalAlignment.Center;
                 tempRadioButton.Checked += lensRadioButton_Checked;
                 tempRadioButton.Tag = (i + 1).ToString();
