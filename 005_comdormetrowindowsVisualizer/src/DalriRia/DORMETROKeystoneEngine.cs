@@ -169,6 +169,7 @@ namespace DalriRia
                 catch (Exception ee)
                 {
                 }
+                dstMat2.Dispose();
             }
             catch (Exception eee)
             {
