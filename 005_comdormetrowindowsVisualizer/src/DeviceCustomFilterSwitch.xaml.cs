@@ -102,39 +102,39 @@ namespace com.dormetro.windows.Visualizer {
                     List<ICCamera.FilterType> deviceFilters = ActionCamera.supportedDeviceFilters;
                     for (int i = 0; i < customFilters.Count; i++) {
                         if (customFilters[i] == ICCamera.FilterType.BLACK_WHITE) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.BlackWhite;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_BlackWhite"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.BLACK_WHITE);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.INVERTED_BLACK_WHITE) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.InvertedBlackWhite;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_InvertedBlackWhite"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.INVERTED_BLACK_WHITE);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.RED_ON_BLACK) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.RedOnBlack;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_RedOnBlack"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.RED_ON_BLACK);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.YELLOW_ON_BLACK) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.YellowOnBlack;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_YellowOnBlack"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.YELLOW_ON_BLACK);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.YELLOW_ON_BLUE) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.YellowOnBlue;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_YellowOnBlue"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.YELLOW_ON_BLUE);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.WHITE_ON_BLUE) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.WhiteOnBlue;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_WhiteOnBlue"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.WHITE_ON_BLUE);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.INVERTED_COLOR) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.InvertedColor;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_InvertedColor"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.INVERTED_COLOR);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.GRAYSCALE) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.Grayscale;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_Grayscale"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.GRAYSCALE);
                         }
                         else if (customFilters[i] == ICCamera.FilterType.SEPIA) {
-                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Properties.Resources.Sepia;
+                            (CustomFiltersStackPanel.Children[i] as CheckBox).Content = Application.Current.Resources["lang_Sepia"].ToString();
                             (CustomFiltersStackPanel.Children[i] as CheckBox).IsChecked = deviceFilters.Contains(ICCamera.FilterType.SEPIA);
                         }
                     }
