@@ -121,7 +121,7 @@ namespace com.dormetro.windows.Visualizer
                                     cameraList.Items.Remove(cam);
                                 }
                                 if (cameraList.Items.Count < 1) break;
-                                cameraList.SelectedIndex = 0;
+                                if (cameraList.SelectedIndex < 0) cameraList.SelectedIndex = 0;
                                 break;
                             case "DeviceInfoUpdated":
                                 int oldindex = cameraList.SelectedIndex;
