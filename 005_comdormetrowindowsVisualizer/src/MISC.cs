@@ -361,6 +361,10 @@ namespace com.dormetro.windows.Visualizer
 
                                 pdst[yy * w2 + xx] = (255 << 24) | ((byte)cr << 16) | ((byte)cg << 8) | ((byte)cb);
                             }
+                            else
+                            {
+                                pdst[yy * w2 + xx] = 0;
+                            }
                         }
                     }
                     return bmBilinearInterpolation;
