@@ -215,7 +215,11 @@ namespace com.dormetro.windows.Visualizer
             {
                 if (cultureStr == "zh")
                 {
-                    _language = "zh-tw";
+                    string cultureName = System.Globalization.CultureInfo.CurrentCulture.Name;
+                    if (cultureName == "zh-CN" || cultureName == "zh-SG" || cultureName == "zh-CHS" || cultureName.StartsWith("zh-Hans"))
+                        _language = "zh-cn";
+                    else
+                        _language = "zh-tw";
                 }
                 else
                 {
