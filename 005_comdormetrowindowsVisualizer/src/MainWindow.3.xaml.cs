@@ -656,6 +656,10 @@ namespace com.dormetro.windows.Visualizer
                         split_snapshotModeBtn.IsEnabled = true;
                     }
                     
+                    if (shareStreamTimer != null)
+                    {
+                        shareStreamTimer.Stop();
+                    }
                     BonjourService.stopBonjourService();
                     ShareStreamServer.stopServer();
                     mjpegStreamer.stopServer();
@@ -763,6 +767,7 @@ namespace com.dormetro.windows.Visualizer
                                                        , 0, 0, pipDrawingImage.Width, pipDrawingImage.Height, GraphicsUnit.Pixel);
                             g.Flush();
                         }
+                        pipDrawingImage.Dispose();
                     }
 
                     if (inkCanvas.Visibility == Visibility.Visible)
@@ -780,14 +785,16 @@ namespace com.dormetro.windows.Visualizer
                         inkEncoder.Interlace = PngInterlaceOption.On;
                         inkEncoder.Frames.Add(BitmapFrame.Create(inkBitmap));
                         inkEncoder.Save(memStreamInkShare);
+                        memStreamInkShare.Position = 0;
                         using (Graphics g = Graphics.FromImage(sourceBitmap))
+                        using (System.Drawing.Image img = System.Drawing.Image.FromStream(memStreamInkShare))
                         {
-                            System.Drawing.Image img = System.Drawing.Image.FromStream(memStreamInkShare);
                             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                             g.DrawImage(img, new System.Drawing.Rectangle(0,0,sourceBitmap.Width,sourceBitmap.Height)
                                                        , 0, 0, img.Width, img.Height, GraphicsUnit.Pixel);
                             g.Flush();
                         }
+                        memStreamInkShare.Dispose();
                     }
 
                     string shareStreamBitrateSetting = settingPage.getShareStreamBitrateOption();
