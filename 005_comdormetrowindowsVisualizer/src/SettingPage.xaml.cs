@@ -490,7 +490,7 @@ namespace com.dormetro.windows.Visualizer
                     "SnapshotRepeated", "RecordAudioDevice", "LiveBroadcastAudioDevice", "LiveBroadcastType",
                     "LiveBroadcastRTMPService", "TimelapseResolution", "TimelapseInterval", "SlowMotionRate", "SlowMotionVideoFormat",
                     "WindowType", "digitCounter", "bitrateOption", "timelapseBitrateOption", "slowMotionBitrateOption","hd_snapshot",
-                    "loginSignalServerID"};
+                    "loginSignalServerID", "shareStreamBitrateOption"};
 
             RegistryKey settingKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(settingRegPath);
             for (int i = 0; i < keyArr.Length; i++)
