@@ -205,6 +205,10 @@ namespace com.dormetro.windows.Visualizer
                                 speechSynthesizer.SelectVoice(femaleVoiceInfos[0].Name);
                             }
                         }
+                        else
+                        {
+                            speechSynthesizer.SelectVoice(femaleVoiceInfos[0].Name);
+                        }
                     }
                     else if(maleVoiceInfos.Count > 0)
                     {
@@ -224,6 +228,10 @@ namespace com.dormetro.windows.Visualizer
                             {
                                 speechSynthesizer.SelectVoice(maleVoiceInfos[0].Name);
                             }
+                        }
+                        else
+                        {
+                            speechSynthesizer.SelectVoice(maleVoiceInfos[0].Name);
                         }
                     }
                    
@@ -722,6 +730,7 @@ namespace com.dormetro.windows.Visualizer
                                 case "fra":
                                 case "deu":
                                 case "est":
+                                case "spa":
                                 case "ita":
                                 case "nld":
                                     Regex beforeReg = new Regex(@"[?!.]", RegexOptions.Compiled | RegexOptions.IgnoreCase);//徹底標點
