@@ -73,6 +73,11 @@ namespace Visualizer.Tests.LogKit
             ICLog.LogFilePath = (string) AppDomain.CurrentDomain.GetData("folder");
             ICLog.IsSupportedLog = true;
             AppDomain.CurrentDomain.SetData("supported", ICLog.IsSupportedLog);
+            if (!ICLog.IsSupportedLog)
+            {
+                // what is posted to a logger that is off is dropped
+                ICLog.SharedLog.PrintLog(new Hashtable { { "0", 1 }, { "1", "dropped" } });
+            }
         }
 
         private static void startAndLog()

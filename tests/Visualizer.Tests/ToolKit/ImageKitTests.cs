@@ -41,6 +41,10 @@ namespace Visualizer.Tests.ToolKit
             ICImageScaler.GetConvertImageRatio(MarkedPicture(800, 600), ICImageScaler.RatioType.A4, ICCropImage.ExportFormat.JPG, out result);
             Assert.Equal(new Size(424, 600), result.Size);
 
+            // A3 is A4's shape (ISO 216), twice its area
+            ICImageScaler.GetConvertImageRatio(MarkedPicture(800, 600), ICImageScaler.RatioType.A3, ICCropImage.ExportFormat.JPG, out result);
+            Assert.Equal(new Size(424, 600), result.Size);
+
             ICImageScaler.GetConvertImageRatio(MarkedPicture(300, 500), ICImageScaler.RatioType.CustomRatio, ICCropImage.ExportFormat.JPG, out result, 3, 2);
             Assert.Equal(new Size(300, 200), result.Size);
 

@@ -150,6 +150,10 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 Assert.Equal(accepted ? ICCamera.CommandReturnValue.Successed : ICCamera.CommandReturnValue.Failed, result);
                 Assert.Equal("admin:" + password, device.WaitFor("/private.fcgi", "{\"codec\":0}").Credentials);
                 Assert.Equal(!accepted, loginRequests.UserInfos.Any(u => ((Hashtable)u)["Camera"] == camera));
+
+                // the focus button
+                camera.startFocus();
+                Assert.NotNull(device.WaitFor("/private.fcgi", "\"do_focus\":1"));
             }
         }
 
@@ -222,6 +226,30 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 focusStatus = 0;
                 Assert.True(Loopback.Until(() => { camera.UpdateSelfInfoFast(); return end.UserInfos.Length > 0; }));
                 Assert.Single(begin.UserInfos);
+            }
+        }
+
+        [Fact]
+        public void IpCameraListsItsResolutionsWidestFirstAndSendsTheExposureItsWay()
+        {
+            using (StandInDevice device = new StandInDevice(80))
+            {
+                device.Answer = r => StandInDevice.Json(r.Path == "/api.cgi" && r.Query.Contains("camlist")
+                    ? "{\"login\":0,\"CAM\":[{\"resolution\":\"1920x1080\",\"fps\":\"30.0\"},{\"resolution\":\"640x480\",\"fps\":\"30.0\"},"
+                        + "{\"resolution\":\"1280x720\",\"fps\":\"30.0\"}]}"
+                    : "{\"Status\":1}");
+                ICCameraWireless camera = new ICCameraWireless("IPCAM_01", IPAddress.Loopback, ICCamera.WirelessDeviceMode.IPCamera,
+                    ICCameraWireless.APIFormatType.apicgi, 1);
+
+                string[] widestFirst = { "1920x1080", "1280x720", "640x480" };
+                Assert.Equal(widestFirst, camera.supportedFormats().Select(f => f[ICCamera.FormatKey.Resolution].ToString()));
+                FormatOf(camera);
+                Assert.Equal(widestFirst, camera.supportedFormats().Select(f => f[ICCamera.FormatKey.Resolution].ToString()));
+
+                // the exposure page's -7..7 is the device's 1..15; the exposure lock follows it
+                camera.setExposure(-3);
+                Assert.NotNull(device.WaitFor("/set_hid.cgi", "command=3&value=5"));
+                Assert.NotNull(device.WaitFor("/set_hid.cgi", "command=2&value=0"));
             }
         }
 
