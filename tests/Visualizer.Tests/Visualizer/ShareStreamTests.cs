@@ -1,4 +1,4 @@
-// The network share of MainWindow.3 (title button "shareStream"): MJPEGStreamer on port 8080, ShareStreamServer on port
+// The network share of MainWindow.SyncAndTitleBar (title button "shareStream"): MJPEGStreamer on port 8080, ShareStreamServer on port
 // 5000, frames given as ShareStreamTimer_Tick gives them, the advert by BonjourService; on the other side 004's
 // SharingCam, as ICCameraManager makes it for an announced VISUALIZER_ instance. Loopback only; the program's own
 // ports, so these tests stay in one class.

@@ -13,7 +13,7 @@ namespace Visualizer.Tests
 {
     public class StartResourcesTests
     {
-        // do_changeLang (MainWindow.2) and changeLangResource (MainCenterControl) load pack://application:,,,/lang/lang_<code>.xaml.
+        // do_changeLang (MainWindow.Functions) and changeLangResource (MainCenterControl) load pack://application:,,,/lang/lang_<code>.xaml.
         private static readonly string[] LanguageCodes = { "en", "zh-tw", "zh-cn", "ja", "fr", "de", "es", "it", "ko", "fi", "nl", "ru", "th", "uk", "pl", "ro" };
 
         // The pack:// images MainWindow's field initialisers load (MainWindow.xaml.cs).

@@ -262,7 +262,7 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 ICCameraWirelessIDocCam camera = new ICCameraWirelessIDocCam("iDocCam_5A1B", IPAddress.Loopback, ICCamera.WirelessDeviceMode.None,
                     ICCameraWireless.APIFormatType.ipevoipcam, 1, null, (ushort)device.Port);
 
-                // DeviceSettingPage / MainWindow.7 read what the device's info answer said
+                // DeviceSettingPage / MainWindow.ToolButtons read what the device's info answer said
                 string firmware;
                 camera.getFirmwareVersion(out firmware);
                 Assert.Equal("25", firmware);
@@ -326,7 +326,7 @@ namespace Visualizer.Tests.CameraKit.Wireless
         [Fact]
         public void WebRtcIDocCamTakesItsInfoAndSendsItsLensOverTheDataChannel()
         {
-            // 005 MainWindow.5 makes the paired camera; the capture session joins its peer connection
+            // 005 MainWindow.PairingAndAdjust makes the paired camera; the capture session joins its peer connection
             ICCameraWirelessIDocCamWebRTC camera = new ICCameraWirelessIDocCamWebRTC("5A1B", null, ICCamera.WirelessDeviceMode.None,
                 ICCameraWireless.APIFormatType.None, 1, null);
             PeerConnection device = new PeerConnection();
