@@ -81,7 +81,7 @@ namespace com.dormetro.windows.CameraKit
             Step = Delta,
             Resolution = Delta,
             DefaultValue = Default,
-            // 005's spellings
+            // Visualizer's spellings
             MIN = Minimum,
             MAX = Maximum,
             DEF = Delta,
@@ -115,7 +115,7 @@ namespace com.dormetro.windows.CameraKit
             Invert,
             Grayscale,
             Sepia,
-            // 005's spellings
+            // Visualizer's spellings
             NORMAL = None,
             BLACK_WHITE = BlackWhite, BW = BlackWhite, FilterType_blackWhite = BlackWhite,
             INVERTED_BLACK_WHITE = InvertedBlackWhite, INVERTED_BW = InvertedBlackWhite, FilterType_invertBlackWhite = InvertedBlackWhite,
@@ -166,7 +166,7 @@ namespace com.dormetro.windows.CameraKit
             ProAdvanceSettings,
             kEnableSBSHDR,
             kEnableDocCamHDR,
-            // 005's spellings
+            // Visualizer's spellings
             ZOOM = Zoom, kZoom = Zoom, HAS_ZOOM_CONTROL = Zoom,
             MIRROR = Mirror, HAS_FLIP_CONTROL = Mirror,
             ROTATE = Rotate, HAS_ROTATE_CONTROL = Rotate,
@@ -220,7 +220,7 @@ namespace com.dormetro.windows.CameraKit
             FPS,
             Resolution,
             FormatInfo,
-            // 005's spellings
+            // Visualizer's spellings
             WIDTH = Width,
             HEIGHT = Height,
             PixelFormat = MediaType,
@@ -249,7 +249,7 @@ namespace com.dormetro.windows.CameraKit
         {
             Object,
             Document,
-            // 005's spellings
+            // Visualizer's spellings
             ViewModeObject = Object, ViewMode_ProjectObject = Object,
             ViewModeDocument = Document, ViewMode_ParLightPage = Document
         }

@@ -640,7 +640,7 @@ namespace com.dormetro.windows.Visualizer
 
         #region super resolution
         /// <summary>
-        /// Runs 001's SuperResolution (x superResolutionScale) on the visible picture and shows the result over it.
+        /// Runs SuperResolution (x superResolutionScale) on the visible picture and shows the result over it.
         /// </summary>
         private async void RefreshSuperResolutionTimer_Tick(object sender, EventArgs e)
         {

@@ -5,7 +5,7 @@ using com.dormetro.windows.ImageKit;
 namespace com.dormetro.windows.Visualizer
 {
     /// <summary>
-    /// The biggest upright rectangle left visible in a rectangle turned by an angle. 002's ICImageRotate.GetViewRectangle
+    /// The biggest upright rectangle left visible in a rectangle turned by an angle. ToolKit's ICImageRotate.GetViewRectangle
     /// does this job; MathAPI hands on to it in the Rect form its callers use.
     /// </summary>
     public static class MathAPI

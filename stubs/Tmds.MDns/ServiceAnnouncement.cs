@@ -1,5 +1,5 @@
 // Stand-in for Tmds.MDns (ServiceAnnouncement, ServiceAnnouncementEventArgs, QueryParameters): what a browsed
-// DNS-SD service instance announced, with only the members 004's ICCameraManager reads.
+// DNS-SD service instance announced, with only the members CameraKit's ICCameraManager reads.
 using System;
 using System.Collections.Generic;
 using System.Net;

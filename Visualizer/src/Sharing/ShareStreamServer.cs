@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace DalriRia.Sharing
 {
     /// <summary>
-    /// Answers another Visualizer (004's SharingCam) about this PC's shared stream on port 5000, the port BonjourService
+    /// Answers another Visualizer (CameraKit's SharingCam) about this PC's shared stream on port 5000, the port BonjourService
     /// advertises, in the device API's form: GET /public.fcgi?{"info":1} (what the share offers: one camera, its MJPEG
     /// port and resolution), /public.fcgi?{"key_status":1} (the camera's state) and /private.fcgi?{...} (a command, here
     /// only the log-in check: HTTP Basic with userName/password when they are set). Answers are JSON, Status 0 = OK.

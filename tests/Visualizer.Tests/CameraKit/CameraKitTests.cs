@@ -200,7 +200,7 @@ namespace Visualizer.Tests.CameraKit
         [Fact]
         public void DefaultFormatIsTheLargestWhenTheModelsPreferredOneIsMissing()
         {
-            // As 005's VICameraProxy calls it.
+            // As Visualizer's VICameraProxy calls it.
             MethodInfo getDefaultFormat = typeof(ICCameraProxy).GetMethod("GetDefaultFormat", BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (Tuple<string, int[]> expected in new[] { Tuple.Create(StandInCameras.WebcamPath, new[] { 1280, 720 }), Tuple.Create(StandInCameras.DoCamPath, new[] { 1920, 1080 }) })
             {

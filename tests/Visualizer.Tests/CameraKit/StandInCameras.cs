@@ -16,7 +16,7 @@ namespace Visualizer.Tests.CameraKit
     /// <summary>
     /// Five stand-in cameras (a plain UVC webcam, a DORMETRO Do-Cam, a DORMETRO Ziggi with its HID interface, and a VZ-R and
     /// a VZ-X, which read their firmware revision from the registry), attached once by
-    /// ICCameraManager's scan, started the way 005 starts it (VICameraProxy -> ICCameraProxy.StartMonitor).
+    /// ICCameraManager's scan, started the way Visualizer starts it (VICameraProxy -> ICCameraProxy.StartMonitor).
     /// </summary>
     public class StandInCameras : IDisposable
     {
@@ -66,7 +66,7 @@ namespace Visualizer.Tests.CameraKit
 
             NSNotificationHandler onAttached = (name, sender, userInfo) => { lock (Attached) Attached.Add((ICCamera)userInfo); };
             NSNotificationCenter.defaultCenter.addNotificationObserver("DeviceAttached", onAttached);
-            // As 005's VICameraProxy: StartMonitor(isSupportLog, isSupportPolling, isSupportedUPNP); no polling timer here;
+            // As Visualizer's VICameraProxy: StartMonitor(isSupportLog, isSupportPolling, isSupportedUPNP); no polling timer here;
             // mDNS browsing on the loopback interface only (the wireless tests announce their stand-in devices there).
             Wireless.Loopback.KeepMulticastOnLoopback();
             VICameraProxy.SharedProxy.StartMonitor(false, false, true);

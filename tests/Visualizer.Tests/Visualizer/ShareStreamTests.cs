@@ -1,5 +1,5 @@
 // The network share of MainWindow.SyncAndTitleBar (title button "shareStream"): MJPEGStreamer on port 8080, ShareStreamServer on port
-// 5000, frames given as ShareStreamTimer_Tick gives them, the advert by BonjourService; on the other side 004's
+// 5000, frames given as ShareStreamTimer_Tick gives them, the advert by BonjourService; on the other side CameraKit's
 // SharingCam, as ICCameraManager makes it for an announced VISUALIZER_ instance. Loopback only; the program's own
 // ports, so these tests stay in one class.
 using System;

@@ -1,5 +1,5 @@
-// The wireless-camera jobs of 004 (CameraKit), each from the entry points 005 calls, against a stand-in device on
-// 127.0.0.1: discovery by mDNS, log-in, the MJPEG stream, and the controls of the 005 pages.
+// The wireless-camera jobs of CameraKit, each from the entry points Visualizer calls, against a stand-in device on
+// 127.0.0.1: discovery by mDNS, log-in, the MJPEG stream, and the controls of the Visualizer pages.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -144,7 +144,7 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 SharingCam camera = NewSharingCam(device, "admin:admin");
                 camera.NetDevicePassword = password;
 
-                // 005 SplitWindowControl: setFormat(null) must succeed before the stream is opened
+                // SplitWindowControl: setFormat(null) must succeed before the stream is opened
                 ICCamera.CommandReturnValue result = camera.setFormat(null);
 
                 Assert.Equal(accepted ? ICCamera.CommandReturnValue.Successed : ICCamera.CommandReturnValue.Failed, result);
@@ -326,7 +326,7 @@ namespace Visualizer.Tests.CameraKit.Wireless
         [Fact]
         public void WebRtcIDocCamTakesItsInfoAndSendsItsLensOverTheDataChannel()
         {
-            // 005 MainWindow.PairingAndAdjust makes the paired camera; the capture session joins its peer connection
+            // MainWindow.PairingAndAdjust makes the paired camera; the capture session joins its peer connection
             ICCameraWirelessIDocCamWebRTC camera = new ICCameraWirelessIDocCamWebRTC("5A1B", null, ICCamera.WirelessDeviceMode.None,
                 ICCameraWireless.APIFormatType.None, 1, null);
             PeerConnection device = new PeerConnection();

@@ -1,5 +1,5 @@
 // Helpers of the wireless-camera tests: an mDNS advertiser on the loopback interface (Makaretu.Dns.Multicast, as
-// 005's BonjourService advertises), a recorder of NSNotificationCenter posts, and the test picture.
+// Visualizer's BonjourService advertises), a recorder of NSNotificationCenter posts, and the test picture.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
