@@ -189,25 +189,25 @@ namespace com.dormetro.windows.CameraKit
 			m_servicePort = servicePort;
 			m_shortModelName = routerName;
 			CameraInstanceName = routerName;
-			List<string> list = getDeviceInfo();
-			if (list == null)
+			List<string> deviceInfo = getDeviceInfo();
+			if (deviceInfo == null)
 			{
 				connectIsSuccess = false;
 				return;
 			}
-			deviceInfoTxt = list;
+			deviceInfoTxt = deviceInfo;
 			if (deviceInfoTxt == null)
 			{
 				return;
 			}
-			foreach (string item in deviceInfoTxt as List<string>)
+			foreach (string infoLine in deviceInfoTxt as List<string>)
 			{
 				try
 				{
-					string[] array = item.Split('=');
-					if (array[0] == "camera_count")
+					string[] keyValue = infoLine.Split('=');
+					if (keyValue[0] == "camera_count")
 					{
-						camCount = int.Parse(array[1]);
+						camCount = int.Parse(keyValue[1]);
 						supportCapabilityArray = new Dictionary<ICCamera.Capability, bool>[camCount];
 						m_remoteControllableArray = new Dictionary<ICCamera.Capability, bool>[camCount];
 						device_resolutionArray = new string[camCount];
@@ -218,21 +218,21 @@ namespace com.dormetro.windows.CameraKit
 						device_zoom_rangeArray = new string[camCount];
 						device_filter_rangeArray = new string[camCount];
 					}
-					else if (array[0] == "fw_version")
+					else if (keyValue[0] == "fw_version")
 					{
-						device_fw_version = array[1];
+						device_fw_version = keyValue[1];
 					}
-					else if (array[0] == "h264_port")
+					else if (keyValue[0] == "h264_port")
 					{
-						m_h264_port = int.Parse(array[1]);
+						m_h264_port = int.Parse(keyValue[1]);
 					}
-					else if (array[0] == "h264_path")
+					else if (keyValue[0] == "h264_path")
 					{
-						m_h264_path = array[1].ToString();
+						m_h264_path = keyValue[1].ToString();
 					}
-					else if (array[0] == "mjpeg_port")
+					else if (keyValue[0] == "mjpeg_port")
 					{
-						m_mjpeg_port = int.Parse(array[1]);
+						m_mjpeg_port = int.Parse(keyValue[1]);
 					}
 				}
 				catch (Exception)
@@ -253,101 +253,101 @@ namespace com.dormetro.windows.CameraKit
 			}
 			for (int i = 0; i < camCount; i++)
 			{
-				foreach (string item2 in deviceInfoTxt as List<string>)
+				foreach (string infoLine in deviceInfoTxt as List<string>)
 				{
 					try
 					{
-						string[] array = item2.Split('=');
-						string text = array[0];
-						string text2 = array[1];
+						string[] keyValue = infoLine.Split('=');
+						string key = keyValue[0];
+						string value = keyValue[1];
 						if (i == 0)
 						{
-							if (text == "capabilities")
+							if (key == "capabilities")
 							{
-								supportCapabilityArray[0] = parseCapabilities(int.Parse(text2));
+								supportCapabilityArray[0] = parseCapabilities(int.Parse(value));
 								supportCapabilityArray[0][ICCamera.Capability.Filter] = true;
 								supportCapabilityArray[0][ICCamera.Capability.Rotate] = true;
 								supportCapabilityArray[0][ICCamera.Capability.Zoom] = true;
 							}
-							else if (text == "remote_capabilities")
+							else if (key == "remote_capabilities")
 							{
-								m_remoteControllableArray[0] = parseCapabilities(int.Parse(text2));
+								m_remoteControllableArray[0] = parseCapabilities(int.Parse(value));
 								m_remoteControllableArray[0][ICCamera.Capability.Filter] = true;
 								m_remoteControllableArray[0][ICCamera.Capability.Rotate] = true;
 								m_remoteControllableArray[0][ICCamera.Capability.Zoom] = true;
 							}
-							if (text == "h264_resolution_list" || text == "mjpeg_resolution_list")
+							if (key == "h264_resolution_list" || key == "mjpeg_resolution_list")
 							{
-								device_resolutionArray[0] = text2;
+								device_resolutionArray[0] = value;
 							}
-							else if (text == "light_range")
+							else if (key == "light_range")
 							{
-								device_light_rangeArray[0] = text2;
+								device_light_rangeArray[0] = value;
 							}
-							else if (text == "focus_range")
+							else if (key == "focus_range")
 							{
-								device_focus_rangeArray[0] = text2;
+								device_focus_rangeArray[0] = value;
 							}
-							else if (text == "ev_range")
+							else if (key == "ev_range")
 							{
-								device_ev_rangeArray[0] = text2;
+								device_ev_rangeArray[0] = value;
 							}
-							else if (text == "wb_range")
+							else if (key == "wb_range")
 							{
-								device_wb_rangeArray[0] = text2;
+								device_wb_rangeArray[0] = value;
 							}
-							else if (text == "zoom_range")
+							else if (key == "zoom_range")
 							{
-								device_zoom_rangeArray[0] = text2;
+								device_zoom_rangeArray[0] = value;
 							}
-							else if (text == "filter_range")
+							else if (key == "filter_range")
 							{
-								device_filter_rangeArray[0] = text2;
+								device_filter_rangeArray[0] = value;
 							}
 						}
 						else
 						{
-							if (text == "capabilities_" + (i + 1))
+							if (key == "capabilities_" + (i + 1))
 							{
-								supportCapabilityArray[i] = parseCapabilities(int.Parse(text2));
+								supportCapabilityArray[i] = parseCapabilities(int.Parse(value));
 								supportCapabilityArray[i][ICCamera.Capability.Filter] = true;
 								supportCapabilityArray[i][ICCamera.Capability.Rotate] = true;
 								supportCapabilityArray[i][ICCamera.Capability.Zoom] = true;
 							}
-							else if (text == "remote_capabilities_" + (i + 1))
+							else if (key == "remote_capabilities_" + (i + 1))
 							{
-								m_remoteControllableArray[i] = parseCapabilities(int.Parse(text2));
+								m_remoteControllableArray[i] = parseCapabilities(int.Parse(value));
 								m_remoteControllableArray[i][ICCamera.Capability.Filter] = true;
 								m_remoteControllableArray[i][ICCamera.Capability.Rotate] = true;
 								m_remoteControllableArray[i][ICCamera.Capability.Zoom] = true;
 							}
-							if (text == "h264_resolution_list_" + (i + 1))
+							if (key == "h264_resolution_list_" + (i + 1))
 							{
-								device_resolutionArray[i] = text2;
+								device_resolutionArray[i] = value;
 							}
-							else if (text == "light_range_" + (i + 1))
+							else if (key == "light_range_" + (i + 1))
 							{
-								device_light_rangeArray[i] = text2;
+								device_light_rangeArray[i] = value;
 							}
-							else if (text == "focus_range_" + (i + 1))
+							else if (key == "focus_range_" + (i + 1))
 							{
-								device_focus_rangeArray[i] = text2;
+								device_focus_rangeArray[i] = value;
 							}
-							else if (text == "ev_range_" + (i + 1))
+							else if (key == "ev_range_" + (i + 1))
 							{
-								device_ev_rangeArray[i] = text2;
+								device_ev_rangeArray[i] = value;
 							}
-							else if (text == "wb_range_" + (i + 1))
+							else if (key == "wb_range_" + (i + 1))
 							{
-								device_wb_rangeArray[i] = text2;
+								device_wb_rangeArray[i] = value;
 							}
-							else if (text == "zoom_range_" + (i + 1))
+							else if (key == "zoom_range_" + (i + 1))
 							{
-								device_zoom_rangeArray[i] = text2;
+								device_zoom_rangeArray[i] = value;
 							}
-							else if (text == "filter_range_" + (i + 1))
+							else if (key == "filter_range_" + (i + 1))
 							{
-								device_filter_rangeArray[i] = text2;
+								device_filter_rangeArray[i] = value;
 							}
 						}
 					}
@@ -375,7 +375,7 @@ namespace com.dormetro.windows.CameraKit
 					forceBroadcastStatus = true;
 					SupportCapability = supportCapabilityArray[nowUsingCamNumber - 1];
 					m_remoteControllable = m_remoteControllableArray[nowUsingCamNumber - 1];
-					string value = _videoFormat[ICCamera.FormatKey.Width] + "x" + _videoFormat[ICCamera.FormatKey.Height];
+					string resolution = _videoFormat[ICCamera.FormatKey.Width] + "x" + _videoFormat[ICCamera.FormatKey.Height];
 					Dictionary<string, object> data = new Dictionary<string, object>
 					{
 						{
@@ -384,7 +384,7 @@ namespace com.dormetro.windows.CameraKit
 						},
 						{
 							"expect_resolution",
-							"\"" + value + "\""
+							"\"" + resolution + "\""
 						}
 					};
 					waitPollingUsingCam_delay = 10;
@@ -396,54 +396,54 @@ namespace com.dormetro.windows.CameraKit
 			}
 		}
 
-		private Dictionary<ICCamera.Capability, bool> parseCapabilities(int camCapbility)
+		private Dictionary<ICCamera.Capability, bool> parseCapabilities(int camCapability)
 		{
-			Dictionary<ICCamera.Capability, bool> dictionary = new Dictionary<ICCamera.Capability, bool>();
-			if ((camCapbility & 1) == 1)
+			Dictionary<ICCamera.Capability, bool> capabilities = new Dictionary<ICCamera.Capability, bool>();
+			if ((camCapability & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.Resolution] = true;
+				capabilities[ICCamera.Capability.Resolution] = true;
 			}
-			if ((camCapbility >> 1 & 1) == 1)
+			if ((camCapability >> 1 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.Focus] = true;
+				capabilities[ICCamera.Capability.Focus] = true;
 			}
-			if ((camCapbility >> 2 & 1) == 1)
+			if ((camCapability >> 2 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.ManualAutoFocusMode] = true;
+				capabilities[ICCamera.Capability.ManualAutoFocusMode] = true;
 			}
-			if ((camCapbility >> 3 & 1) == 1)
+			if ((camCapability >> 3 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.ManualFocus] = true;
+				capabilities[ICCamera.Capability.ManualFocus] = true;
 			}
-			if ((camCapbility >> 4 & 1) == 1)
+			if ((camCapability >> 4 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.Exposure] = true;
+				capabilities[ICCamera.Capability.Exposure] = true;
 			}
-			if ((camCapbility >> 5 & 1) == 1)
+			if ((camCapability >> 5 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.WhiteBalance] = true;
+				capabilities[ICCamera.Capability.WhiteBalance] = true;
 			}
-			if ((camCapbility >> 8 & 1) == 1)
+			if ((camCapability >> 8 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.Light] = true;
+				capabilities[ICCamera.Capability.Light] = true;
 			}
-			if ((camCapbility >> 9 & 1) == 1)
+			if ((camCapability >> 9 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.LightIntensity] = true;
+				capabilities[ICCamera.Capability.LightIntensity] = true;
 			}
-			if ((camCapbility >> 10 & 1) == 1)
+			if ((camCapability >> 10 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.HardwareZoom] = true;
+				capabilities[ICCamera.Capability.HardwareZoom] = true;
 			}
-			if ((camCapbility >> 11 & 1) == 1)
+			if ((camCapability >> 11 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.HighResolution] = true;
+				capabilities[ICCamera.Capability.HighResolution] = true;
 			}
-			if ((camCapbility >> 12 & 1) == 1)
+			if ((camCapability >> 12 & 1) == 1)
 			{
-				dictionary[ICCamera.Capability.SwitchCamera] = true;
+				capabilities[ICCamera.Capability.SwitchCamera] = true;
 			}
-			return dictionary;
+			return capabilities;
 		}
 
 		public bool isRemoteControllable(ICCamera.Capability capability)
@@ -487,16 +487,15 @@ namespace com.dormetro.windows.CameraKit
 
 		public override List<Dictionary<ICCamera.FormatKey, object>> supportedFormats(bool isSupportFullFormats = false)
 		{
-			List<Dictionary<ICCamera.FormatKey, object>> list = new List<Dictionary<ICCamera.FormatKey, object>>();
+			List<Dictionary<ICCamera.FormatKey, object>> formats = new List<Dictionary<ICCamera.FormatKey, object>>();
 			try
 			{
 				lock (_lockObject)
 				{
-					string text = string.Empty;
-					text = device_resolutionArray[nowUsingCamNumber - 1];
-					if (text == null)
+					string resolutionList = device_resolutionArray[nowUsingCamNumber - 1];
+					if (resolutionList == null)
 					{
-						Dictionary<ICCamera.FormatKey, object> item = new Dictionary<ICCamera.FormatKey, object>
+						Dictionary<ICCamera.FormatKey, object> defaultFormat = new Dictionary<ICCamera.FormatKey, object>
 						{
 							[ICCamera.FormatKey.Width] = "1280",
 							[ICCamera.FormatKey.Height] = "720",
@@ -505,30 +504,30 @@ namespace com.dormetro.windows.CameraKit
 							[ICCamera.FormatKey.Resolution] = "1280x720",
 							[ICCamera.FormatKey.FormatInfo] = $"{"1280x720"} {ICCamera.MediaType.MJPEG}, {30}"
 						};
-						list.Add(item);
+						formats.Add(defaultFormat);
 					}
 					else
 					{
-						text = text.Replace("\"", string.Empty).Replace("[", string.Empty).Replace("]", string.Empty)
+						resolutionList = resolutionList.Replace("\"", string.Empty).Replace("[", string.Empty).Replace("]", string.Empty)
 							.Replace("\r", string.Empty)
 							.Replace("\n", string.Empty)
 							.Replace(" ", string.Empty);
-						if (!string.IsNullOrEmpty(text))
+						if (!string.IsNullOrEmpty(resolutionList))
 						{
-							string[] array = text.Split(',');
-							for (int i = 0; i < array.Length; i++)
+							string[] resolutions = resolutionList.Split(',');
+							for (int i = 0; i < resolutions.Length; i++)
 							{
-								Dictionary<ICCamera.FormatKey, object> item2 = new Dictionary<ICCamera.FormatKey, object>
+								Dictionary<ICCamera.FormatKey, object> format = new Dictionary<ICCamera.FormatKey, object>
 								{
-									[ICCamera.FormatKey.Width] = array[i].ToString().Split('x').First(),
-									[ICCamera.FormatKey.Height] = array[i].ToString().Split('x')
+									[ICCamera.FormatKey.Width] = resolutions[i].ToString().Split('x').First(),
+									[ICCamera.FormatKey.Height] = resolutions[i].ToString().Split('x')
 										.Last(),
 									[ICCamera.FormatKey.MediaType] = ICCamera.MediaType.MJPEG,
 									[ICCamera.FormatKey.FPS] = 30,
-									[ICCamera.FormatKey.Resolution] = array[i].ToString(),
-									[ICCamera.FormatKey.FormatInfo] = $"{array[i].ToString()} {ICCamera.MediaType.MJPEG}, {30}"
+									[ICCamera.FormatKey.Resolution] = resolutions[i].ToString(),
+									[ICCamera.FormatKey.FormatInfo] = $"{resolutions[i].ToString()} {ICCamera.MediaType.MJPEG}, {30}"
 								};
-								list.Add(item2);
+								formats.Add(format);
 							}
 						}
 					}
@@ -537,19 +536,19 @@ namespace com.dormetro.windows.CameraKit
 			catch (Exception)
 			{
 			}
-			return list;
+			return formats;
 		}
 
 		public override ICCamera.CommandReturnValue getFormat(out Dictionary<ICCamera.FormatKey, object> format)
 		{
-			List<Dictionary<ICCamera.FormatKey, object>> list = supportedFormats();
-			if (list.Count == 0)
+			List<Dictionary<ICCamera.FormatKey, object>> formats = supportedFormats();
+			if (formats.Count == 0)
 			{
 				format = null;
 			}
 			else
 			{
-				format = list[0];
+				format = formats[0];
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
@@ -564,10 +563,10 @@ namespace com.dormetro.windows.CameraKit
 					0
 				}
 			};
-			string text = sendHttpRequest(data);
-			if (text != "")
+			string response = sendHttpRequest(data);
+			if (response != "")
 			{
-				if (int.Parse(JObject.Parse(text)["Status"].ToString()) == 1)
+				if (int.Parse(JObject.Parse(response)["Status"].ToString()) == 1)
 				{
 					isAuthOk = false;
 					return ICCamera.CommandReturnValue.Failed;
@@ -587,20 +586,20 @@ namespace com.dormetro.windows.CameraKit
 
 		private int ResolutionToIndex(string resolution)
 		{
-			int result = 1;
-			List<Dictionary<ICCamera.FormatKey, object>> list = supportedFormats();
-			if (!string.IsNullOrEmpty(resolution) && list.Count > 0)
+			int index = 1;
+			List<Dictionary<ICCamera.FormatKey, object>> formats = supportedFormats();
+			if (!string.IsNullOrEmpty(resolution) && formats.Count > 0)
 			{
-				for (int i = 0; i < list.Count; i++)
+				for (int i = 0; i < formats.Count; i++)
 				{
-					if (list[i][ICCamera.FormatKey.Resolution].ToString() == resolution)
+					if (formats[i][ICCamera.FormatKey.Resolution].ToString() == resolution)
 					{
-						result = i + 1;
+						index = i + 1;
 						break;
 					}
 				}
 			}
-			return result;
+			return index;
 		}
 
 		public override ICCamera.CommandReturnValue getAutoExposure(out bool value)
@@ -608,38 +607,37 @@ namespace com.dormetro.windows.CameraKit
 			value = _isAutoExposure;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				uint num = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[3]}", 16);
-				value = ((num >> 7) & 1) == 0;
+				uint exposureStatus = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[3]}", 16);
+				value = ((exposureStatus >> 7) & 1) == 0;
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue setAutoExposure(bool value)
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
-			int value2 = (value ? 0 : 1);
-			dictionary.Add("ev_lock", value2);
-			sendHttpRequest(dictionary);
+			Dictionary<string, object> data = new Dictionary<string, object>();
+			int evLock = (value ? 0 : 1);
+			data.Add("ev_lock", evLock);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue getExposure(out short value, ICCamera.PropertyValueType type)
 		{
 			value = 0;
-			string text = string.Empty;
-			text = device_ev_rangeArray[nowUsingCamNumber - 1];
+			string evRange = device_ev_rangeArray[nowUsingCamNumber - 1];
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(evRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').First());
+					value = (short)Convert.ToInt32(evRange.Split(';').First());
 				}
 				break;
 			case ICCamera.PropertyValueType.Maximum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(evRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').Last());
+					value = (short)Convert.ToInt32(evRange.Split(';').Last());
 				}
 				break;
 			case ICCamera.PropertyValueType.Default:
@@ -664,12 +662,12 @@ namespace com.dormetro.windows.CameraKit
 
 		public override ICCamera.CommandReturnValue setExposure(short value)
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
-			getAutoExposure(out var value2);
-			dictionary.Add("ev_lock", 0);
-			dictionary.Add("ev", (int)value);
+			Dictionary<string, object> data = new Dictionary<string, object>();
+			getAutoExposure(out var isAutoExposure);
+			data.Add("ev_lock", 0);
+			data.Add("ev", (int)value);
 			waitPolling_delay = 3;
-			sendHttpRequest(dictionary);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
@@ -678,43 +676,42 @@ namespace com.dormetro.windows.CameraKit
 			value = _isAutoWhitebalance;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				uint num = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[6]}", 16);
-				value = ((num >> 15) & 1) == 1;
+				uint whiteBalanceStatus = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[6]}", 16);
+				value = ((whiteBalanceStatus >> 15) & 1) == 1;
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue setAutoWhiteBalance(bool value)
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
+			Dictionary<string, object> data = new Dictionary<string, object>();
 			if (!value)
 			{
-				getWhiteBalance(out var value2, ICCamera.PropertyValueType.Current);
-				dictionary.Add("wb", Convert.ToInt32(value2));
+				getWhiteBalance(out var currentWhiteBalance, ICCamera.PropertyValueType.Current);
+				data.Add("wb", Convert.ToInt32(currentWhiteBalance));
 			}
-			int value3 = (value ? 1 : 0);
-			dictionary.Add("wb_auto", value3);
-			sendHttpRequest(dictionary);
+			int wbAuto = (value ? 1 : 0);
+			data.Add("wb_auto", wbAuto);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue getWhiteBalance(out short value, ICCamera.PropertyValueType type)
 		{
 			value = 0;
-			string text = string.Empty;
-			text = device_wb_rangeArray[nowUsingCamNumber - 1];
+			string wbRange = device_wb_rangeArray[nowUsingCamNumber - 1];
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(wbRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').First());
+					value = (short)Convert.ToInt32(wbRange.Split(';').First());
 				}
 				break;
 			case ICCamera.PropertyValueType.Maximum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(wbRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').Last());
+					value = (short)Convert.ToInt32(wbRange.Split(';').Last());
 				}
 				break;
 			case ICCamera.PropertyValueType.Delta:
@@ -737,14 +734,14 @@ namespace com.dormetro.windows.CameraKit
 
 		public override ICCamera.CommandReturnValue setWhiteBalance(short value)
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
-			getAutoWhiteBalance(out var value2);
-			if (value2)
+			Dictionary<string, object> data = new Dictionary<string, object>();
+			getAutoWhiteBalance(out var isAutoWhiteBalance);
+			if (isAutoWhiteBalance)
 			{
-				dictionary.Add("wb_auto", 0);
+				data.Add("wb_auto", 0);
 			}
-			dictionary.Add("wb", (int)value);
-			sendHttpRequest(dictionary);
+			data.Add("wb", (int)value);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
@@ -782,39 +779,38 @@ namespace com.dormetro.windows.CameraKit
 
 		public override ICCamera.CommandReturnValue setAutoFocus(bool value)
 		{
-			int num = (value ? 1 : 0);
-			Dictionary<string, object> dictionary = new Dictionary<string, object>
+			int focusAuto = (value ? 1 : 0);
+			Dictionary<string, object> data = new Dictionary<string, object>
 			{
 				{
 					"focus_auto",
-					num
+					focusAuto
 				}
 			};
 			if (value)
 			{
-				dictionary.Add("focus_continue", 1);
+				data.Add("focus_continue", 1);
 			}
-			sendHttpRequest(dictionary);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue getFocus(out short value, ICCamera.PropertyValueType type)
 		{
 			value = 0;
-			string text = string.Empty;
-			text = device_focus_rangeArray[nowUsingCamNumber - 1];
+			string focusRange = device_focus_rangeArray[nowUsingCamNumber - 1];
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(focusRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').First());
+					value = (short)Convert.ToInt32(focusRange.Split(';').First());
 				}
 				break;
 			case ICCamera.PropertyValueType.Maximum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(focusRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').Last());
+					value = (short)Convert.ToInt32(focusRange.Split(';').Last());
 				}
 				break;
 			case ICCamera.PropertyValueType.Delta:
@@ -837,14 +833,14 @@ namespace com.dormetro.windows.CameraKit
 
 		public override ICCamera.CommandReturnValue setFocus(short value)
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
-			getAutoFocus(out var value2);
-			if (value2)
+			Dictionary<string, object> data = new Dictionary<string, object>();
+			getAutoFocus(out var isAutoFocus);
+			if (isAutoFocus)
 			{
-				dictionary.Add("focus_auto", 0);
+				data.Add("focus_auto", 0);
 			}
-			dictionary.Add("focus", (int)value);
-			sendHttpRequest(dictionary);
+			data.Add("focus", (int)value);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
@@ -856,37 +852,37 @@ namespace com.dormetro.windows.CameraKit
 
 		public override ICCamera.CommandReturnValue setAutoFocusMode(ICCamera.AutoFocusMode value)
 		{
-			int num = 0;
+			int focusContinue = 0;
 			switch (value)
 			{
 			case ICCamera.AutoFocusMode.Single:
-				num = 0;
+				focusContinue = 0;
 				break;
 			case ICCamera.AutoFocusMode.Continuous:
-				num = 1;
+				focusContinue = 1;
 				break;
 			}
-			Dictionary<string, object> dictionary = new Dictionary<string, object>
+			Dictionary<string, object> data = new Dictionary<string, object>
 			{
 				{
 					"focus_continue",
-					num
+					focusContinue
 				}
 			};
-			sendHttpRequest(dictionary);
+			sendHttpRequest(data);
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue getFrequency(out ICCamera.PowerlineFrequency value, ICCamera.PropertyValueType type)
 		{
 			value = ICCamera.PowerlineFrequency.None;
-			int num = -1;
+			int frequencyBit = -1;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				uint num2 = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[0]}", 16);
-				num = Convert.ToInt32((num2 >> 6) & 1);
+				uint statusField0 = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[0]}", 16);
+				frequencyBit = Convert.ToInt32((statusField0 >> 6) & 1);
 			}
-			switch (num)
+			switch (frequencyBit)
 			{
 			case 0:
 				value = ICCamera.PowerlineFrequency._50Hz;
@@ -905,7 +901,7 @@ namespace com.dormetro.windows.CameraKit
 			value = _isLightAction;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				value = Convert.ToInt32(_deviceKeyStatus.ToString().Split(';')[2], 16) != 0;
+				value = Convert.ToInt32(_deviceKeyStatus.Split(';')[2], 16) != 0;
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
@@ -913,20 +909,20 @@ namespace com.dormetro.windows.CameraKit
 		public override ICCamera.CommandReturnValue setLight(bool value)
 		{
 			currLightOnStatus = value;
-			int num = 0;
+			int ledValue = 0;
 			if (hasCapability(ICCamera.Capability.LightIntensity))
 			{
-				num = (value ? currLightOnLevel : 0);
+				ledValue = (value ? currLightOnLevel : 0);
 			}
 			else
 			{
-				num = (value ? 1 : 0);
+				ledValue = (value ? 1 : 0);
 			}
 			Dictionary<string, object> data = new Dictionary<string, object>
 			{
 				{
 					"led",
-					num
+					ledValue
 				}
 			};
 			sendHttpRequest(data);
@@ -952,22 +948,22 @@ namespace com.dormetro.windows.CameraKit
 			isRotated = false;
 			if (!string.IsNullOrEmpty(_deviceKeyStatus))
 			{
-				uint num = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[5]}", 16);
-				bool flag = (_firmwareVersion >= 2000) ? ((num >> 6) & 1) == 1 : ((num >> 3) & 1) == 1;
-				isRotated = flag;
-				_isDeviceRotated = flag;
+				uint rotateStatus = Convert.ToUInt32($"0x{_deviceKeyStatus.ToString().Split(';')[5]}", 16);
+				bool rotated = (_firmwareVersion >= 2000) ? ((rotateStatus >> 6) & 1) == 1 : ((rotateStatus >> 3) & 1) == 1;
+				isRotated = rotated;
+				_isDeviceRotated = rotated;
 			}
 			return ICCamera.CommandReturnValue.Successed;
 		}
 
 		public override ICCamera.CommandReturnValue setRotate(bool isRotate)
 		{
-			int num = (isRotate ? 1 : 0);
+			int rotateValue = (isRotate ? 1 : 0);
 			Dictionary<string, object> data = new Dictionary<string, object>
 			{
 				{
 					"rotate",
-					num
+					rotateValue
 				}
 			};
 			sendHttpRequest(data);
@@ -976,15 +972,15 @@ namespace com.dormetro.windows.CameraKit
 
 		public ICCamera.CommandReturnValue GetHardwareZoomLevel(out short value, ICCamera.PropertyValueType type)
 		{
-			string text = device_zoom_rangeArray[nowUsingCamNumber - 1]?.ToString();
+			string zoomRange = device_zoom_rangeArray[nowUsingCamNumber - 1]?.ToString();
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
 				value = 0;
 				try
 				{
-					string s2 = text.Split(';')[0];
-					value = (short)(Convert.ToInt32(s2) / 10);
+					string minimumText = zoomRange.Split(';')[0];
+					value = (short)(Convert.ToInt32(minimumText) / 10);
 				}
 				catch (Exception)
 				{
@@ -994,8 +990,8 @@ namespace com.dormetro.windows.CameraKit
 				value = 12;
 				try
 				{
-					string s = text.Split(';')[1];
-					value = (short)(Convert.ToInt32(s) / 10);
+					string maximumText = zoomRange.Split(';')[1];
+					value = (short)(Convert.ToInt32(maximumText) / 10);
 				}
 				catch (Exception)
 				{
@@ -1037,11 +1033,10 @@ namespace com.dormetro.windows.CameraKit
 		public override ICCamera.CommandReturnValue getFirmwareVersion(out string version)
 		{
 			version = string.Empty;
-			string text = string.Empty;
-			text = device_fw_version;
-			if (!string.IsNullOrEmpty(text))
+			string firmwareVersion = device_fw_version;
+			if (!string.IsNullOrEmpty(firmwareVersion))
 			{
-				version = text;
+				version = firmwareVersion;
 				_firmwareVersion = Convert.ToInt32(version);
 			}
 			return ICCamera.CommandReturnValue.Successed;
@@ -1055,25 +1050,25 @@ namespace com.dormetro.windows.CameraKit
 				if (_lockButtonValue == 0)
 				{
 					MethodInfo method = ICCameraProxy.SharedProxy.GetType().GetMethod("GetCustomLockDeviceButton", BindingFlags.Instance | BindingFlags.NonPublic);
-					object[] array = new object[2] { this, null };
-					method.Invoke(ICCameraProxy.SharedProxy, array);
-					if (array.Length != 0)
+					object[] invokeArgs = new object[2] { this, null };
+					method.Invoke(ICCameraProxy.SharedProxy, invokeArgs);
+					if (invokeArgs.Length != 0)
 					{
-						Hashtable hashtable = (Hashtable)array[1];
+						Hashtable lockSettings = (Hashtable)invokeArgs[1];
 						_lockButtonValue = 0;
-						if (hashtable.ContainsKey("LockFilter") && Convert.ToBoolean(hashtable["LockFilter"]))
+						if (lockSettings.ContainsKey("LockFilter") && Convert.ToBoolean(lockSettings["LockFilter"]))
 						{
 							_lockButtonValue++;
 						}
-						if (hashtable.ContainsKey("LockZoom") && Convert.ToBoolean(hashtable["LockZoom"]))
+						if (lockSettings.ContainsKey("LockZoom") && Convert.ToBoolean(lockSettings["LockZoom"]))
 						{
 							_lockButtonValue += 2;
 						}
-						if (hashtable.ContainsKey("LockRotate") && Convert.ToBoolean(hashtable["LockRotate"]))
+						if (lockSettings.ContainsKey("LockRotate") && Convert.ToBoolean(lockSettings["LockRotate"]))
 						{
 							_lockButtonValue += 4;
 						}
-						if (hashtable.ContainsKey("LockFocus") && Convert.ToBoolean(hashtable["LockFocus"]))
+						if (lockSettings.ContainsKey("LockFocus") && Convert.ToBoolean(lockSettings["LockFocus"]))
 						{
 							_lockButtonValue += 8;
 						}
@@ -1094,13 +1089,13 @@ namespace com.dormetro.windows.CameraKit
 		{
 			try
 			{
-				Dictionary<string, object> dictionary = new Dictionary<string, object>();
-				dictionary.Add("info", 1);
-				string text = HttpUtility.UrlEncode("{" + composeSettingStr(dictionary) + "}");
-				string text2 = "http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + text;
+				Dictionary<string, object> query = new Dictionary<string, object>();
+				query.Add("info", 1);
+				string encodedQuery = HttpUtility.UrlEncode("{" + composeSettingStr(query) + "}");
+				string url = "http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + encodedQuery;
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
 				ServicePointManager.DefaultConnectionLimit = 10;
-				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(text2);
+				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 				httpWebRequest.Method = "GET";
 				httpWebRequest.Timeout = 3000;
 				httpWebRequest.KeepAlive = false;
@@ -1109,24 +1104,24 @@ namespace com.dormetro.windows.CameraKit
 				{
 					Stream responseStream = httpWebResponse.GetResponseStream();
 					StreamReader streamReader = new StreamReader(responseStream);
-					string text3 = streamReader.ReadToEnd();
+					string responseText = streamReader.ReadToEnd();
 					httpWebResponse.Close();
-					if (text3 != "")
+					if (responseText != "")
 					{
-						JObject jObject = JObject.Parse(text3);
+						JObject jObject = JObject.Parse(responseText);
 						if (int.Parse(jObject["Status"].ToString()) == 0)
 						{
-							if (text2.Contains("private.fcgi"))
+							if (url.Contains("private.fcgi"))
 							{
 								response_error_count = 0;
 								isLoginStatus = true;
 							}
-							List<string> list = new List<string>();
+							List<string> deviceInfo = new List<string>();
 							foreach (KeyValuePair<string, JToken> current in jObject)
 							{
-								list.Add(current.Key + "=" + current.Value.ToString());
+								deviceInfo.Add(current.Key + "=" + current.Value.ToString());
 							}
-							return list;
+							return deviceInfo;
 						}
 						if (int.Parse(jObject["Status"].ToString()) == 1)
 						{
@@ -1159,10 +1154,10 @@ namespace com.dormetro.windows.CameraKit
 				if (!string.IsNullOrEmpty(deviceIPAddress) && !string.IsNullOrEmpty(NetDeviceAccount) && !string.IsNullOrEmpty(NetDevicePassword))
 				{
 					_isKeyStatusRequest = true;
-					Dictionary<string, object> dictionary = new Dictionary<string, object>();
-					dictionary.Add("key_status", 1);
-					string text = HttpUtility.UrlEncode("{" + composeSettingStr(dictionary) + "}");
-					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + text);
+					Dictionary<string, object> query = new Dictionary<string, object>();
+					query.Add("key_status", 1);
+					string encodedQuery = HttpUtility.UrlEncode("{" + composeSettingStr(query) + "}");
+					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + encodedQuery);
 					httpWebRequest.Method = "GET";
 					httpWebRequest.Timeout = 15000;
 					httpWebRequest.KeepAlive = false;
@@ -1178,32 +1173,32 @@ namespace com.dormetro.windows.CameraKit
 		{
 			try
 			{
-				object value = ((HttpWebRequest)asynchronousResult.AsyncState).EndGetResponse(asynchronousResult);
-				HttpWebResponse httpWebResponse = (HttpWebResponse)value;
+				object response = ((HttpWebRequest)asynchronousResult.AsyncState).EndGetResponse(asynchronousResult);
+				HttpWebResponse httpWebResponse = (HttpWebResponse)response;
 				if (httpWebResponse.StatusCode == HttpStatusCode.OK)
 				{
 					Stream responseStream = httpWebResponse.GetResponseStream();
 					StreamReader streamReader = new StreamReader(responseStream);
-					string value2 = streamReader.ReadToEnd();
-					JObject jObject = JObject.Parse(value2);
+					string responseText = streamReader.ReadToEnd();
+					JObject jObject = JObject.Parse(responseText);
 					httpWebResponse.Close();
 					if (int.Parse(jObject["Status"].ToString()) == 0 && jObject.ContainsKey("key_status"))
 					{
 						_deviceKeyStatus = jObject["key_status"].ToString();
 						try
 						{
-							int num = Convert.ToInt32(_deviceKeyStatus.ToString().Split(';')[10]);
+							int deviceCamNumber = Convert.ToInt32(_deviceKeyStatus.ToString().Split(';')[10]);
 							if (waitPollingUsingCam_delay > 0)
 							{
 								waitPollingUsingCam_delay--;
 							}
-							else if (num != nowUsingCamNumber || forceBroadcastStatus)
+							else if (deviceCamNumber != nowUsingCamNumber || forceBroadcastStatus)
 							{
 								forceBroadcastStatus = false;
-								Hashtable hashtable = new Hashtable();
-								hashtable.Add("Camera", this);
-								hashtable.Add("camNumber", num.ToString());
-								NSNotificationCenter.defaultCenter.postNotification("change_iDocCam_cam_num", this, hashtable);
+								Hashtable camNumberInfo = new Hashtable();
+								camNumberInfo.Add("Camera", this);
+								camNumberInfo.Add("camNumber", deviceCamNumber.ToString());
+								NSNotificationCenter.defaultCenter.postNotification("change_iDocCam_cam_num", this, camNumberInfo);
 							}
 						}
 						catch (Exception)
@@ -1218,13 +1213,13 @@ namespace com.dormetro.windows.CameraKit
 				}
 				else
 				{
-					long num2 = DateTime.Now.Ticks - lastTimeStampNoException;
-					if (num2 < 30000000)
+					long elapsedTicks = DateTime.Now.Ticks - lastTimeStampNoException;
+					if (elapsedTicks < 30000000)
 					{
 						lastTimeStampNoException = DateTime.Now.Ticks;
 						exceptionCount = 0;
 					}
-					else if ((num2 < 150000000 && num2 > 30000000) || exceptionCount > 1)
+					else if ((elapsedTicks < 150000000 && elapsedTicks > 30000000) || exceptionCount > 1)
 					{
 						lastTimeStampNoException = DateTime.Now.Ticks;
 						if (isLoginStatus)
@@ -1247,51 +1242,50 @@ namespace com.dormetro.windows.CameraKit
 
 		private string sendHttpRequest(Dictionary<string, object> data)
 		{
-			bool flag = false;
-			int num = 5;
-			while (!flag && num > 0)
+			bool answered = false;
+			int attemptsLeft = 5;
+			while (!answered && attemptsLeft > 0)
 			{
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
 				try
 				{
-					string text = string.Empty;
+					string settingText = string.Empty;
 					for (int i = 0; i < data.Count; i++)
 					{
 						if (i == 0)
 						{
-							text += $"\"{data.Keys.ToList()[i]}\":{data[data.Keys.ToList()[i]]}";
+							settingText += $"\"{data.Keys.ToList()[i]}\":{data[data.Keys.ToList()[i]]}";
 						}
 						else
 						{
-							text += $",\"{data.Keys.ToList()[i]}\":{data[data.Keys.ToList()[i]]}";
+							settingText += $",\"{data.Keys.ToList()[i]}\":{data[data.Keys.ToList()[i]]}";
 						}
 					}
-					if (!string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(deviceIPAddress))
+					if (!string.IsNullOrEmpty(settingText) && !string.IsNullOrEmpty(deviceIPAddress))
 					{
-						Dictionary<string, object> dictionary = data;
-						string text2 = HttpUtility.UrlEncode("{" + composeSettingStr(dictionary) + "}");
-						string text3 = "http://" + deviceIPAddress + ":" + m_servicePort + "/private.fcgi?" + text2;
-						HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(text3);
+						string encodedQuery = HttpUtility.UrlEncode("{" + composeSettingStr(data) + "}");
+						string url = "http://" + deviceIPAddress + ":" + m_servicePort + "/private.fcgi?" + encodedQuery;
+						HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 						httpWebRequest.Method = "GET";
 						httpWebRequest.Timeout = 5000;
 						httpWebRequest.KeepAlive = false;
-						string s = NetDeviceAccount + ":" + NetDevicePassword;
-						s = Convert.ToBase64String(Encoding.Default.GetBytes(s));
-						httpWebRequest.Headers["Authorization"] = "Basic " + s;
+						string credentials = NetDeviceAccount + ":" + NetDevicePassword;
+						credentials = Convert.ToBase64String(Encoding.Default.GetBytes(credentials));
+						httpWebRequest.Headers["Authorization"] = "Basic " + credentials;
 						HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
 						if (httpWebResponse.StatusCode == HttpStatusCode.OK)
 						{
 							Stream responseStream = httpWebResponse.GetResponseStream();
 							StreamReader streamReader = new StreamReader(responseStream);
-							string text4 = streamReader.ReadToEnd();
-							flag = true;
+							string responseText = streamReader.ReadToEnd();
+							answered = true;
 							httpWebResponse.Close();
-							if (text4 != "")
+							if (responseText != "")
 							{
-								JObject jObject = JObject.Parse(text4);
+								JObject jObject = JObject.Parse(responseText);
 								if (int.Parse(jObject["Status"].ToString()) == 0)
 								{
-									if (text3.Contains("private.fcgi"))
+									if (url.Contains("private.fcgi"))
 									{
 										response_error_count = 0;
 										isLoginStatus = true;
@@ -1310,19 +1304,19 @@ namespace com.dormetro.windows.CameraKit
 									return "";
 								}
 							}
-							return text4;
+							return responseText;
 						}
 						httpWebResponse.Close();
 					}
-					num--;
+					attemptsLeft--;
 				}
 				catch (WebException ex)
 				{
-					num--;
+					attemptsLeft--;
 					Thread.Sleep(10);
 					if (ex.Response != null && (ex.Response as HttpWebResponse).StatusCode == HttpStatusCode.Unauthorized)
 					{
-						num = 0;
+						attemptsLeft = 0;
 						response_error_count++;
 						if (isLoginStatus)
 						{
@@ -1335,7 +1329,7 @@ namespace com.dormetro.windows.CameraKit
 				}
 				catch (Exception)
 				{
-					num--;
+					attemptsLeft--;
 				}
 			}
 			return "";
@@ -1349,10 +1343,10 @@ namespace com.dormetro.windows.CameraKit
 				if (!string.IsNullOrEmpty(deviceIPAddress) && !string.IsNullOrEmpty(NetDeviceAccount) && !string.IsNullOrEmpty(NetDevicePassword))
 				{
 					_isSwitchCodecRequest = true;
-					Dictionary<string, object> dictionary = new Dictionary<string, object>();
-					dictionary.Add("key_status", 1);
-					string text = HttpUtility.UrlEncode("{" + composeSettingStr(dictionary) + "}");
-					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + text);
+					Dictionary<string, object> query = new Dictionary<string, object>();
+					query.Add("key_status", 1);
+					string encodedQuery = HttpUtility.UrlEncode("{" + composeSettingStr(query) + "}");
+					HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + deviceIPAddress + ":" + m_servicePort + "/public.fcgi?" + encodedQuery);
 					httpWebRequest.Method = "GET";
 					httpWebRequest.Timeout = 15000;
 					httpWebRequest.KeepAlive = false;
@@ -1361,9 +1355,9 @@ namespace com.dormetro.windows.CameraKit
 					{
 						Stream responseStream = httpWebResponse.GetResponseStream();
 						StreamReader streamReader = new StreamReader(responseStream);
-						string value = streamReader.ReadToEnd();
+						string responseText = streamReader.ReadToEnd();
 						httpWebResponse.Close();
-						if (_switchCodecFormat.Count > 0 && Convert.ToInt32(value.Split(';')[8]) == 0)
+						if (_switchCodecFormat.Count > 0 && Convert.ToInt32(responseText.Split(';')[8]) == 0)
 						{
 							setFormat(_switchCodecFormat);
 						}
@@ -1378,21 +1372,20 @@ namespace com.dormetro.windows.CameraKit
 		public void getLedRange(out short value, ICCamera.PropertyValueType type)
 		{
 			value = 0;
-			string text = string.Empty;
-			text = device_light_rangeArray[nowUsingCamNumber - 1]?.ToString();
+			string ledRange = device_light_rangeArray[nowUsingCamNumber - 1]?.ToString();
 			switch (type)
 			{
 			case ICCamera.PropertyValueType.Minimum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(ledRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').First());
+					value = (short)Convert.ToInt32(ledRange.Split(';').First());
 					break;
 				}
 				return;
 			case ICCamera.PropertyValueType.Maximum:
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(ledRange))
 				{
-					value = (short)Convert.ToInt32(text.Split(';').Last());
+					value = (short)Convert.ToInt32(ledRange.Split(';').Last());
 					break;
 				}
 				return;
@@ -1417,19 +1410,19 @@ namespace com.dormetro.windows.CameraKit
 
 		private string composeSettingStr(Dictionary<string, object> keyValuePairs)
 		{
-			string text = "";
+			string settingText = "";
 			foreach (KeyValuePair<string, object> keyValuePair in keyValuePairs)
 			{
-				string text2 = "";
+				string pair = "";
 				if (keyValuePair.Value is int)
 				{
-					text2 = ",\"" + keyValuePair.Key + "\":" + keyValuePair.Value;
+					pair = ",\"" + keyValuePair.Key + "\":" + keyValuePair.Value;
 				}
-				text += text2;
+				settingText += pair;
 			}
 			if (keyValuePairs.Count > 0)
 			{
-				return text.Substring(1);
+				return settingText.Substring(1);
 			}
 			return "";
 		}
