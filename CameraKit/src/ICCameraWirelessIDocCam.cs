@@ -1343,7 +1343,7 @@ namespace com.dormetro.windows.CameraKit
             value = _isLightAction;
             if (!string.IsNullOrEmpty(_deviceKeyStatus))
             {
-                value = (Convert.ToInt32(_deviceKeyStatus.Split(';')[2], 16) != 0) ? true : false;
+                value = Convert.ToInt32(_deviceKeyStatus.Split(';')[2], 16) != 0;
             }
             return ICCamera.CommandReturnValue.Successed;
         }

@@ -212,10 +212,8 @@ namespace com.dormetro.windows.Visualizer
                 }
 
                 ICNetCameraIDocCam iDocCam = cam as ICNetCameraIDocCam;
-                string vvv = "";
-                cam.getFirmwareVersion(out vvv);
-                int fwVersion;
-                if (int.TryParse(vvv, out fwVersion) && fwVersion >= 30 && iDocCam.camCount >= 2)
+                cam.getFirmwareVersion(out string firmwareVersion);
+                if (int.TryParse(firmwareVersion, out int fwVersion) && fwVersion >= 30 && iDocCam.camCount >= 2)
                 {
                     iDocCam_CamList.Visibility = Visibility.Visible;
                     if (new Version(iDocCam.getSW_Version()) >= new Version("3.3.0"))
@@ -303,9 +301,8 @@ namespace com.dormetro.windows.Visualizer
                 iDocCam_Pair_Status.Visibility = Visibility.Collapsed;
                 try
                 {
-                    string vvv = "";
-                    cam.getFirmwareVersion(out vvv);
-                    if (int.Parse(vvv) >= 30 && cam.camCount >= 2)
+                    cam.getFirmwareVersion(out string firmwareVersion);
+                    if (int.Parse(firmwareVersion) >= 30 && cam.camCount >= 2)
                     {
                         iDocCam_CamList.Visibility = Visibility.Visible;
                         if (new Version(cam.getSW_Version()) >= new Version("3.3.0"))

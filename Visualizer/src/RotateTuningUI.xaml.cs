@@ -70,7 +70,7 @@ namespace com.dormetro.windows.Visualizer
 
         private void RotateThumb_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            if (rotatePressed == true)
+            if (rotatePressed)
             {
                 tap_x = e.GetPosition(RotateGrid).X;
                 tap_y = e.GetPosition(RotateGrid).Y;
@@ -118,15 +118,14 @@ namespace com.dormetro.windows.Visualizer
         public void setMoreAngle(double targetAngle)
         {
             double r = 100;
-            double angle = targetAngle;
 
             int degree_angle = (int)(360 - this.currAngle + targetAngle) + 360;
             degree_angle = degree_angle % 360;
 
-            angle = degree_angle;
+            double angle = degree_angle;
 
-            tap_x = r + r * Math.Cos((double)(Math.PI * angle) / 180);
-            tap_y = r - r * Math.Sin((double)(Math.PI * angle) / 180);
+            tap_x = r + r * Math.Cos(Math.PI * angle / 180);
+            tap_y = r - r * Math.Sin(Math.PI * angle / 180);
 
             RotateLabel.Content = degree_angle.ToString();
             renderAngle.Angle = (360 - degree_angle);
@@ -147,8 +146,8 @@ namespace com.dormetro.windows.Visualizer
                 double r = 100;
                 double angle = double.Parse(cameraConfig["rotate"]);
 
-                tap_x = r + r * Math.Cos((double)(Math.PI * angle) / 180);
-                tap_y = r - r * Math.Sin((double)(Math.PI * angle) / 180);
+                tap_x = r + r * Math.Cos(Math.PI * angle / 180);
+                tap_y = r - r * Math.Sin(Math.PI * angle / 180);
 
                 this.refreshRotate();
             }

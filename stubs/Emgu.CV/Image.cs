@@ -85,7 +85,7 @@ namespace Emgu.CV
         {
             set
             {
-                int rowBytes = _mat.Cols * (int)_mat.ElemSize();
+                int rowBytes = _mat.Cols * _mat.ElemSize();
                 int rows = _mat.Rows;
                 for (int y = 0; y < rows; y++)
                 {

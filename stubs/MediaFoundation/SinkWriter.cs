@@ -255,9 +255,7 @@ namespace MediaFoundation.ReadWrite
 
         private byte[] encodeJpeg(MFMemoryBuffer buffer, int stride)
         {
-            IntPtr data;
-            int maxLength, currentLength;
-            buffer.Lock(out data, out maxLength, out currentLength);
+            buffer.Lock(out IntPtr data, out _, out _);
             try
             {
                 using (Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppRgb))

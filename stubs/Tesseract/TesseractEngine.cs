@@ -48,9 +48,7 @@ namespace Tesseract
                 }
             }
             Native.TessBaseAPISetImage2(osdHandle, image.Handle);
-            IntPtr scriptName;
-            float scriptConfidence;
-            bool isDetected = Native.TessBaseAPIDetectOrientationScript(osdHandle, out degrees, out confidence, out scriptName, out scriptConfidence) != 0;
+            bool isDetected = Native.TessBaseAPIDetectOrientationScript(osdHandle, out degrees, out confidence, out _, out _) != 0;
             Native.TessBaseAPIClear(osdHandle);
             return isDetected;
         }

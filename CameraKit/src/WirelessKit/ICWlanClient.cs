@@ -67,7 +67,7 @@ namespace com.dormetro.windows.WirelessKit
             private IntPtr Query(int opCode)
             {
                 Guid interfaceGuid = _interfaceGuid;
-                if (ICWirelessInterop.WlanQueryInterface(_client._clientHandle, ref interfaceGuid, opCode, IntPtr.Zero, out int dataSize, out IntPtr data, out int valueType) != 0)
+                if (ICWirelessInterop.WlanQueryInterface(_client._clientHandle, ref interfaceGuid, opCode, IntPtr.Zero, out _, out IntPtr data, out _) != 0)
                 {
                     return IntPtr.Zero;
                 }

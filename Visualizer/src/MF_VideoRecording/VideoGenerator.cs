@@ -251,9 +251,7 @@ namespace MF_VideoRecording
 
         private void sinkWriterWork(string videoPath)
         {
-            IMFSinkWriter sinkWriter = null;
-            int streamIndex = 0;
-            HResult hr = InitializeSinkWriter(videoPath, out sinkWriter, out streamIndex);
+            HResult hr = InitializeSinkWriter(videoPath, out IMFSinkWriter sinkWriter, out int streamIndex);
             try
             {
                 foreach (IMFSample sample in frameQueue.GetConsumingEnumerable())

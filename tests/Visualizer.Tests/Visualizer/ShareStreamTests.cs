@@ -46,7 +46,7 @@ namespace Visualizer.Tests
             mjpegStreamer.userName = userName;
             mjpegStreamer.password = password;
             ManualResetEvent initMjpegSharing = new ManualResetEvent(false);
-            Assert.True(mjpegStreamer.startServer((object)initMjpegSharing).Wait(30000));
+            Assert.True(mjpegStreamer.startServer(initMjpegSharing).Wait(30000));
             Assert.True(initMjpegSharing.WaitOne(30000));
 
             ShareStreamServer.userName = userName;

@@ -161,7 +161,7 @@ namespace Visualizer.Tests
             int at = (y * width + x) * 3;
             for (int c = 0; c < 3; c++)
             {
-                Assert.InRange((int)rgbFrame[at + c], expected[c] - 16, expected[c] + 16);
+                Assert.InRange(rgbFrame[at + c], expected[c] - 16, expected[c] + 16);
             }
         }
 
