@@ -157,7 +157,7 @@ namespace com.dormetro.windows.CameraKit
                             SupportCapability[Capability.Focus] = true;
                         }
 
-                        if (UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, 1, CS_ID_CAMERA_SWITCH, 1, _pollingCommand, _pollingCommand.Length, ref _deviceHandle) == 0)
+                        if (UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CS_ID_CAMERA_SWITCH, SetMode, _pollingCommand, _pollingCommand.Length, ref _deviceHandle) == 0)
                         {
                             _postData.Clear();
                             _postData.Add("Camera", this);

@@ -186,7 +186,7 @@ namespace com.dormetro.windows.CameraKit
                 {
                     if (USB != null)
                     {
-                        UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, 4, 1, 1, cmd, 1, ref _deviceHandle);
+                        UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, 1, SetMode, cmd, 1, ref _deviceHandle);
                     }
                 }
                 catch (Exception ex)

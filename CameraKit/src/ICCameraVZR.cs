@@ -839,7 +839,7 @@ namespace com.dormetro.windows.CameraKit
 
             try
             {
-                if (USB != null && UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CommandIDFocusStatus, 1, command, command.Length, ref _deviceHandle) == 0)
+                if (USB != null && UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CommandIDFocusStatus, SetMode, command, command.Length, ref _deviceHandle) == 0)
                 {
                     switch (value)
                     {
@@ -882,7 +882,7 @@ namespace com.dormetro.windows.CameraKit
 
                 try
                 {
-                    if (USB != null && UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CommandIDForceFocus, 1, commandByte, commandByte.Length, ref _deviceHandle) == 0)
+                    if (USB != null && UVC_XU(USB.VendorId, USB.ProductId, _devicePathByte, UVCExtensionGuid, NodeID, CommandIDForceFocus, SetMode, commandByte, commandByte.Length, ref _deviceHandle) == 0)
                     {
                         return ICCamera.CommandReturnValue.Successed;
                     }

@@ -82,7 +82,7 @@ namespace com.dormetro.windows.SuperResolution
             var input = ByteToFloat(srcArr);
             foreach (var name in inputMetadata.Keys)
             {
-                var tensor = new DenseTensor<float>(input, new int[] { 1, height , width, 3 }, false);
+                var tensor = new DenseTensor<float>(input, new int[] { 1, height , width, modelChannels }, false);
                 container.Add(NamedOnnxValue.CreateFromTensor<float>(name, tensor));
                 break;
             }
@@ -101,9 +101,9 @@ namespace com.dormetro.windows.SuperResolution
             byte[] des = new byte[src.Length / modelChannels * 4];
             System.Threading.Tasks.Parallel.For(0, src.Length / modelChannels, (i) =>
             {
-                des[4 * i] = Denorm(src[3 * i]);
-                des[4 * i + 1] = Denorm(src[3 * i + 1]);
-                des[4 * i + 2] = Denorm(src[3 * i + 2]);
+                des[4 * i] = Denorm(src[modelChannels * i]);
+                des[4 * i + 1] = Denorm(src[modelChannels * i + 1]);
+                des[4 * i + 2] = Denorm(src[modelChannels * i + 2]);
                 des[4 * i + 3] = 255;
             });
 
@@ -130,13 +130,13 @@ namespace com.dormetro.windows.SuperResolution
 
         public float[] ByteToFloat (byte[] src)
         {
-            float[] floatValues = new float[src.Length / 4 * 3];
+            float[] floatValues = new float[src.Length / 4 * modelChannels];
 
             for (int i = 0; i < src.Length/4; i++)
             {
-                floatValues[3 * i] = src[4* i] / 255.0f;
-                floatValues[3 * i + 1] = src[4 * i + 1] / 255.0f;
-                floatValues[3 * i + 2] = src[4 * i + 2] / 255.0f;
+                floatValues[modelChannels * i] = src[4* i] / 255.0f;
+                floatValues[modelChannels * i + 1] = src[4 * i + 1] / 255.0f;
+                floatValues[modelChannels * i + 2] = src[4 * i + 2] / 255.0f;
             }
 
             return floatValues;
