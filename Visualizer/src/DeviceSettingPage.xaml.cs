@@ -294,9 +294,9 @@ namespace com.dormetro.windows.Visualizer
                         iDocCam_Pair_Status.Visibility = Visibility.Visible;
                     }
 
-                    string vvv = "";
-                    ((ICCamera)(cam as ICNetCameraIDocCam)).getFirmwareVersion(out vvv);
-                    if (int.Parse(vvv) >= 30 && (cam as ICNetCameraIDocCam).camCount >= 2)
+                    string firmwareVersion = "";
+                    ((ICCamera)(cam as ICNetCameraIDocCam)).getFirmwareVersion(out firmwareVersion);
+                    if (int.TryParse(firmwareVersion, out int fwVersion) && fwVersion >= 30 && (cam as ICNetCameraIDocCam).camCount >= 2)
                     {
                         iDocCam_CamList.Visibility = Visibility.Visible;
                         if (new Version((cam as ICNetCameraIDocCam).getSW_Version()) >= new Version("3.3.0"))
