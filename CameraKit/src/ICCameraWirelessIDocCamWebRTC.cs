@@ -630,10 +630,10 @@ namespace com.dormetro.windows.CameraKit
                             if (usingCamPosition != nowUsingCamNumber || forceBroadcastStatus == true)
                             {
                                 forceBroadcastStatus = false;
-                                Hashtable tmp = new Hashtable();
-                                tmp.Add("Camera", this);
-                                tmp.Add("camNumber", usingCamPosition.ToString());
-                                com.dormetro.windows.ToolKit.NSNotificationCenter.defaultCenter.postNotification("change_iDocCam_cam_num", this, tmp);
+                                Hashtable camNumberInfo = new Hashtable();
+                                camNumberInfo.Add("Camera", this);
+                                camNumberInfo.Add("camNumber", usingCamPosition.ToString());
+                                com.dormetro.windows.ToolKit.NSNotificationCenter.defaultCenter.postNotification("change_iDocCam_cam_num", this, camNumberInfo);
                                 _videoFormat = new Dictionary<FormatKey, object>();
                             }
                         }

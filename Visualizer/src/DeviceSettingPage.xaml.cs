@@ -466,9 +466,9 @@ namespace com.dormetro.windows.Visualizer
 
                         if (cam is ICNetCameraIDocCamWebRTC)
                         {
-                            string vvv = "";
-                            ((ICCamera)(cam as ICNetCameraIDocCamWebRTC)).getFirmwareVersion(out vvv);
-                            if (int.Parse(vvv) >= 30 && (cam as ICNetCameraIDocCamWebRTC).camCount >= 2)
+                            string firmwareVersion = "";
+                            ((ICCamera)(cam as ICNetCameraIDocCamWebRTC)).getFirmwareVersion(out firmwareVersion);
+                            if (int.Parse(firmwareVersion) >= 30 && (cam as ICNetCameraIDocCamWebRTC).camCount >= 2)
                             {
                                 iDocCam_CamList.Visibility = Visibility.Visible;
                                 if (new Version((cam as ICNetCameraIDocCamWebRTC).getSW_Version()) >= new Version("3.3.0"))
@@ -551,7 +551,7 @@ namespace com.dormetro.windows.Visualizer
                         ((System.Windows.Controls.RadioButton)obj).IsChecked = true;
                     }
                 }
-                catch (Exception exxx)
+                catch (Exception)
                 {
                 }
 
@@ -569,7 +569,7 @@ namespace com.dormetro.windows.Visualizer
                         ((System.Windows.Controls.RadioButton)obj).IsChecked = true;
                     }
                 }
-                catch (Exception exxx)
+                catch (Exception)
                 {
                 }
 

@@ -171,7 +171,7 @@ namespace DalriRia
                 }
                 dstMat2.Dispose();
             }
-            catch (Exception eee)
+            catch (Exception)
             {
             }
             isRunningApplyKeystone = false;
