@@ -474,18 +474,18 @@ namespace com.dormetro.windows.Visualizer
                     Canvas.SetTop(scanLeftTopThumb, h / 4);
                     Canvas.SetLeft(scanRightTopThumb, w * 3 / 4);
                     Canvas.SetTop(scanRightTopThumb, h / 4);
-                    Canvas.SetLeft(scanLeftDownThumb, w * 3 / 4);
-                    Canvas.SetTop(scanLeftDownThumb, h * 3 / 4);
-                    Canvas.SetLeft(scanRightDownThumb, w / 4);
+                    Canvas.SetLeft(scanRightDownThumb, w * 3 / 4);
                     Canvas.SetTop(scanRightDownThumb, h * 3 / 4);
+                    Canvas.SetLeft(scanLeftDownThumb, w / 4);
+                    Canvas.SetTop(scanLeftDownThumb, h * 3 / 4);
                     scanPanelCanvas.Visibility = Visibility.Visible;
                     refreshScanDocRegion();
                 }
                 disableBtnMask.Visibility = Visibility.Collapsed;
                 scanLeftTopThumb.Visibility = Visibility.Visible;
                 scanRightTopThumb.Visibility = Visibility.Visible;
-                scanLeftDownThumb.Visibility = Visibility.Visible;
                 scanRightDownThumb.Visibility = Visibility.Visible;
+                scanLeftDownThumb.Visibility = Visibility.Visible;
             }
             else
             {
@@ -495,8 +495,8 @@ namespace com.dormetro.windows.Visualizer
                 System.Windows.Automation.AutomationProperties.SetName(scanDocControlBtn, Application.Current.Resources["lang_ManualSelect"].ToString());
                 scanLeftTopThumb.Visibility = Visibility.Collapsed;
                 scanRightTopThumb.Visibility = Visibility.Collapsed;
-                scanLeftDownThumb.Visibility = Visibility.Collapsed;
                 scanRightDownThumb.Visibility = Visibility.Collapsed;
+                scanLeftDownThumb.Visibility = Visibility.Collapsed;
                 if (scanDocTimer != null)
                 {
                     scanDocTimer.Start();

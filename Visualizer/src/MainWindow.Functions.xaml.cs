@@ -703,15 +703,15 @@ namespace com.dormetro.windows.Visualizer
                     }
                     else if (i == 2)
                     {
-                        Canvas.SetLeft(scanLeftDownThumb, result[i].X * scaleRatio);
-                        Canvas.SetTop(scanLeftDownThumb, result[i].Y * scaleRatio);
-                        scanLeftDownThumb.Visibility = Visibility.Collapsed;
-                    }
-                    else if (i == 3)
-                    {
                         Canvas.SetLeft(scanRightDownThumb, result[i].X * scaleRatio);
                         Canvas.SetTop(scanRightDownThumb, result[i].Y * scaleRatio);
                         scanRightDownThumb.Visibility = Visibility.Collapsed;
+                    }
+                    else if (i == 3)
+                    {
+                        Canvas.SetLeft(scanLeftDownThumb, result[i].X * scaleRatio);
+                        Canvas.SetTop(scanLeftDownThumb, result[i].Y * scaleRatio);
+                        scanLeftDownThumb.Visibility = Visibility.Collapsed;
                     }
                 }
                 if (result.Size >= 4)

@@ -47,13 +47,13 @@ namespace com.dormetro.windows.Visualizer
 
             UIElement top_left = scanLeftTopThumb;
             UIElement top_right = scanRightTopThumb;
-            UIElement down_left = scanLeftDownThumb;
             UIElement down_right = scanRightDownThumb;
+            UIElement down_left = scanLeftDownThumb;
 
             scanHighLightPolygon.Points.Add(new Point(Canvas.GetLeft(top_left), Canvas.GetTop(top_left)));
             scanHighLightPolygon.Points.Add(new Point(Canvas.GetLeft(top_right), Canvas.GetTop(top_right)));
-            scanHighLightPolygon.Points.Add(new Point(Canvas.GetLeft(down_left), Canvas.GetTop(down_left)));
             scanHighLightPolygon.Points.Add(new Point(Canvas.GetLeft(down_right), Canvas.GetTop(down_right)));
+            scanHighLightPolygon.Points.Add(new Point(Canvas.GetLeft(down_left), Canvas.GetTop(down_left)));
             
             if (scanRatioSelection.getRatio().ToString() == "split_left_first" || scanRatioSelection.getRatio().ToString() == "split_right_first")
             {
