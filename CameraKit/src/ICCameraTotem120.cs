@@ -1090,9 +1090,8 @@ namespace com.dormetro.windows.CameraKit
             object[] parameters = new object[] { this, null };
             method.Invoke(ICCameraProxy.SharedProxy, parameters);
 
-            if (parameters[1] is Hashtable lockSettings && lockSettings.Count > 0)
+            if (parameters[1] is Hashtable result && result.Count > 0)
             {
-                Hashtable result = (Hashtable)parameters[1];
                 if (result.Count > 0)
                 {
                     _lockButtonByte = 0b_0000_00_00;

@@ -163,9 +163,8 @@ namespace com.dormetro.windows.CameraKit
             var p = new object[] { this, null };
             mi.Invoke(ICCameraProxy.SharedProxy, p);
 
-            if (p[1] is Hashtable lockSettings && lockSettings.Count > 0)
+            if (p[1] is Hashtable h && h.Count > 0)
             {
-                var h = (Hashtable)p[1];
                 _lockAIFramming = false;
 
                 if (h.Count > 0 && h.ContainsKey("LockAI_Framing") && Convert.ToBoolean(h["LockAI_Framing"]))

@@ -1190,38 +1190,12 @@ namespace com.dormetro.windows.CameraKit
                 }
             }
             else
-            switch (value)
             {
-                case ICCamera.FilterType.None:
-                    commandByte[2] |= 0x00;
-                    break;
-                case ICCamera.FilterType.BlackWhite:
-                    commandByte[2] |= 0x01;
-                    break;
-                case ICCamera.FilterType.InvertedBlackWhite:
-                    commandByte[2] |= 0x02;
-                    break;
-                case ICCamera.FilterType.RedOnBlack:
-                    commandByte[2] |= 0x03;
-                    break;
-                case ICCamera.FilterType.YellowOnBlack:
-                    commandByte[2] |= 0x04;
-                    break;
-                case ICCamera.FilterType.YellowOnBlue:
-                    commandByte[2] |= 0x05;
-                    break;
-                case ICCamera.FilterType.WhiteOnBlue:
-                    commandByte[2] |= 0x06;
-                    break;
-                case ICCamera.FilterType.Invert:
-                    commandByte[2] |= 0x07;
-                    break;
-                case ICCamera.FilterType.Grayscale:
-                    commandByte[2] |= 0x08;
-                    break;
-                case ICCamera.FilterType.Sepia:
-                    commandByte[2] |= 0x09;
-                    break;
+                int filterCode = DeviceFilterCode(value);
+                if (filterCode > 0)
+                {
+                    commandByte[2] |= (byte)filterCode;
+                }
             }
 
             try
@@ -1698,9 +1672,8 @@ namespace com.dormetro.windows.CameraKit
                 object[] getParams = { this, null };
                 getLockButton.Invoke(ICCameraProxy.SharedProxy, getParams);
 
-                if (getParams[1] is Hashtable lockSettings && lockSettings.Count > 0)
+                if (getParams[1] is Hashtable lockableButtons && lockableButtons.Count > 0)
                 {
-                    var lockableButtons = (Hashtable)getParams[1];
                     if (lockableButtons.Count > 0)
                     {
                         _lockButtonByte = 0;
