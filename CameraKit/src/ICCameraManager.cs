@@ -1360,7 +1360,6 @@ namespace com.dormetro.windows.CameraKit
 
         private object _lockScanIPCamera = new object();
         private object _lockWirelessModelObject = new object();
-        private static readonly ConcurrentDictionary<string, byte> _trustedSharingCamHosts = new ConcurrentDictionary<string, byte>();
 
         private void attachDevice(ICCamera camera)
         {
@@ -1468,10 +1467,6 @@ namespace com.dormetro.windows.CameraKit
         {
             try
             {
-                _trustedSharingCamHosts[deviceIP] = 0;
-                ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
-                    sslPolicyErrors == SslPolicyErrors.None ||
-                    (sender is HttpWebRequest request && _trustedSharingCamHosts.ContainsKey(request.RequestUri.Host));
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
                 ServicePointManager.DefaultConnectionLimit = 10;
                 string getCommand = @"{""info"":1}";

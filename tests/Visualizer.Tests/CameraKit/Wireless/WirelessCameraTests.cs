@@ -89,6 +89,18 @@ namespace Visualizer.Tests.CameraKit.Wireless
             }
         }
 
+        [Fact]
+        public void SharingCamAnnouncedByMDnsLeavesTheCertificateCheckAsItIs()
+        {
+            using (StandInDevice device = new StandInDevice(0, "127.0.0.5"))
+            using (new LoopbackAdvertiser("Visualizer_T", (ushort)device.Port, new[] { IPAddress.Parse("127.0.0.5") }, "model=Visualizer_T"))
+            {
+                // checkSharingCamAlive asks the announced host for its info
+                Assert.NotNull(device.WaitFor("/public.fcgi", "\"info\""));
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+            }
+        }
+
         [Theory]
         [InlineData("secret", true)]
         [InlineData("wrong", false)]
