@@ -1012,6 +1012,7 @@ namespace com.dormetro.windows.CameraKit
                         NSNotificationCenter.defaultCenter.postNotification("WIFILOGIN_MANAGER", this, setWifiLoginInformation);
                     }
                 }
+                we.Response?.Close();
             }
             catch (Exception) { }
             return "";
@@ -1112,7 +1113,7 @@ namespace com.dormetro.windows.CameraKit
                     return;
                 }
             }
-            catch (WebException) { }
+            catch (WebException we) { we.Response?.Close(); }
             catch (Exception) { }
         }
 
@@ -1644,7 +1645,7 @@ namespace com.dormetro.windows.CameraKit
                             return (Bitmap)Bitmap.FromStream(new MemoryStream(tempByte));
                         }
                     }
-                    catch (WebException) { }
+                    catch (WebException we) { we.Response?.Close(); }
                 }
             }
             catch (Exception) { }

@@ -863,7 +863,7 @@ namespace com.dormetro.windows.CameraKit
                     }
                     catch (WebException e)
                     {
-
+                        e.Response?.Close();
                     }
                 }
             }

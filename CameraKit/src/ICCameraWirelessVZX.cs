@@ -1451,6 +1451,7 @@ namespace com.dormetro.windows.CameraKit
                         }
 
                     }
+                    e.Response.Close();
                 }
             }
             catch (Exception ex)
@@ -1577,6 +1578,7 @@ namespace com.dormetro.windows.CameraKit
                         NSNotificationCenter.defaultCenter.postNotification("WIFILOGIN_MANAGER", this, setWifiLoginInformation);
 
                     }
+                    e.Response.Close();
                 }
             }
             catch (Exception ex)

@@ -1326,6 +1326,7 @@ namespace com.dormetro.windows.CameraKit
 							NSNotificationCenter.defaultCenter.postNotification("WIFILOGIN_MANAGER", this, setWifiLoginInformation);
 						}
 					}
+					ex.Response?.Close();
 				}
 				catch (Exception)
 				{
