@@ -922,6 +922,10 @@ namespace com.dormetro.windows.CameraKit
                         if (isLoginStatus)
                             NSNotificationCenter.defaultCenter.postNotification("reConnectNetCameraStream", this, null);
                     }
+                    else
+                    {
+                        lastTimeStampNoException = DateTime.Now.Ticks;
+                    }
                 }
             }
             catch (Exception)

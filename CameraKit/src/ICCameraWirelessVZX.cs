@@ -1356,6 +1356,10 @@ namespace com.dormetro.windows.CameraKit
                             NSNotificationCenter.defaultCenter.postNotification("reConnectNetCameraStream", this, null);
                         }
                     }
+                    else
+                    {
+                        lastTimeStampNoException = DateTime.Now.Ticks;
+                    }
                 }
             }
             catch (Exception)

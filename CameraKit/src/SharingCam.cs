@@ -1227,6 +1227,10 @@ namespace com.dormetro.windows.CameraKit
 							NSNotificationCenter.defaultCenter.postNotification("reConnectNetCameraStream", this, null);
 						}
 					}
+					else
+					{
+						lastTimeStampNoException = DateTime.Now.Ticks;
+					}
 				}
 			}
 			catch (Exception)

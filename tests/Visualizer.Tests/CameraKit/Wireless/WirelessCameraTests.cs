@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -332,6 +333,11 @@ namespace Visualizer.Tests.CameraKit.Wireless
                 Assert.Equal(ICCamera.CommandReturnValue.Successed, camera.setFormat(formats[1]));
                 Assert.NotNull(device.WaitFor("/private.fcgi", "{\"codec\":2}"));
                 Assert.Equal("1280x720", FormatOf(camera)[ICCamera.FormatKey.Resolution]);
+
+                // an answer after a gap of over 15 s times the device from then on, so the next failed poll does not detach it
+                FieldInfo lastAnswer = typeof(ICCameraWirelessVZX).GetField("lastTimeStampNoException", BindingFlags.NonPublic | BindingFlags.Instance);
+                lastAnswer.SetValue(camera, DateTime.Now.AddSeconds(-20).Ticks);
+                Assert.True(Loopback.Until(() => { camera.UpdateSelfInfoSlow(); return DateTime.Now.Ticks - (long)lastAnswer.GetValue(camera) < 100000000; }));
             }
         }
 
