@@ -808,7 +808,9 @@ namespace com.dormetro.windows.Visualizer
                                 resizeWidth -= 1;
                             }
                             uint resizeHeight = 720;
-                            sourceBitmap = ICImageConversion.resizeBitmap(sourceBitmap, sourceBitmap.Width, sourceBitmap.Height, (int)resizeWidth, (int)resizeHeight);
+                            Bitmap resizedBitmap = ICImageConversion.resizeBitmap(sourceBitmap, sourceBitmap.Width, sourceBitmap.Height, (int)resizeWidth, (int)resizeHeight);
+                            sourceBitmap.Dispose();
+                            sourceBitmap = resizedBitmap;
                         }
                     }
                     else
@@ -821,12 +823,15 @@ namespace com.dormetro.windows.Visualizer
                                 resizeWidth -= 1;
                             }
                             uint resizeHeight = 1080;
-                            sourceBitmap = ICImageConversion.resizeBitmap(sourceBitmap, sourceBitmap.Width, sourceBitmap.Height, (int)resizeWidth, (int)resizeHeight);
+                            Bitmap resizedBitmap = ICImageConversion.resizeBitmap(sourceBitmap, sourceBitmap.Width, sourceBitmap.Height, (int)resizeWidth, (int)resizeHeight);
+                            sourceBitmap.Dispose();
+                            sourceBitmap = resizedBitmap;
                         }
                     }
 
                     mjpegStreamer.prepareFrame(sourceBitmap, shareStreamBitrateSetting);
                     cameraStatus.resolution = sourceBitmap.Width.ToString() + "x" + sourceBitmap.Height.ToString();
+                    sourceBitmap.Dispose();
                     sourceBitmap = null;
 
                 }

@@ -204,6 +204,7 @@ namespace com.dormetro.windows.ImageKit
             grp.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             grp.Clear(Color.Transparent);
             grp.DrawImage(originImage, new Rectangle(0, 0, width, height), new Rectangle(0, 0, oriwidth, oriheight), GraphicsUnit.Pixel);
+            grp.Dispose();
 
             return resizeImage;
         }
