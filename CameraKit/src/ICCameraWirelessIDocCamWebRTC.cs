@@ -766,7 +766,10 @@ namespace com.dormetro.windows.CameraKit
             try
             {
                 if (useDataCh != null)
+                {
                     useDataCh.SendMessage(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(data).ToString()));
+                    isLoginStatus = true;
+                }
             }
             catch (Exception e)
             {

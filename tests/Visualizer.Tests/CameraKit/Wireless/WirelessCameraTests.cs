@@ -366,6 +366,8 @@ namespace Visualizer.Tests.CameraKit.Wireless
             Dictionary<ICCamera.FormatKey, object> format = camera.supportedFormats()[0];
             camera.setFormat(format);
             Assert.Contains("{\"cam_position\":1,\"expect_resolution\":\"1920x1080\"}", sent);
+            // the password check: a command that reaches the paired device over the data channel is logged in
+            Assert.True(camera.tryVerifyAccountPassword());
             camera.useCamNum(2);
             Assert.Contains(sent, m => m.StartsWith("{\"cam_position\":2,"));
             device.Close();
