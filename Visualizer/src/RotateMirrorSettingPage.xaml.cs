@@ -229,7 +229,7 @@ namespace com.dormetro.windows.Visualizer
         /// <param name="targetAngle"></param>
         public void setMoreAngle(double targetAngle)
         {
-            double r = 87.5;
+            double r = 100;
             double angle = targetAngle;
 
 
@@ -295,14 +295,14 @@ namespace com.dormetro.windows.Visualizer
                     this.horizontalImg.Tag = "off";
                     this.verticalImg.Tag = "off";
                 }
-                else if (cameraConfig["mirror_type"] == "1")
+                else if (cameraConfig["mirror_type"] == "2")
                 {
                     this.horizontalImg.IsAction = true;
                     this.verticalImg.IsAction = false;
                     this.horizontalImg.Tag = "on";
                     this.verticalImg.Tag = "off";
                 }
-                else if (cameraConfig["mirror_type"] == "2")
+                else if (cameraConfig["mirror_type"] == "1")
                 {
                     this.horizontalImg.IsAction = false;
                     this.verticalImg.IsAction = true;
