@@ -522,6 +522,27 @@ namespace com.dormetro.windows.Visualizer
 
             OCRResultRichTextBox.CaretPosition = position;
         }
+        /// <summary>
+        /// the position a count of text characters after start: a highlight splits the run, and GetPositionAtOffset counts the run edges too
+        /// </summary>
+        TextPointer GetPositionAtCharacterOffset(TextPointer start, int characterOffset, LogicalDirection direction)
+        {
+            TextPointer position = start;
+            while (position.GetPointerContext(LogicalDirection.Forward) != TextPointerContext.None)
+            {
+                if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
+                {
+                    int runLength = position.GetTextRunLength(LogicalDirection.Forward);
+                    if (characterOffset <= runLength)
+                    {
+                        return position.GetPositionAtOffset(characterOffset, direction);
+                    }
+                    characterOffset -= runLength;
+                }
+                position = position.GetNextContextPosition(LogicalDirection.Forward);
+            }
+            return position;
+        }
         void SpeechSynthesizer_SpeakProgress(object sender, SpeakProgressEventArgs e)
         {
             this.OCRResultRichTextBox.Dispatcher.InvokeAsync(() =>
@@ -530,8 +551,8 @@ namespace com.dormetro.windows.Visualizer
                     {
                         TextRange trAll = new TextRange(OCRResultRichTextBox.Document.ContentStart, OCRResultRichTextBox.Document.ContentEnd);
                         trAll.ApplyPropertyValue(TextElement.BackgroundProperty, null);
-                        TextPointer start = trAll.Start.GetPositionAtOffset(e.CharacterPosition + startSpeakIndex, LogicalDirection.Forward);
-                        TextPointer end = trAll.Start.GetPositionAtOffset(e.CharacterPosition + startSpeakIndex + e.Text.Length, LogicalDirection.Backward);
+                        TextPointer start = GetPositionAtCharacterOffset(trAll.Start, e.CharacterPosition + startSpeakIndex, LogicalDirection.Forward);
+                        TextPointer end = GetPositionAtCharacterOffset(trAll.Start, e.CharacterPosition + startSpeakIndex + e.Text.Length, LogicalDirection.Backward);
                         heighlightTextRange = new TextRange(start, end);
                         heighlightTextRange.ApplyPropertyValue(TextElement.BackgroundProperty, new SolidColorBrush(Colors.Yellow));
                         OCRResultRichTextBox.CaretPosition = heighlightTextRange.End.GetNextInsertionPosition(LogicalDirection.Backward);
